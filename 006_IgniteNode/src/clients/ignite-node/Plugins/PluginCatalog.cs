@@ -1,0 +1,13 @@
+namespace Ignite.Node.Plugins;
+
+public sealed record HubPluginVersion(
+    string Version, string ReleaseNotes, long Size, string Sha256, string Kind, DateTimeOffset UploadedAt,
+    string Download);
+
+public sealed record HubPluginDetails(
+    string Slug, string Name, string Summary, string Game, string RepositoryUrl, bool Unlisted,
+    IReadOnlyList<HubPluginVersion> Versions);
+
+public sealed record InstalledPlugin(
+    string Id, string Name, string Version, string? HubSlug, string? HubVersion,
+    string? Pending, string? PendingVersion);

@@ -1,0 +1,7 @@
+namespace Ignite.Core.Backups;
+
+public enum BackupJobKind
+{
+    Backup,
+    Restore
+}

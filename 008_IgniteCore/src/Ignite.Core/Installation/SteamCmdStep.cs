@@ -1,0 +1,9 @@
+namespace Ignite.Core.Installation;
+
+public enum SteamCmdStep
+{
+    SetUp,
+    Download,
+    CheckFiles,
+    InstallFiles
+}

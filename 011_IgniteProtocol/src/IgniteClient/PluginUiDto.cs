@@ -1,0 +1,4 @@
+namespace Ignite.Protocol;
+
+public enum PluginUiSource { Ignite, Game }
+public enum PluginUiOperation { List, Describe, Act }
