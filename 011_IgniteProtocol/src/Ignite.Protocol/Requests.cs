@@ -64,3 +64,68 @@ public sealed record ProfileRequest(
 }
 
 public enum FactionOperation { List, Apply }
+
+public enum BackupOperation { List, Backup, Restore, Delete }
+
+public sealed record BackupRequest(BackupOperation Operation = BackupOperation.List, string? BackupId = null) : IInstanceRequest
+{
+    [JsonIgnore]
+    public string Permission => Operation switch
+    {
+        BackupOperation.List => "backups.view",
+        BackupOperation.Restore => "backups.restore",
+        _ => "backups.create"
+    };
+
+    [JsonIgnore]
+    public string? Change => Operation switch
+    {
+        BackupOperation.Backup => "back up the world",
+        BackupOperation.Restore => $"restore the backup {BackupId}",
+        BackupOperation.Delete => $"delete the backup {BackupId}",
+        _ => null
+    };
+}
+
+public enum GameUpdateOperation { Info, Check, Update, Cancel }
+
+public sealed record GameUpdateRequest(GameUpdateOperation Operation = GameUpdateOperation.Info, bool Force = false, bool Now = false) : IInstanceRequest
+{
+    [JsonIgnore]
+    public string Permission => Operation == GameUpdateOperation.Info ? "instance.view" : "instance.update";
+
+    [JsonIgnore]
+    public string? Change => Operation switch
+    {
+        GameUpdateOperation.Update => $"update the game{(Force ? ", forced" : string.Empty)}{(Now ? ", now" : string.Empty)}",
+        GameUpdateOperation.Cancel => "cancel the game update",
+        _ => null
+    };
+}
+
+public enum EntityOperation { Summary, Apply }
+
+public sealed record EntityRequest(
+    EntityOperation Operation = EntityOperation.Summary,
+    string? Search = null,
+    string? Owner = null,
+    string? Kind = null,
+    string? Stat = null,
+    double? Min = null,
+    double? Max = null,
+    string? Sort = null,
+    bool Descending = false,
+    int Offset = 0,
+    int Limit = 100,
+    string? Action = null,
+    bool AllMatching = false,
+    List<string>? Ids = null) : IInstanceRequest
+{
+    [JsonIgnore]
+    public string Permission => Operation == EntityOperation.Apply ? "instance.console" : "instance.view";
+
+    [JsonIgnore]
+    public string? Change => Operation == EntityOperation.Apply
+        ? $"{Action} on {(AllMatching ? "every matching entity" : $"{Ids?.Count ?? 0} entities")}"
+        : null;
+}

@@ -4,4 +4,4 @@ public sealed record GameEndpoint(
     int Port,
     bool Udp,
     string Purpose,
-    GameEndpointProbe Probe);
+    GameEndpointProbe Probe = GameEndpointProbe.None);

@@ -6,9 +6,9 @@ public sealed record GameEntity(
     string Id,
     string Name,
     string Kind,
-    string OwnerId,
-    string OwnerName,
-    GameEntityPosition Position,
+    string? OwnerId,
+    string? OwnerName,
+    GameEntityPosition? Position,
     IReadOnlyDictionary<string, double> Stats);
 
 public sealed record GameEntityPosition(

@@ -38,6 +38,11 @@ public enum GameLogLevel
 public enum PlayerPrivilege
 {
     None,
+
+    /// <summary>
+    ///     An ordinary player, with no special rights.
+    /// </summary>
+    Player,
     Moderator,
     Admin,
     Owner

@@ -34,7 +34,7 @@ public sealed record GameFaction(
 /// <summary>
 /// One member of a faction and their rank.
 /// </summary>
-public sealed record GameFactionMember(string PlayerId, string Name, string PlatformId, GameFactionRank Rank);
+public sealed record GameFactionMember(string PlayerId, string Name, string? PlatformId, GameFactionRank Rank);
 
 /// <summary>
 /// Every faction, where the data came from, and whether changes can be made.

@@ -76,6 +76,18 @@ namespace Ignite.Game
 
 namespace Ignite.Plugins.Ui
 {
+    /// <summary>A plugin's own page, as the plugin describes it.</summary>
+    public sealed record UiPanel(string Title);
+
+    /// <summary>A plugin's answer to an action on its page.</summary>
+    public sealed record UiResult(bool Ok, string? Message = null, UiTone Tone = UiTone.Default);
+
+    /// <summary>An action on a plugin's page, with the row and the form values it was taken on.</summary>
+    public sealed record UiActionCall(
+        string Action,
+        string? Row = null,
+        System.Collections.Generic.IReadOnlyDictionary<string, string>? Values = null);
+
     /// <summary>The kinds of input a form field can ask for.</summary>
     [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter<UiFieldKind>))]
     public enum UiFieldKind

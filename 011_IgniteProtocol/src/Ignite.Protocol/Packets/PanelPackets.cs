@@ -25,6 +25,25 @@ public sealed record PanelCommandResult
     public required DateTimeOffset CompletedAt { get; init; }
 }
 
+/// <summary>What a panel command asks for; anything the node has no handler for runs as a console command.</summary>
+public enum PanelCommandKind
+{
+    Command = 0,
+    GetConfig,
+    ApplyConfig,
+    Discover,
+    CreateInstance,
+    Detail,
+    GamePlugins,
+    GetConfigSection,
+    GetLogFile,
+    Backup,
+    GameUpdate,
+    GameData,
+    Governance,
+    KnownPlayers
+}
+
 public static class PanelJson
 {
     public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);

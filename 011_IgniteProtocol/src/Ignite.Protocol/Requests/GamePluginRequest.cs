@@ -2,6 +2,8 @@ namespace Ignite.Protocol;
 
 using System.Text.Json.Serialization;
 
+public enum GamePluginOperation { List, Browse, Install, Remove, SetEnabled, GetConfig, SaveConfig }
+
 public sealed record GamePluginRequest(
     GamePluginOperation Operation,
     string? PluginId = null,
@@ -11,8 +13,8 @@ public sealed record GamePluginRequest(
 {
     private bool IsChange => Operation is GamePluginOperation.Install
         or GamePluginOperation.SetEnabled
-        or GamePluginOperation.Delete
-        or GamePluginOperation.UpdateConfig;
+        or GamePluginOperation.Remove
+        or GamePluginOperation.SaveConfig;
 
     [JsonIgnore]
     public string Permission => IsChange
