@@ -29,6 +29,16 @@ namespace Ignite.Bridge
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip
         };
+
+        /// A plugin's own page and its answers: spelled as Json, but enums travel as their
+        /// names, because the node reads them by name and the plugin declares its own copies.
+        public static readonly JsonSerializerOptions PluginUiJson = new JsonSerializerOptions
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip,
+            Converters = { new JsonStringEnumConverter() }
+        };
     }
 
     /// The single fixed frame. Every other message family rides in payload, so adding
@@ -56,16 +66,83 @@ namespace Ignite.Bridge
         }
     }
 
+    /// The game side's first word on every connection: who it is and which messages it
+    /// understands, so the node can leave alone what an older bridge lacks.
+    public sealed class BridgeHello
+    {
+        public string BridgeVersion { get; set; } = "";
+        public string GameVersion { get; set; }
+        public int ProcessId { get; set; }
+        public List<string> Features { get; set; } = new List<string>();
+    }
+
+    /// The payload of a request that needs none.
+    public sealed class BridgeEmpty
+    {
+    }
+
     public sealed class BridgeEntityList
     {
         public List<BridgeEntity> Entities { get; set; } = new List<BridgeEntity>();
         public string Error { get; set; }
     }
 
+    /// One grid group. No position when the game could not say where it is.
+    public sealed class BridgeEntity
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Kind { get; set; } = "";
+        public string OwnerId { get; set; }
+        public string OwnerName { get; set; }
+        public double? X { get; set; }
+        public double? Y { get; set; }
+        public double? Z { get; set; }
+        public Dictionary<string, double> Stats { get; set; } = new Dictionary<string, double>();
+    }
+
+    public sealed class BridgeEntityAction
+    {
+        public string Action { get; set; } = "";
+        public List<string> Ids { get; set; } = new List<string>();
+    }
+
     public sealed class BridgeFactionList
     {
         public List<BridgeFaction> Factions { get; set; } = new List<BridgeFaction>();
         public string Error { get; set; }
+    }
+
+    public sealed class BridgeFaction
+    {
+        public string Id { get; set; } = "";
+        public string Tag { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Description { get; set; }
+        public string PrivateInfo { get; set; }
+        public bool IsNpc { get; set; }
+        public List<BridgeFactionMember> Members { get; set; } = new List<BridgeFactionMember>();
+    }
+
+    public sealed class BridgeFactionMember
+    {
+        public string PlayerId { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string SteamId { get; set; }
+        /// "founder", "leader", "member" or "applicant".
+        public string Rank { get; set; } = "";
+    }
+
+    /// One change to a faction. Fields left null are not changed.
+    public sealed class BridgeFactionChange
+    {
+        public string Action { get; set; } = "";
+        public string FactionId { get; set; } = "";
+        public string PlayerId { get; set; }
+        public string Tag { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string PrivateInfo { get; set; }
     }
 
     public sealed class BridgeKnownPlayerList
@@ -93,6 +170,27 @@ namespace Ignite.Bridge
         public string Action { get; set; } = "";
         public string SteamId { get; set; } = "";
         public string Rank { get; set; }
+    }
+
+    /// An online player. Privilege is "owner", "admin", "moderator" or "none".
+    public sealed class BridgePlayer
+    {
+        public string PlatformId { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Privilege { get; set; }
+        public int? PingMs { get; set; }
+    }
+
+    /// A chat line, either way. Channel is "global", "faction", "private" or the game's own
+    /// name for it; ChannelId and ChannelName say which faction or player.
+    public sealed class BridgeChat
+    {
+        public string AuthorPlatformId { get; set; } = "";
+        public string AuthorName { get; set; } = "";
+        public string Message { get; set; } = "";
+        public string Channel { get; set; } = "global";
+        public string ChannelId { get; set; }
+        public string ChannelName { get; set; }
     }
 
     public sealed class BridgeStatus
@@ -135,10 +233,28 @@ namespace Ignite.Bridge
         public List<BridgePluginInfo> Plugins { get; set; } = new List<BridgePluginInfo>();
     }
 
+    public sealed class BridgePluginInfo
+    {
+        public string Id { get; set; } = "";
+    }
+
     public sealed class BridgePluginRequest
     {
         public string Id { get; set; } = "";
         public Dictionary<string, string> Values { get; set; }
+    }
+
+    /// An action on a plugin's own page. The plugin reads it as its own request type, so
+    /// beside Id and Invoker it carries what that type holds: the action, and the row and
+    /// form values it was taken on.
+    public sealed class BridgePluginUiRequest
+    {
+        public string Id { get; set; } = "";
+        public string Action { get; set; } = "";
+        public string Row { get; set; }
+        public Dictionary<string, string> Values { get; set; }
+        /// Who asked, for the game's log. May be null.
+        public string Invoker { get; set; }
     }
 
     public sealed class BridgePluginConfig
@@ -151,10 +267,31 @@ namespace Ignite.Bridge
         public string Error { get; set; }
     }
 
+    /// One field of a plugin's settings. Kind is "boolean", "integer", "number", "choice"
+    /// or "text"; Choices lists the values of a "choice".
+    public sealed class BridgeSettingField
+    {
+        public string Key { get; set; } = "";
+        public string Label { get; set; } = "";
+        public string Kind { get; set; } = "text";
+        public string Description { get; set; }
+        public string Group { get; set; }
+        public List<string> Choices { get; set; } = new List<string>();
+    }
+
     public sealed class BridgeWorldList
     {
         public List<BridgeWorld> Worlds { get; set; } = new List<BridgeWorld>();
         public string Error { get; set; }
+    }
+
+    public sealed class BridgeWorld
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public long? SavedAtUnixMs { get; set; }
+        public long? SizeBytes { get; set; }
+        public string Detail { get; set; }
     }
 
     public sealed class BridgeKick

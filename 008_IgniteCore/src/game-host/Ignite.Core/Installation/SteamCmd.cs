@@ -521,8 +521,8 @@ public sealed class SteamCmdPreparation(string what)
         {
             Steps = Steps.Select((s, i) =>
                     new GameProgressStep(Label(s), i < _current ? GameProgressStepState.Done
-                        : i == _current ? GameProgressStepState.Doing
-                        : GameProgressStepState.Waiting))
+                        : i == _current ? GameProgressStepState.Current
+                        : GameProgressStepState.Pending))
                 .ToArray(),
         };
     }
