@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
-using Ignite.Abstractions.Diagnostics;
 using Ignite.Core.Supervision;
 using Microsoft.Extensions.Logging;
 
@@ -182,7 +181,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
             throw new ArgumentException("A command is required.", nameof(command));
         }
 
-        if (_state is not (GameServerState.Starting or GameServerState.Ready))
+        if (_state is not (GameServerState.Starting or GameServerState.Running))
         {
             throw new InvalidOperationException($"'{Definition.Name}' is {_state}.");
         }
@@ -278,11 +277,11 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
             var name = Path.GetFileName(directory);
 
             worlds.Add(new GameWorld(
+                Id: name,
                 Name: name,
-                DisplayName: name,
                 LastPlayed: File.Exists(marker) ? new DateTimeOffset(File.GetLastWriteTimeUtc(marker), TimeSpan.Zero) : null,
                 SizeBytes: File.Exists(marker) ? new FileInfo(marker).Length : null,
-                Preview: null));
+                Detail: null));
         }
 
         return Task.FromResult<IReadOnlyList<GameWorld>>(
@@ -365,7 +364,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
         switch (parsed.Kind)
         {
             case SimEventKind.Ready:
-                SetState(GameServerState.Ready);
+                SetState(GameServerState.Running);
                 break;
 
             case SimEventKind.PlayerJoined when parsed.Player is { } joined:
@@ -420,7 +419,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
                 end.Succeeded = parsed.Succeeded;
                 var answer = end.Output.ToString().TrimEnd();
                 end.Completion.TrySetResult(parsed.Succeeded == false && answer.Length == 0
-                    ? $"'{verb}' failed."
+                    ? parsed.Reason ?? $"'{verb}' failed."
                     : answer);
             }
             return;

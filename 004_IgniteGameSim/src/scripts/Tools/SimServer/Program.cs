@@ -352,8 +352,6 @@ bool Run(string line)
 
     if (error is not null)
     {
-        // The text goes out as a body line too: the adapter answers a command with its body.
-        Console.WriteLine($"[WARN] {error}");
         Console.WriteLine($"[CMD] < {verb} error {error}");
         return true;
     }

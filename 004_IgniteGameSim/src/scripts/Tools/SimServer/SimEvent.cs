@@ -71,12 +71,12 @@ public static class SimLogParser
         "owner" => PlayerPrivilege.Owner,
         "admin" => PlayerPrivilege.Admin,
         "moderator" => PlayerPrivilege.Moderator,
-        _ => PlayerPrivilege.Member,
+        _ => PlayerPrivilege.Player,
     };
 
     private static GameLogLevel ToLogLevel(string level) => level switch
     {
-        "WARN" => GameLogLevel.Warn,
+        "WARN" => GameLogLevel.Warning,
         "ERROR" => GameLogLevel.Error,
         _ => GameLogLevel.Info,
     };
@@ -94,7 +94,7 @@ public static class SimLogParser
             id,
             fields.GetValueOrDefault("name") ?? id,
             fields.GetValueOrDefault("session"),
-            JoinedAtUtc: DateTimeOffset.UtcNow,
+            JoinedAt: DateTimeOffset.UtcNow,
             PingMs: int.TryParse(fields.GetValueOrDefault("ping"), out var ping) ? ping : null,
             Privilege: ToPrivilege(fields.GetValueOrDefault("level")));
 
@@ -203,8 +203,9 @@ public static class SimLogParser
                 Kind = SimEventKind.CommandEnd,
                 Level = level,
                 Message = body[2..],
-                Command = parts[0],
+                Command = parts[0].ToLowerInvariant(),
                 Succeeded = parts.Length > 1 && parts[1].Equals("ok", StringComparison.Ordinal),
+                Reason = parts.Length > 1 && parts[1].StartsWith("error ", StringComparison.Ordinal) ? parts[1][6..] : null,
             };
         }
 
@@ -283,7 +284,7 @@ public static class SimSettings
         {
             Key = World,
             Label = "World",
-            Kind = SettingKind.Enum,
+            Kind = SettingKind.Choice,
             Group = "World",
             Default = "default",
             AllowCustomValue = true,

@@ -1,0 +1,51 @@
+using Ignite.Core.Instances;
+
+namespace Ignite.Game.Sim.Tests;
+
+/// <summary>Sim servers through the instance manager, as the node runs them.</summary>
+public sealed class InstanceManagerTests : IDisposable
+{
+    private readonly SimServers _servers = new();
+
+    public void Dispose() => _servers.Dispose();
+
+    [Fact]
+    public async Task AServerAddedIsLoadedAgainAndRestartedAfterACrash()
+    {
+        var definition = _servers.Define("survivor", (SimSettings.CrashAfter, "2")) with
+        {
+            RestartPolicy = new RestartPolicy(MaxAttempts: 1, InitialDelay: TimeSpan.FromMilliseconds(100)),
+        };
+        await _servers.Manager().AddAsync(definition, autoStart: false, CancellationToken.None);
+
+        var manager = _servers.Manager();
+        await manager.LoadAllAsync(CancellationToken.None);
+        var instance = Assert.Single(manager.Instances);
+        Assert.Equal(definition.AdapterSettings, instance.Definition.AdapterSettings);
+        Assert.Same(instance, manager.Resolve("SURVIVOR"));
+
+        await instance.StartServerAsync(CancellationToken.None);
+        await SimServers.Until(() => instance.RestartAttempts == 1 && instance.State == GameServerState.Running, "the restart");
+        await SimServers.Until(() => instance.ChatTail(10).Any(), "chat");
+
+        var (lines, cursor) = instance.LogsSince(0);
+        Assert.Contains(lines, l => l.Message == "Server ready");
+        Assert.DoesNotContain(instance.LogsSince(cursor).Lines, lines.Contains);
+        await manager.StopAllAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(GameServerState.Stopped, instance.State);
+    }
+
+    [Fact]
+    public async Task ASettingsChangeIsCheckedAgainstTheSchema()
+    {
+        var manager = _servers.Manager();
+        var instance = await manager.AddAsync(_servers.Define("strict"), autoStart: false, CancellationToken.None);
+
+        var refused = await Assert.ThrowsAsync<SettingsValidationException>(() => manager.UpdateSettingsAsync(
+            instance.Id, new Dictionary<string, string> { [SimSettings.Port] = "80" }, CancellationToken.None));
+        Assert.Equal("Port must be between 1024 and 65535.", Assert.Single(refused.Errors));
+
+        await manager.UpdateSettingsAsync(instance.Id, new Dictionary<string, string> { [SimSettings.MaxPlayers] = "4" }, CancellationToken.None);
+        Assert.Equal("4", manager.Get(instance.Id)!.Definition.AdapterSettings[SimSettings.MaxPlayers]);
+    }
+}
