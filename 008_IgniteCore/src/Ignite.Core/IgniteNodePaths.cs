@@ -22,6 +22,8 @@ public sealed class IgniteNodePaths(string root)
 
     public string DataPathFor(string instanceId) => Path.Combine(InstancesDirectory, instanceId);
 
+    public string BackupsPathFor(string instanceId) => Path.Combine(DataPathFor(instanceId), "backups");
+
     /// <summary>Where a fresh install of a game for a new instance goes.</summary>
     public string FreshInstallPathFor(string adapterId, string name) =>
         Path.Combine(GameServicesDirectory, adapterId, string.Concat(name.Split(Path.GetInvalidFileNameChars())));
