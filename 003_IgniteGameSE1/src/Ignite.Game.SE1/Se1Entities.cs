@@ -1,4 +1,5 @@
 using Ignite.Bridge;
+using Ignite.Game.SpaceEngineers;
 
 namespace Ignite.Game.SE1;
 
@@ -6,9 +7,9 @@ namespace Ignite.Game.SE1;
 /// The grids the host reports, and the actions it applies to them. Both need a host
 /// that is attached and new enough to list them.
 /// </summary>
-internal sealed class Se1Entities(Se1BridgeClient bridge, Func<bool> hostCanList) : IGameEntities
+internal sealed class Se1Entities(SpaceEngineersBridgeClient bridge, Func<bool> hostCanList) : IGameEntities
 {
-    private readonly Se1BridgeClient bridge = bridge;
+    private readonly SpaceEngineersBridgeClient bridge = bridge;
     private readonly Func<bool> hostCanList = hostCanList;
 
     public string DisplayName => "Grids";
@@ -29,7 +30,7 @@ internal sealed class Se1Entities(Se1BridgeClient bridge, Func<bool> hostCanList
         new("delete", "Delete", Destructive: true,
             Description: "Removes the construct and everything joined to it by rotors, " +
                          "pistons and hinges. Anyone seated in it goes with it."),
-        new("stop", "Stop",
+        new("stop", "Stop", Destructive: false,
             Description: "Brings it to a halt, for a ship drifting away or spinning out " +
                          "of control.")
     ];

@@ -15,16 +15,14 @@ public sealed partial class Se1GameAdapter : IGameAdapter
     public string Id => "se1";
     public string DisplayName => "Space Engineers (Ignite host)";
 
-    public GameCapabilities Capabilities => GameCapabilities.ProcessControl
-        | GameCapabilities.EnvironmentSettings
-        | GameCapabilities.LogSource
-        | GameCapabilities.ServerQuery
-        | GameCapabilities.CommandDispatch
-        | GameCapabilities.HostInjection
-        | GameCapabilities.SessionControl
-        | GameCapabilities.DependencyManagement
-        | GameCapabilities.ContentManagement
-        | GameCapabilities.EntityManagement;
+    public GameCapabilities Capabilities => GameCapabilities.Lifecycle
+        | GameCapabilities.PlayerList | GameCapabilities.PerformanceMetrics
+        | GameCapabilities.ConsoleCommands
+        | GameCapabilities.ChatRead | GameCapabilities.ChatWrite
+        | GameCapabilities.Kick | GameCapabilities.Ban | GameCapabilities.Save
+        | GameCapabilities.SaveManagement
+        | GameCapabilities.EntityAccess
+        | GameCapabilities.Factions | GameCapabilities.PlayerDirectory;
 
     public IReadOnlyList<SettingDefinition> SettingsSchema => Se1Settings.Schema;
 

@@ -196,7 +196,7 @@ public sealed class DedicatedServerWorlds
             if (SessionDirectoryOf(directory) is null) continue;
 
             var folder = Path.GetFileName(directory);
-            yield return new GameWorld(PremadePrefix + folder, folder, LastPlayed: null, SizeInBytes: null,
+            yield return new GameWorld(PremadePrefix + folder, folder, LastPlayed: null, SizeBytes: null,
                 "Scenario shipped with the game, copied into the instance when selected");
         }
     }

@@ -5,8 +5,8 @@ public sealed record SavedFaction(
     string Id,
     string Tag,
     string Name,
-    string Description,
-    string PrivateInfo,
+    string? Description,
+    string? PrivateInfo,
     bool IsNpc,
     IReadOnlyList<SavedFactionMember> Members);
 

@@ -8,7 +8,7 @@ public sealed record SavedPlayer(
     string Name,
     ulong? ClientId,
     ulong? HashedId,
-    string Rank,
+    string? Rank,
     DateTimeOffset? LastLogin,
     DateTimeOffset? LastLogout,
-    string FactionId);
+    string? FactionId);

@@ -176,13 +176,13 @@ public sealed class SpaceEngineersBridgeClient : IAsyncDisposable, ISpaceEnginee
         {
             await channel.SendAsync(type, payload, id, ct);
 
-            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            deadline.CancelAfter(timeout);
+            // The caller giving up is a cancellation, not the game being slow.
+            using var deadline = new CancellationTokenSource(timeout);
             await using var registration = deadline.Token.Register(
                 () => waiter.TrySetException(new TimeoutException(
                     "The " + peer + " did not answer in time.")));
 
-            return await waiter.Task;
+            return await waiter.Task.WaitAsync(ct);
         }
         finally
         {
@@ -224,7 +224,7 @@ public sealed class SpaceEngineersBridgeClient : IAsyncDisposable, ISpaceEnginee
         "owner" => PlayerPrivilege.Owner,
         "admin" => PlayerPrivilege.Admin,
         "moderator" => PlayerPrivilege.Moderator,
-        _ => PlayerPrivilege.Normal
+        _ => PlayerPrivilege.Player
     };
 
     public static GameServerSnapshot Snapshot(

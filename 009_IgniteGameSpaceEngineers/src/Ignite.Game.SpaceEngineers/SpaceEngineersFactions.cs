@@ -26,14 +26,14 @@ public sealed class SpaceEngineersFactions : IGameFactions
                 SpaceEngineersServer.ReadTimeout, ct);
             if (reply.Success && reply.DataAs<BridgeFactionList>() is { Error: null } list)
             {
-                var steamIds = _server.SteamIdsByIdentity();
+                var steamIds = _server.SteamIdsByIdentity(_server.LoadSave().Save);
                 var factions = new List<GameFaction>();
                 factions.AddRange(list.Factions.Select(f => new GameFaction(
                     f.Id, f.Tag, f.Name, f.Description, f.PrivateInfo, f.IsNpc,
                     [.. f.Members.Select(m => new GameFactionMember(
                         m.PlayerId, m.Name, m.SteamId ?? steamIds.GetValueOrDefault(m.PlayerId),
                         RankOf(m.Rank)))])));
-                return new GameFactionSnapshot(factions, GameDataSource.Server, IsWritable: true);
+                return new GameFactionSnapshot(factions, GameDataSource.Live, CanChange: true);
             }
 
             return FromSave("The running server did not answer ("
@@ -60,9 +60,9 @@ public sealed class SpaceEngineersFactions : IGameFactions
                 steamIds.GetValueOrDefault(m.PlayerId), m.Rank))])));
         return new GameFactionSnapshot(
             factions,
-            GameDataSource.SaveFile,
-            IsWritable: readOnly == null,
-            Notice: readOnly ?? "Read from the save, which the server will load. Changes are written to it.");
+            GameDataSource.Save,
+            CanChange: readOnly == null,
+            Note: readOnly ?? "Read from the save, which the server will load. Changes are written to it.");
     }
 
     public async Task<string> ApplyAsync(GameFactionChange change, CancellationToken ct = default)

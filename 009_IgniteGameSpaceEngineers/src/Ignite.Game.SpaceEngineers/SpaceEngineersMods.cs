@@ -40,8 +40,8 @@ public sealed class SpaceEngineersMods : IGameMods
         var refused = XmlConfig.Unavailable(_server.State());
         return Task.FromResult(new GameModList(
             mods.Mods(),
-            IsReliable: refused == null,
-            Notice: refused ?? $"From {Path.GetFileName(mods.Path)}. The server loads them, top first, on its next start."));
+            CanChange: refused == null,
+            Note: refused ?? $"From {Path.GetFileName(mods.Path)}. The server loads them, top first, on its next start."));
     }
 
     public Task<string> ApplyAsync(GameModChange change, CancellationToken ct = default)

@@ -23,7 +23,7 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
     {
         if (server.IsLive("playerDirectory"))
         {
-            var reply = await server.Bridge.AskAsync("listKnownPlayers", new BridgeNone(),
+            var reply = await server.Bridge.AskAsync("listKnownPlayers", new BridgeEmpty(),
                 SpaceEngineersServer.ReadTimeout, ct);
             var list = reply.DataAs<BridgeKnownPlayerList>();
             if (reply.Success && list != null && list.Error == null)
@@ -68,7 +68,7 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
                 LastSeen:    p.Online ? now : Latest(FromUnixMs(p.LastLogoutUnixMs),
                     FromUnixMs(p.LastLoginUnixMs), record?.LastSeen)));
         }
-        return new GamePlayerDirectorySnapshot(WithOthers(players, banned), GameDataSource.LiveServer, IsEditable: true);
+        return new GamePlayerDirectorySnapshot(WithOthers(players, banned), GameDataSource.Live, CanChange: true);
     }
 
     GamePlayerDirectorySnapshot FromSave(string? readOnly)
@@ -102,8 +102,8 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
         }).ToList();
 
         return new GamePlayerDirectorySnapshot(WithOthers(players, banned), GameDataSource.Save,
-            IsEditable: readOnly == null,
-            StatusDetail: readOnly ?? "Read from the save and the server's config. Changes are written to them.");
+            CanChange: readOnly == null,
+            Note: readOnly ?? "Read from the save and the server's config. Changes are written to them.");
     }
 
     /// <summary>

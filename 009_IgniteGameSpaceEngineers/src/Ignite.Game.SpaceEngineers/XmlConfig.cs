@@ -18,8 +18,7 @@ public static class XmlConfig
     /// </remarks>
     public static string? Unavailable(GameServerState state) => state switch
     {
-        GameServerState.Stopped or GameServerState.Crashed or
-        GameServerState.Disabled or GameServerState.AutoUpdationFailed =>
+        GameServerState.Stopped or GameServerState.Crashed or GameServerState.Faulted =>
             null,
         _ =>
             $"The server is {state}. The server holds these in memory while a world is loaded and writes " +
@@ -90,7 +89,7 @@ public static class XmlConfig
                 if (!create || key.Contains('/'))
                     throw new InvalidOperationException($"'{key}' is not in {Path.GetFileName(path)}.");
 
-                element = new XElement(key);
+                element = new XElement(root.Name.Namespace + key);
                 root.Add(element);
             }
             element.Value = value;

@@ -15,7 +15,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 {
     private readonly ILogger<Se1GameInstance> _logger;
     private readonly ProcessSupervisor _supervisor;
-    private readonly Se1BridgeClient _bridge;
+    private readonly SpaceEngineersBridgeClient _bridge;
     private readonly ConcurrentDictionary<string, PlayerInfo> _players = new(StringComparer.Ordinal);
 
     private GameServerState _state = GameServerState.Stopped;
@@ -32,7 +32,12 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     
     // Install progress while steamcmd runs.
     private volatile GameProgress? _progress;
-    private volatile bool _hostLists;
+
+    // What the attached host says it can do, from its hello; nothing while none is attached.
+    private volatile IReadOnlyCollection<string> _features = [];
+
+    // The Steam accounts seen on this server, which the save keeps only as hashes.
+    private readonly KnownPlayerHistory _history;
 
     /// <summary>The install in flight, if any, so a start can wait for it.</summary>
     private Task? _install;
@@ -55,12 +60,21 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         Definition = definition;
         _logger = loggerFactory.CreateLogger<Se1GameInstance>();
         _supervisor = new ProcessSupervisor(loggerFactory.CreateLogger<ProcessSupervisor>());
-        _bridge = new Se1BridgeClient(definition.Id, _logger);
+        _bridge = new SpaceEngineersBridgeClient(definition.Id, "SE1 host", TimeSpan.FromSeconds(2), _logger);
+        _history = KnownPlayerHistory.In(definition.DataPath);
 
         ConfigSections = [new DedicatedConfigSection(
             () => FolderOf(definition.InstallPath).InstancePath, () => _state)];
         // Entity enumeration over the bridge, only where the host announces it.
-        Entities = new Se1Entities(_bridge, () => _hostLists);
+        Entities = new Se1Entities(_bridge, () => _features.Contains("entities"));
+
+        // Factions, players and mods: asked of the host while it runs and announces them, read from
+        // the save and the config when it is stopped.
+        var server = new SpaceEngineersServer(_bridge, () => _state, () => WorldDirectory,
+            () => Folder.ConfigPath, feature => _features.Contains(feature), _history, () => _players.Values);
+        Factions = new SpaceEngineersFactions(server);
+        KnownPlayers = new SpaceEngineersPlayers(server);
+        Mods = new SpaceEngineersMods(server);
 
         _supervisor.OutputReceived += (_, line) => LogLineReceived?.Invoke(this,
             new GameLogLine(DateTimeOffset.UtcNow, LevelOf(line.Text), line.Text, "stdout"));
@@ -84,7 +98,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 
         _bridge.Hello += hello =>
         {
-            _hostLists = hello.Features.Contains("entities");
+            _features = hello.Features ?? [];
             _logger.LogInformation("SE1 host {Bridge} attached, game {Version}, pid {Pid}.",
                 hello.BridgeVersion, hello.GameVersion ?? "?", hello.ProcessId);
         };
@@ -98,6 +112,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
                 {
                     "loading" => GameServerState.Starting,
                     "stopping" => GameServerState.Stopping,
+                    "idle" => GameServerState.Idle,
                     _ => GameServerState.Running
                 });
             }
@@ -108,17 +123,17 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
             log.Message);
 
         _bridge.RestartRequested += () => RestartRequested?.Invoke(this, EventArgs.Empty);
-        _bridge.PlayerJoined += p => { var v = ToPlayer(p); _players[v.PlatformId] = v; PlayerJoined?.Invoke(this, v); };
-        _bridge.PlayerLeft += p => { _players.TryRemove(p.PlatformId, out _); PlayerLeft?.Invoke(this, ToPlayer(p)); };
+        _bridge.PlayerJoined += p => { var v = ToPlayer(p); _players[v.PlatformId] = v; _history.Seen(v.PlatformId, v.Name); PlayerJoined?.Invoke(this, v); };
+        _bridge.PlayerLeft += p => { _players.TryRemove(p.PlatformId, out _); _history.Seen(p.PlatformId, p.Name, leaving: true); PlayerLeft?.Invoke(this, ToPlayer(p)); };
         _bridge.Chat += c => ChatReceived?.Invoke(this, new GameChatMessage(
-            DateTimeOffset.UtcNow, c.AuthorPlatformId, c.AuthorName, c.Message, c.Channel));
+            DateTimeOffset.UtcNow, c.AuthorPlatformId, c.AuthorName, c.Message, c.Channel, c.ChannelId, c.ChannelName));
 
         _bridge.ConnectionChanged += connected =>
         {
             if (!connected)
             {
                 _players.Clear();
-                _hostLists = false;
+                _features = [];
             }
         };
     }
@@ -142,6 +157,13 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     /// <summary>Entities, listed over the bridge.</summary>
     public IGameEntities Entities { get; }
 
+    public IGameFactions Factions { get; }
+
+    public IGamePlayerDirectory KnownPlayers { get; }
+
+    /// <summary>The world's mods, which the server loads on its next start.</summary>
+    public IGameMods Mods { get; }
+
     /// <summary>The game port and the Steam port, as the instance folder configures them.</summary>
     public IReadOnlyList<GameEndpoint> PublicEndpoints
     {
@@ -150,14 +172,14 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
             var (game, query) = Folder.Ports();
             return
             [
-                new GameEndpoint(game, true, "game", GameEndpointProbe.Udp),
-                new GameEndpoint(query, true, "Steam", GameEndpointProbe.Udp)
+                new GameEndpoint(game, true, "game", GameEndpointProbe.SteamQuery),
+                new GameEndpoint(query, true, "Steam", GameEndpointProbe.SteamQuery)
             ];
         }
     }
 
-    /// <summary>Updates of the dedicated server, through Steam.</summary>
-    public IGameUpdates Updates =>
+    /// <summary>Updates of the dedicated server, through Steam; null when steamcmd does not manage the folder.</summary>
+    public IGameUpdates? Updates =>
         SteamAppUpdates.For(GameInstall(), "the dedicated server", _logger, null);
 
     /// <summary>
@@ -378,7 +400,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 
             // Reported before steamcmd itself is set up, so the wait has a name from the start.
             var progress = new SteamCmdPreparation("the dedicated server");
-            _progress = progress.Report(SteamCmdStep.Installing, new GameProgress("Setting up steamcmd", null, null));
+            _progress = progress.Report(SteamCmdStep.SetUp, new GameProgress("Setting up steamcmd", null, null));
                 
             await new SteamCmd(_logger).InstallAsync(GameInstall(), progress.Follow(
                 detail => _progress = detail,
@@ -507,13 +529,13 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     {
         var configuredSteamCmd = Setting("se1.steamcmdPath");
         return new SteamCmdInstall(
-            AppId: 298740,
-            InstallDir: Definition.InstallPath,
-            SteamCmdDirectory: configuredSteamCmd is { Length: > 0 } configured
+            AppId: DedicatedServer.AppId,
+            InstallDirectory: Definition.InstallPath,
+            Home: configuredSteamCmd is { Length: > 0 } configured
                 ? configured
                 : Path.Combine(Definition.DataPath, "tools", "steamcmd"),
-            DisplayName: "Space Engineers dedicated server",
-            Installed: () => Se1Layout.Inspect(Definition.InstallPath).HasGame);
+            Title: "Space Engineers dedicated server",
+            IsInstalled: () => Se1Layout.Inspect(Definition.InstallPath).HasGame);
     }
 
     /// <summary>
@@ -724,9 +746,9 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         player.Privilege switch
         {
             "owner" => PlayerPrivilege.Owner,
-            "admin" => PlayerPrivilege.Administrator,
+            "admin" => PlayerPrivilege.Admin,
             "moderator" => PlayerPrivilege.Moderator,
-            _ => PlayerPrivilege.User
+            _ => PlayerPrivilege.Player
         });
 
     internal static GameLogLevel LevelOf(string line) =>

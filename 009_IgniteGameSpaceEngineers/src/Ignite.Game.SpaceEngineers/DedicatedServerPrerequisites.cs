@@ -1,7 +1,7 @@
 using System.Runtime.Versioning;
 using Microsoft.Win32;
 
-namespace Ignite.Game.Torch.Installation;
+namespace Ignite.Game.SpaceEngineers;
 
 /// <summary>
 /// A package this machine needs and does not have.
@@ -12,15 +12,15 @@ public sealed record MissingPrerequisite(string Name, string Url)
 {
     /// <summary>Everything the console shows when the check fails.</summary>
     public string Message => Name +
-        " is not installed on this machine, and Torch and the dedicated server need it. " +
+        " is not installed on this machine, and the dedicated server needs it. " +
         "Install it from " + Url + ", then start again.";
 }
 
 /// <summary>
-/// The packages Torch cannot run without: .NET Framework 4.8 and the Visual C++ 2019 (version 14.2x)
-/// x64 runtime.
+/// The packages the dedicated server cannot run without, whether Torch or the Ignite host runs it:
+/// .NET Framework 4.8 and the Visual C++ 2019 (version 14.2x) x64 runtime.
 /// </summary>
-public static class TorchPrerequisites
+public static class DedicatedServerPrerequisites
 {
     /// <summary>Where to get .NET Framework 4.8 from Microsoft.</summary>
     public const string NetFrameworkUrl = "https://dotnet.microsoft.com/download/dotnet-framework/net48";

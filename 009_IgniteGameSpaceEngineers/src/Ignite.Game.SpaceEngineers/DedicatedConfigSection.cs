@@ -1,29 +1,30 @@
 using System.Xml.Linq;
-using Ignite.Game.Torch.Worlds;
 
-namespace Ignite.Game.Torch.Configuration;
+namespace Ignite.Game.SpaceEngineers;
 
 /// <summary>
-/// SpaceEngineers-Dedicated.cfg, in the engine's own vocabulary (MyConfigDedicated). Torch writes this
-/// file the first time it starts. A field is a boolean, a whole number, a decimal, or text when its value
-/// says so; the enumerations the names imply are offered as a choice; paths, credentials and ids are left out.
+/// SpaceEngineers-Dedicated.cfg, in the engine's own vocabulary (MyConfigDedicated). The dedicated server
+/// writes this file, in its instance folder, the first time it starts. A field is a boolean, a whole
+/// number, a decimal, or text when its value says so; the enumerations the names imply are offered as a
+/// choice; paths, credentials and ids are left out.
 /// </summary>
-internal sealed class DedicatedCfgSection : IGameConfigSection
+public sealed class DedicatedConfigSection : IGameConfigSection
 {
     /// <summary>MyConfigDedicated's file name.</summary>
-    private const string FileName = "SpaceEngineers-Dedicated.cfg";
+    private const string FileName = DedicatedServer.ConfigFileName;
 
-    private string InstallPath { get; }
+    private Func<string> InstancePath { get; }
     private Func<GameServerState> State { get; }
 
-    public DedicatedCfgSection(string installPath, Func<GameServerState> state)
+    /// <param name="instancePath">The server's instance folder, asked at each use so it follows the install.</param>
+    public DedicatedConfigSection(Func<string> instancePath, Func<GameServerState> state)
     {
-        InstallPath = installPath;
+        InstancePath = instancePath;
         State = state;
     }
 
-    /// <summary>The file, in Torch's instance folder.</summary>
-    private string ConfigPath => Path.Combine(TorchWorlds.InstancePathOf(InstallPath), FileName);
+    /// <summary>The file, in the instance folder.</summary>
+    private string ConfigPath => Path.Combine(InstancePath(), FileName);
 
     public string Id => "game";
     public string Title => "Game";
@@ -35,7 +36,7 @@ internal sealed class DedicatedCfgSection : IGameConfigSection
     {
         if (!File.Exists(ConfigPath))
             return Task.FromResult(GameSettingsView.None(
-                "Torch writes this file the first time it starts. Start the server once, then stop it, to edit these here.",
+                "The server writes this file the first time it starts. Start the server once, then stop it, to edit these here.",
                 ConfigPath));
 
         XElement root = XDocument.Load(ConfigPath).Root!; // The namespace is local to each element, so query by name.
@@ -73,19 +74,19 @@ internal sealed class DedicatedCfgSection : IGameConfigSection
         settings = settings.OrderBy(s => s.Group == "Server" ? 0 : 1).ToList();
 
         return Task.FromResult(new GameSettingsView(
-            settings, values, TorchConfigSections.Unavailable(State()), ConfigPath, unreadable));
+            settings, values, XmlConfig.Unavailable(State()), ConfigPath, unreadable));
     }
 
     public Task SaveAsync(IReadOnlyDictionary<string, string> values, CancellationToken ct = default)
     {
-        string? reason = TorchConfigSections.Unavailable(State());
+        string? reason = XmlConfig.Unavailable(State());
         if (reason is not null)
             throw new InvalidOperationException(reason);
 
         if (!File.Exists(ConfigPath))
             throw new InvalidOperationException($"{FileName} does not exist yet.");
 
-        TorchConfigSections.Write(ConfigPath, "MyConfigDedicated", values, false);
+        XmlConfig.Write(ConfigPath, "MyConfigDedicated", values, false);
         return Task.CompletedTask;
     }
 
