@@ -85,9 +85,9 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
 
         GamePlugins = new Oxide.OxidePlugins(
             definition,
-            Enabled: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
-            Available: () => _state == GameServerState.Running,
-            ExecuteConsoleCommandAsync: async (command, ct) => _rcon.IsConnected ? await _rcon.RunAsync(command, CommandTimeout, ct).ConfigureAwait(false) : null);
+            oxideOn: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
+            serverUp: () => _state == GameServerState.Running,
+            console: async (command, ct) => _rcon.IsConnected ? await _rcon.RunAsync(command, CommandTimeout, ct).ConfigureAwait(false) : null);
         _entities = new RustEntities(
             definition,
             Manages: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
@@ -159,18 +159,18 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
 
             var app = RustSettings.ResolveAppPort(Settings);
             if (app > 0)
-                endpoints.Add(new GameEndpoint(app, false, "Rust+", GameEndpointProbe.Connect));
+                endpoints.Add(new GameEndpoint(app, false, "Rust+", GameEndpointProbe.TcpConnect));
 
             return endpoints;
         }
     }
 
     /// <inheritdoc />
-    public IGameUpdates Updates => SteamAppUpdates.For(
+    public IGameUpdates? Updates => SteamAppUpdates.For(
         new SteamCmdInstall(AppId, Definition.InstallPath, RustInstall.SteamCmdHome(Definition),
             "Rust dedicated server",
             () => RustInstall.IsInstalled(Definition.InstallPath)),
-        noun: "the Rust server",
+        what: "the Rust server",
         _log);
 
     /// <inheritdoc />
@@ -236,14 +236,16 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             return;
         }
 
+        CancellationToken connecting;
         using (_gate.EnterScope())
         {
             _startedAt = DateTimeOffset.UtcNow;
             _follower = follower;
             _connecting = new CancellationTokenSource();
+            connecting = _connecting.Token;
         }
 
-        _ = Task.Run(() => ConnectLoopAsync(_connecting.Token));
+        _ = Task.Run(() => ConnectLoopAsync(connecting));
     }
 
     /// <inheritdoc />
@@ -456,21 +458,21 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
     /// </summary>
     private Task<bool> InstallServerAsync(CancellationToken ct)
     {
-        Say(GameLogLevel.Information, "No Rust server here yet, so Ignite is fetching it with steamcmd before the first start. This is a download of several gigabytes.");
+        Say(GameLogLevel.Info, "No Rust server here yet, so Ignite is fetching it with steamcmd before the first start. This is a download of several gigabytes.");
 
         var steps = new SteamCmdPreparation("the Rust server");
         return PrepareAsync(
-            steps.Report(SteamCmdStep.SettingUp, new GameProgress("Setting up steamcmd", null, null)),
+            steps.Report(SteamCmdStep.SetUp, new GameProgress("Setting up steamcmd", null, null)),
             async token =>
             {
                 await new SteamCmd(_log).InstallAsync(
                     new SteamCmdInstall(AppId, Definition.InstallPath, RustInstall.SteamCmdHome(Definition),
                         "Rust dedicated server",
                         () => RustInstall.IsInstalled(Definition.InstallPath)),
-                    progress: steps.Follow(progress => _progress = progress, line => Say(GameLogLevel.Information, line)),
+                    say: steps.Follow(progress => _progress = progress, line => Say(GameLogLevel.Info, line)),
                     ct: token).ConfigureAwait(false);
 
-                Say(GameLogLevel.Information, $"Rust server installed in {Definition.InstallPath}.");
+                Say(GameLogLevel.Info, $"Rust server installed in {Definition.InstallPath}.");
             },
             ct);
     }
@@ -502,14 +504,14 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
 
         if (installed == latest) return true;
 
-        Say(GameLogLevel.Information, installed is null
+        Say(GameLogLevel.Info, installed is null
             ? $"Putting Oxide {latest} on the server before it starts."
             : $"Updating Oxide from {installed} to {latest} before the server starts.");
 
         string[] labels = ["Download Oxide", "Install Oxide"];
         GameProgress BuildProgress(int step, string activity, double? percent) => new(activity, percent,
             labels.Select((label, i) => new GameProgressStep(label, i < step ? GameProgressStepState.Done
-                : i == step ? GameProgressStepState.Active : GameProgressStepState.Pending)).ToArray());
+                : i == step ? GameProgressStepState.Current : GameProgressStepState.Pending)).ToArray());
 
         return await PrepareAsync(
             BuildProgress(0, "Downloading Oxide", null),
@@ -522,7 +524,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
                         : BuildProgress(0, "Downloading Oxide", percent),
                     token).ConfigureAwait(false);
 
-                Say(GameLogLevel.Information, $"Oxide {latest} is on the server.");
+                Say(GameLogLevel.Info, $"Oxide {latest} is on the server.");
             },
             ct).ConfigureAwait(false);
     }
@@ -544,7 +546,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
         if (Interlocked.CompareExchange(ref _preparing, preparing, null) is not null)
         {
             preparing.Dispose();
-            Say(GameLogLevel.Information, "This server is already being prepared; that start carries on.");
+            Say(GameLogLevel.Info, "This server is already being prepared; that start carries on.");
             return false;
         }
 
@@ -594,7 +596,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             return false;
         }
 
-        Say(GameLogLevel.Information, "Cancelling the preparation in progress.");
+        Say(GameLogLevel.Info, "Cancelling the preparation in progress.");
         return true;
     }
 
@@ -786,7 +788,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             if (RustProtocol.ReadServerInfo(answer) is not null)
                 SetState(GameServerState.Running);
         }
-        catch (Exception exception) when (exception is TimeoutException or IOException or WebSocketException)
+        catch (Exception exception) when (exception is TimeoutException or IOException or InvalidOperationException or WebSocketException)
         {
             // The next reconnect will try again.
         }

@@ -81,7 +81,7 @@ public static class RustSettings
 
         new()
         {
-            Key = Level, Label = "Map", Kind = SettingKind.Select, Group = "World", Default = "Procedural Map", AllowCustomValue = true,
+            Key = Level, Label = "Map", Kind = SettingKind.Choice, Group = "World", Default = "Procedural Map", AllowCustomValue = true,
             Choices =
             [
                 new SettingChoice("Procedural Map", "Procedural map", "Generated from the seed and size below"),
@@ -104,7 +104,7 @@ public static class RustSettings
         new() { Key = RconIp, Label = "RCON address", Kind = SettingKind.Text, Group = "Network", Default = "127.0.0.1", Advanced = true, Description = "Where RCON listens. The default keeps it on this machine, which is all Ignite needs. 0.0.0.0 opens it to remote admin tools as well - and to anyone who learns the password." },
         new() { Key = RconPassword, Label = "RCON password", Kind = SettingKind.Text, Group = "Network", Advanced = true, Description = "Empty makes a long random one, kept in the instance's data folder. Set one only if another tool needs to know it." },
 
-        new() { Key = InstallServer, Label = "Install the server", Kind = SettingKind.Bool, Group = "Server", Default = "false", Advanced = true, Description = "Downloads the dedicated server into the folder with steamcmd on a start, when there is no RustDedicated in it. Off unless this server was added as a fresh install: pointed at a folder that should already hold Rust, a mistyped path is better refused than filled with ten gigabytes." },
-        new() { Key = Oxide, Label = "Run with Oxide", Kind = SettingKind.Bool, Group = "Mods", Default = "false", Description = "Puts Oxide (uMod) on the server before each start: the first time, after a Rust update takes it off, and when a newer Oxide is out. Plugins are then under Plugins > Oxide Plugins. Turning this off later leaves Oxide in the server's files until they are repaired: 'update <server> force'." },
+        new() { Key = InstallServer, Label = "Install the server", Kind = SettingKind.Boolean, Group = "Server", Default = "false", Advanced = true, Description = "Downloads the dedicated server into the folder with steamcmd on a start, when there is no RustDedicated in it. Off unless this server was added as a fresh install: pointed at a folder that should already hold Rust, a mistyped path is better refused than filled with ten gigabytes." },
+        new() { Key = Oxide, Label = "Run with Oxide", Kind = SettingKind.Boolean, Group = "Mods", Default = "false", Description = "Puts Oxide (uMod) on the server before each start: the first time, after a Rust update takes it off, and when a newer Oxide is out. Plugins are then under Plugins > Oxide Plugins. Turning this off later leaves Oxide in the server's files until they are repaired: 'update <server> force'." },
     ];
 }

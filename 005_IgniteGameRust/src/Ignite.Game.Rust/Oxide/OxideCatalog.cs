@@ -30,7 +30,7 @@ internal static partial class OxideCatalog
     private static readonly Dictionary<string, (DateTimeOffset At, IReadOnlyList<UmodPlugin> Plugins)> Cache = [];
     private static readonly Lock Gate = new();
 
-    public static async Task<IReadOnlyList<UmodPlugin>> SearchAsync(string query, CancellationToken ct = default)
+    public static async Task<IReadOnlyList<UmodPlugin>> SearchAsync(string? query, CancellationToken ct = default)
     {
         string key = query?.Trim() ?? "";
         lock (Gate)
@@ -68,15 +68,15 @@ internal static partial class OxideCatalog
 
             plugins.Add(new UmodPlugin(
                 new GamePluginListing(
-                    Name: name,
-                    Title: String(item, "title") ?? name,
-                    Author: String(item, "author"),
-                    Description: String(item, "description"),
-                    Version: String(item, "latest_release_version"),
-                    Installs: item.TryGetProperty("downloads", out JsonElement downloads) && downloads.TryGetInt64(out long installs)
+                    Id: name,
+                    Name: String(item, "title") ?? name,
+                    Author: String(item, "author") ?? "",
+                    Description: String(item, "description") ?? "",
+                    LatestVersion: String(item, "latest_release_version") ?? "",
+                    Downloads: item.TryGetProperty("downloads", out JsonElement downloads) && downloads.TryGetInt64(out long installs)
                         ? installs
                         : null,
-                    Url: String(item, "url")),
+                    InfoUrl: String(item, "url")),
                 name, download, String(item, "latest_release_version_checksum")));
         }
         return plugins;

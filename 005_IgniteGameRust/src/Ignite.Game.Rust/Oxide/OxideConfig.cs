@@ -73,7 +73,7 @@ internal static class OxideConfig
         }
         Walk(json, "", "General");
 
-        return new GameSettingsView(schema, values, file: file, unsupported: unsupported);
+        return new GameSettingsView(schema, values, Location: file, Unsupported: unsupported);
     }
 
     /// <summary>Applies the values back to the file, and to nothing else: the rest of the file is untouched.</summary>
@@ -110,15 +110,15 @@ internal static class OxideConfig
     /// <summary>A scalar as a setting, or null when it is not one (booleans as checkboxes, numbers as numbers, strings as text).</summary>
     private static (SettingKind Kind, string Text)? Field(JsonValue value) => value.GetValueKind() switch
     {
-        JsonValueKind.True => (SettingKind.Bool, "true"),
-        JsonValueKind.False => (SettingKind.Bool, "false"),
+        JsonValueKind.True => (SettingKind.Boolean, "true"),
+        JsonValueKind.False => (SettingKind.Boolean, "false"),
         JsonValueKind.String => (SettingKind.Text, value.GetValue<string>()),
         JsonValueKind.Number => Number(value.ToJsonString()),
         _ => null,
     };
 
     private static (SettingKind Kind, string Text) Number(string raw) => raw.Contains('.') || raw.Contains('e') || raw.Contains('E')
-        ? (SettingKind.Decimal, raw)
+        ? (SettingKind.Number, raw)
         : int.TryParse(raw, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out _)
             ? (SettingKind.Integer, raw)
             : (SettingKind.Text, raw);

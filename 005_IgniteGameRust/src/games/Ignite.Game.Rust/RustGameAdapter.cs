@@ -1,6 +1,5 @@
 using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
-using Ignite.Abstractions;
 using Microsoft.Extensions.Logging;
 
 namespace Ignite.Game.Rust;
@@ -29,15 +28,19 @@ public sealed partial class RustGameAdapter : IGameAdapter
     public string DisplayName => "Rust";
 
     /// <inheritdoc />
+    /// <remarks>Everything goes over WebRCON; entities need Oxide and Ignite's Oxide plugin.</remarks>
     public GameCapabilities Capabilities =>
-        GameCapabilities.Autorestart |
-        GameCapabilities.ConfigFiles |
-        GameCapabilities.HealthProbe |
-        GameCapabilities.Map |
-        GameCapabilities.Mods |
-        GameCapabilities.Password |
-        GameCapabilities.ScheduledRestart |
-        GameCapabilities.TokenFile;
+        GameCapabilities.Lifecycle |
+        GameCapabilities.PlayerList |
+        GameCapabilities.Kick |
+        GameCapabilities.Ban |
+        GameCapabilities.ChatRead |
+        GameCapabilities.ChatWrite |
+        GameCapabilities.Save |
+        GameCapabilities.PerformanceMetrics |
+        GameCapabilities.ConsoleCommands |
+        GameCapabilities.EntityAccess |
+        GameCapabilities.GamePlugins;
 
     /// <inheritdoc />
     public IReadOnlyList<SettingDefinition> SettingsSchema => RustSettings.Schema;
@@ -221,8 +224,8 @@ public sealed partial class RustGameAdapter : IGameAdapter
             RustInstallNeed.None => ResolveExecutable(definition.InstallPath)!,
             RustInstallNeed.Install => ExecutablePath(definition.InstallPath),
             _ => throw new FileNotFoundException(
-                    "RustDedicated.exe was not found in " + definition.InstallPath + ".",
-                    Path.Combine(definition.InstallPath, ExecutableName))
+                    Path.GetFileName(ExecutablePath(definition.InstallPath)) + " was not found in " + definition.InstallPath + ".",
+                    ExecutablePath(definition.InstallPath))
         };
 
         return new RustGameInstance(definition, executable, loggerFactory);

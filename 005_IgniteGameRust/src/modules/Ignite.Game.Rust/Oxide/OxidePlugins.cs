@@ -46,7 +46,7 @@ internal sealed partial class OxidePlugins(GameInstanceDefinition definition, Fu
     {
         try
         {
-            List<UmodPlugin> found = await OxideCatalog.SearchAsync(search, ct);
+            IReadOnlyList<UmodPlugin> found = await OxideCatalog.SearchAsync(search, ct);
             return found.Select(p => p.Listing).ToList();
         }
         catch (Exception error) when (error is HttpRequestException or TaskCanceledException or JsonException && !ct.IsCancellationRequested)
@@ -70,7 +70,7 @@ internal sealed partial class OxidePlugins(GameInstanceDefinition definition, Fu
                 ? "Not loaded: Oxide could not compile it, or it is still loading. The server's console says which."
                 : null);
 
-            return new(id, title ?? id, version, enabled, isLoaded, KnownToUmod: true, warning);
+            return new(id, title ?? id, version ?? "", enabled, isLoaded, Managed: true, warning);
         }
 
         return Files(PluginsFolder).Select(f => From(f, enabled: true))
@@ -115,10 +115,10 @@ internal sealed partial class OxidePlugins(GameInstanceDefinition definition, Fu
         return new InstalledGamePlugin(
             plugin.Name,
             title ?? plugin.Listing.Name,
-            version,
+            version ?? "",
             Enabled: true,
-            IsLoaded: null,
-            KnownToUmod: true,
+            Loaded: null,
+            Managed: true,
             serverUp() ? "Oxide loads it within a few seconds." : "Loads when the server starts."
         );
     }

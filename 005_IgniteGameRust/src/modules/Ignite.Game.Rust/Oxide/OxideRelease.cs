@@ -21,7 +21,10 @@ internal static partial class OxideRelease
 {
     public const string LatestUrl = "https://github.com/OxideMod/Oxide.Rust/releases/latest/download/Oxide.Rust.zip";
 
-    private const string ReleaseUrl = "https://github.com/OxideMod/Oxide.Rust/releases/download/{0}/Oxide.Rust.zip";
+    private const string ReleaseUrl = "https://github.com/OxideMod/Oxide.Rust/releases/download/{0}/{1}";
+
+    /// <summary>The release's build for this system: Linux servers need their own.</summary>
+    private static readonly string Asset = OperatingSystem.IsWindows() ? "Oxide.Rust.zip" : "Oxide.Rust-linux.zip";
     private const string PatchedAssembly = "RustDedicated_Data/Managed/Assembly-CSharp.dll";
     private const string OxideCore = "RustDedicated_Data/Managed/Oxide.Core.dll";
     private const string MarkerFile = "oxide.json";
@@ -81,7 +84,7 @@ internal static partial class OxideRelease
 
         try
         {
-            await DownloadAsync(string.Format(ReleaseUrl, Uri.EscapeDataString(version)), zip, progress, ct);
+            await DownloadAsync(string.Format(ReleaseUrl, Uri.EscapeDataString(version), Asset), zip, progress, ct);
             Unpack(zip, installPath);
         }
         finally

@@ -1,0 +1,77 @@
+using System.Collections.Concurrent;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Ignite.Game.Rust.Tests;
+
+/// <summary>The Rust adapter against the stand-in RustDedicated and the stand-in SteamCMD of stubs/.</summary>
+public sealed class RustGameInstanceTests : IDisposable
+{
+    private const string Alice = "76561198000000001";
+
+    private readonly RustServers _servers = new();
+
+    public void Dispose() => _servers.Dispose();
+
+    [Fact]
+    public async Task RunsTheServerFollowsPlayersAndChatAndStopsIt()
+    {
+        var definition = _servers.Define("main");
+        RustServers.StandIn("rust-server", definition.InstallPath);
+        await using var game = new RustGameAdapter().CreateInstance(definition, NullLoggerFactory.Instance);
+        var states = new ConcurrentQueue<GameServerState>();
+        var players = new ConcurrentQueue<string>();
+        var chat = new ConcurrentQueue<GameChatMessage>();
+        game.StateChanged += (_, state) => states.Enqueue(state);
+        game.PlayerJoined += (_, player) => players.Enqueue("+" + player.Name);
+        game.PlayerLeft += (_, player) => players.Enqueue("-" + player.Name);
+        game.ChatReceived += (_, message) => chat.Enqueue(message);
+
+        await game.StartAsync();
+        await RustServers.Until(async () => (await game.GetSnapshotAsync()).Extra.ContainsKey("hostname"), "RCON");
+        Assert.Equal(GameServerState.Running, game.State);
+
+        await game.ExecuteConsoleCommandAsync($"standin.join {Alice} Alice");
+        await game.ExecuteConsoleCommandAsync($"standin.chat {Alice} hello there");
+        await RustServers.Until(() => players.Contains("+Alice") && !chat.IsEmpty, "the join and the chat");
+        Assert.Equal("Alice", Assert.Single((await game.GetSnapshotAsync()).Players).Name);
+        Assert.Equal((Alice, "hello there"), (chat.Single().AuthorPlatformId, chat.Single().Message));
+
+        await game.BanPlayerAsync(Alice, "griefing");
+        await RustServers.Until(() => players.Contains("-Alice"), "the leave");
+        Assert.Equal("Alice is banned", await game.ExecuteConsoleCommandAsync($"standin.join {Alice} Alice"));
+
+        await game.StopAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal([GameServerState.Starting, GameServerState.Running, GameServerState.Stopping, GameServerState.Stopped], states);
+    }
+
+    [Fact]
+    public async Task InstallsWithSteamCmdAndUpdatesToANewerBuildInTheDepot()
+    {
+        var depot = Path.Combine(_servers.Paths.Root, "depot");
+        RustServers.StandIn("rust-server", Path.Combine(depot, "258550"));
+        var definition = _servers.Define("fresh", (RustSettings.InstallServer, "true"));
+        RustServers.StandIn("steamcmd", RustInstall.SteamCmdHome(definition));
+        Environment.SetEnvironmentVariable("STEAMCMD_DEPOT", depot);
+
+        await using var game = new RustGameAdapter().CreateInstance(definition, NullLoggerFactory.Instance);
+        var states = new ConcurrentQueue<GameServerState>();
+        game.StateChanged += (_, state) => states.Enqueue(state);
+        Assert.Null(game.Updates);
+
+        await game.StartAsync();
+        await RustServers.Until(() => game.State == GameServerState.Running, "the installed server");
+        await game.StopAsync(TimeSpan.FromSeconds(1));
+        Assert.Equal(GameServerState.Preparing, states.First());
+
+        var updates = game.Updates!;
+        Assert.False((await updates.CheckAsync()).UpdateAvailable);
+        File.SetLastWriteTimeUtc(Path.Combine(depot, "258550", "RustDedicated.dll"), DateTime.UtcNow.AddMinutes(1));
+        var check = await updates.CheckAsync();
+        Assert.True(check.UpdateAvailable);
+
+        var progress = new ConcurrentQueue<GameProgress>();
+        await updates.UpdateAsync(progress.Enqueue, _ => { });
+        Assert.Equal(check.Latest, updates.InstalledBuild);
+        Assert.Contains(progress, p => p.Activity == "Downloading the Rust server");
+    }
+}
