@@ -427,7 +427,11 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
 
         if (parsed.Kind == SimEventKind.CommandStart)
         {
-            // Opened, waiting for its body.
+            // Opened, waiting for its body: what came before the echo is not its answer.
+            if (parsed.Command is { } opened && _pending.TryGetValue(opened, out var start))
+            {
+                start.Echoed = true;
+            }
             return;
         }
 
@@ -436,7 +440,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
             return;
         }
 
-        foreach (var pending in _pending.Values)
+        foreach (var pending in _pending.Values.Where(p => p.Echoed))
         {
             pending.Output.AppendLine(parsed.Message);
         }
@@ -485,6 +489,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
     private sealed class PendingCommand
     {
         public bool? Succeeded { get; set; }
+        public bool Echoed { get; set; }
         public StringBuilder Output { get; } = new();
         public TaskCompletionSource<string> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }

@@ -342,7 +342,7 @@ public sealed class PanelAgent : BackgroundService
                 case PanelCommandKind.Governance:
                     await HandleInstanceRequestAsync<FactionRequest>(
                         command,
-                        new FactionRequest(FactionOperation.Summary),
+                        new FactionRequest(FactionOperation.List),
                         async (i, r) => await FactionExecutor.ExecuteAsync(
                             i.Factions ?? throw new InvalidOperationException(
                                 "This server's game has no factions Ignite can reach."),
@@ -367,9 +367,9 @@ public sealed class PanelAgent : BackgroundService
             var result = await _dispatcher.ExecuteAsync(
                 command.CommandLine,
                 CommandSource.Panel,
-                invokerName: $"panel:{command.Invoker}",
-                invokerPermissions: command.Permissions.ToHashSet(StringComparer.OrdinalIgnoreCase),
-                targetInstanceId: command.InstanceId);
+                invoker: $"panel:{command.Invoker}",
+                permissions: command.Permissions.ToHashSet(StringComparer.OrdinalIgnoreCase),
+                instanceId: command.InstanceId);
 
             await ReportResultAsync(command.CommandId, result.Success, result.Message);
         }
@@ -465,10 +465,6 @@ public sealed class PanelAgent : BackgroundService
 
         try
         {
-            // Players, chat and logs are each gated by the sender's permissions.
-            var maySeePlayers = Permissions.Satisfies(held, "players.view");
-            var maySeeLogs = Permissions.Satisfies(held, "instance.logs");
-
             long? logCursor = null;
             if (!string.IsNullOrEmpty(command.Payload))
             {
@@ -480,55 +476,8 @@ public sealed class PanelAgent : BackgroundService
                 }
             }
 
-            var (logLines, nextCursor) = maySeeLogs
-                ? logCursor is { } since
-                    ? instance.LogsSince(since)
-                    : (instance.LogTail(200), instance.LogCursor)
-                : ((IReadOnlyList<GameLogLine>)[], instance.LogCursor);
-
-            // A stopped instance is not polled; its last snapshot is used instead.
-            var snapshot = instance.State.IsTerminal()
-                ? instance.LastSnapshot
-                : await instance.PollAsync(CancellationToken.None);
-            var connected = instance.Capabilities.HasFlag(GameCapabilities.LiveSnapshot);
-
-            await ReportPayloadAsync(command.CommandId, true, PanelJson.Write(new
-            {
-                state = instance.State.ToString(),
-                progress = ApiEndpoints.ProgressView(instance.Progress),
-                capabilities = new
-                {
-                    connected,
-                    chat = instance.Capabilities.HasFlag(GameCapabilities.ChatHistory),
-                    gameData = instance.Capabilities.HasFlag(GameCapabilities.GameData),
-                    playerManagement = instance.Capabilities.HasFlag(GameCapabilities.PlayerManagement),
-                    game = instance.Capabilities.HasFlag(GameCapabilities.GamePlugin),
-                    gamePlugins = instance.GamePlugins?.DisplayName,
-                    entities = instance.Entities?.DisplayName,
-                    governance = instance.Factions is not null,
-                    knownPlayers = instance.KnownPlayers is not null
-                },
-                maySeePlayers,
-                players = maySeePlayers && connected
-                    ? (snapshot?.Players ?? []).Select(p =>
-                        new { p.PlatformId, p.Name, p.SessionId, p.JoinedAt })
-                    : null,
-                chat = maySeePlayers && instance.Capabilities.HasFlag(GameCapabilities.ChatHistory)
-                    ? instance.ChatTail(300)
-                        .Where(m => ChatVisibility.MayRead(held, m))
-                        .Select(m => new { m.Timestamp, m.AuthorName, m.Message, m.Channel,
-                            m.ChannelId, m.ChannelName })
-                    : null,
-                logs = maySeeLogs,
-                logCursor = nextCursor,
-                logLines = logLines.Select(l => new
-                {
-                    l.Timestamp,
-                    level = l.Level.ToString(),
-                    l.Message,
-                    l.Source
-                })
-            }));
+            await ReportPayloadAsync(command.CommandId, true,
+                PanelJson.Write(await InstanceViews.DetailAsync(instance, held, logCursor)));
         }
         catch (Exception ex)
         {
@@ -816,7 +765,7 @@ public sealed class PanelAgent : BackgroundService
                     e.Probe switch
                     {
                         GameEndpointProbe.SteamQuery => "steam-query",
-                        GameEndpointProbe.Tcp => "tcp",
+                        GameEndpointProbe.TcpConnect => "tcp",
                         _ => "none",
                     })).ToList(),
             }).ToList()

@@ -13,13 +13,14 @@ using Ignite.Core.Updates;
 using Ignite.Events;
 using Ignite.Game;
 using Ignite.Game.Rust;
-using Ignite.Game.SE2;
+// using Ignite.Game.SE2; (joined by issue 10)
 using Ignite.Game.Sim;
 using Ignite.Node.Agent;
 using Ignite.Node.Commands;
 using Ignite.Node.Configuration;
 using Ignite.Node.Hosting;
 using Ignite.Node.Plugins;
+using Ignite.Node.Telemetry;
 using Ignite.Node.Updates;
 using Ignite.Node.Web;
 using Serilog;
@@ -128,7 +129,7 @@ try
     builder.Services.AddSingleton<PluginLoader>();
 
     // The game backends.
-    TryAddGame<Se2GameAdapter>("se2");
+    // TryAddGame<Se2GameAdapter>("se2"); (joined by issue 10)
     if (OperatingSystem.IsWindows())
     {
         TryAddGame<Ignite.Game.Torch.TorchGameAdapter>("torch");

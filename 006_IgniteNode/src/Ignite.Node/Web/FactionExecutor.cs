@@ -37,7 +37,7 @@ public static class FactionExecutor
             unavailable = snapshot.Unavailable,
             actions = GameFactionActions.All,
             factions = snapshot.Factions
-                .OrderBy(f => f.IsNpc).ThenByDescending(f => f.Members.Count(m => m.Rank != GameFactionRank.Nobody))
+                .OrderBy(f => f.IsNpc).ThenByDescending(f => f.Members.Count(m => m.Rank != GameFactionRank.Applicant))
                 .ThenBy(f => f.Tag, StringComparer.OrdinalIgnoreCase)
                 .Select(f => new
                 {

@@ -59,7 +59,7 @@ public static class GameUpdateExecutor
             error = status?.Error,
             refusal = unsupported is null ? updates.RefusalToUpdate(instance) : unsupported,
             warningMinutes = instance.State == GameServerState.Running
-                && instance.Capabilities.HasFlag(GameCapabilities.Update) && updates.WarnMinutes.Count > 0
+                && instance.Capabilities.HasFlag(GameCapabilities.ChatWrite) && updates.WarnMinutes.Count > 0
                     ? updates.WarnMinutes.Max()
                     : 0,
             live = instance.State.IsLive(),

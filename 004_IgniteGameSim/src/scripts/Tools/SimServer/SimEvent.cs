@@ -189,7 +189,7 @@ public static class SimLogParser
                 Kind = SimEventKind.CommandStart,
                 Level = level,
                 Message = command,
-                Command = command.Split(' ', 2)[0],
+                Command = command.Split(' ', 2)[0].ToLowerInvariant(),
             };
         }
 

@@ -239,7 +239,7 @@ public sealed class CoreCommands
             AdapterSettings = prepared.Settings,
         };
 
-        await _instances.AddAsync(definition, start: true, ctx.CancellationToken);
+        await _instances.AddAsync(definition, autoStart: true, ctx.CancellationToken);
 
         if (freshInstall && backend.FreshInstall is { } fresh)
         {
@@ -753,7 +753,7 @@ public sealed class CoreCommands
                     _gameUpdates.StartUpdate(target, force, now);
 
                     var warning = target.State == Ignite.Game.GameServerState.Running && !now &&
-                                  target.Capabilities.HasFlag(GameCapabilities.Chat);
+                                  target.Capabilities.HasFlag(GameCapabilities.ChatWrite);
                     var warned = _gameUpdates.WarnMinutes;
 
                     return CommandResult.Ok(warning && warned.Count > 0
@@ -862,7 +862,7 @@ public sealed class CoreCommands
             : "No instance on this node runs its game server inside a separate host process; use 'stop'.";
 
     private string? NoChat() =>
-        NoneCan(GameCapabilities.Chat, "can send chat");
+        NoneCan(GameCapabilities.ChatWrite, "can send chat");
 
     private string? NoKick() =>
         NoneCan(GameCapabilities.Kick, "can kick players");
@@ -876,7 +876,7 @@ public sealed class CoreCommands
             : $"No instance on this node {what}.";
 
     private string? NoTestClient() =>
-        _instances.Instances.Any(i => i.Capabilities.HasFlag(GameCapabilities.TestClients))
+        _instances.Instances.Any(i => i.Capabilities.HasFlag(GameCapabilities.TestClient))
             ? null
             : "No instance on this node can launch a game client.";
 

@@ -1,0 +1,103 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Ignite.Commands;
+using Ignite.Core;
+using Ignite.Core.Backups;
+using Ignite.Core.Commands;
+using Ignite.Core.Configuration;
+using Ignite.Core.Events;
+using Ignite.Core.Instances;
+using Ignite.Core.Plugins;
+using Ignite.Core.Updates;
+using Ignite.Game.Sim;
+using Ignite.Node.Agent;
+using Ignite.Node.Commands;
+using Ignite.Node.Configuration;
+using Ignite.Security;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Ignite.Node.Tests;
+
+/// <summary>The console's commands, typed as the owner, through the node's own registration of CoreCommands and a sim server.</summary>
+public sealed class ConsoleCommandTests : IDisposable
+{
+    private readonly IgniteNodePaths _paths = new(Path.Combine(Path.GetTempPath(), "ignite-node-" + Guid.NewGuid().ToString("N")));
+
+    public void Dispose() => Directory.Delete(_paths.Root, true);
+
+    [Fact]
+    public async Task ASimServerIsCreatedRunBackedUpRestoredAndRemovedFromTheConsole()
+    {
+        _paths.EnsureCreated();
+        var events = new EventBus(NullLogger<EventBus>.Instance);
+        var registry = new CommandRegistry();
+        var store = new YamlConfigStore(_paths.ConfigDirectory);
+        var loader = new PluginLoader(_paths, events, registry, new ServiceCollection().BuildServiceProvider(), NullLoggerFactory.Instance);
+        var instances = new InstanceManager([new SimGameAdapter()], store, events, loader, _paths, NullLoggerFactory.Instance);
+        var dispatcher = new CommandDispatcher(registry, events, NullLogger<CommandDispatcher>.Instance, instances);
+        var backups = new BackupService(_paths, instances.WorldHolds, NullLogger<BackupService>.Instance);
+        var updates = new GameUpdateService(instances, backups, events, NullLogger<GameUpdateService>.Instance);
+        var config = new NodeConfig();
+        var agent = new PanelAgent(config, instances, _paths, dispatcher, store, backups, updates, NullLogger<PanelAgent>.Instance);
+        var lifetime = new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance);
+        registry.RegisterModule(new CoreCommands(instances, registry, _paths, config, agent, backups, updates, lifetime), "core");
+
+        async Task<string> Run(string line)
+        {
+            var result = await dispatcher.ExecuteAsync(line, CommandSource.Console, "console", Role.Owner.Permissions);
+            Assert.True(result.Success, line + ": " + result.Message);
+            return result.Message!;
+        }
+
+        Assert.Contains("create <name> sim fresh", await Run("adapters"));
+        Assert.StartsWith("Created 'test'", await Run("create test sim fresh"));
+        Assert.Contains("exec <instance> <command...>", await Run("help"));
+        var server = instances.Resolve("test")!;
+        // Quick to load and to be joined, on a port of its own.
+        await instances.UpdateSettingsAsync(server.Id, new Dictionary<string, string>
+        {
+            [SimSettings.Port] = FreePort().ToString(), [SimSettings.LoadSeconds] = "0", [SimSettings.JoinInterval] = "1",
+        }, CancellationToken.None);
+
+        await Run("start test");
+        await Until(async () => (await server.PollAsync(CancellationToken.None))?.PlayerCount > 0, "a player");
+        Assert.Contains("1 running", await Run("status"));
+        Assert.Contains("Server ready", await Run("logs test"));
+        Assert.Contains("Saved world", await Run("exec test save"));
+        Assert.Equal("Said on 'test': hello", await Run("@test say hello"));
+        var player = server.LastSnapshot!.Players[0].Name;
+        Assert.Equal($"Kicked {player} from 'test'.", await Run($"@test kick {player} too loud"));
+
+        var backup = Regex.Match(await Run("backup test"), "as (\\S+):").Groups[1].Value;
+        Assert.Contains(backup, await Run("backups test"));
+        Assert.Equal("'test' is Stopped.", await Run("stop test"));
+        Assert.StartsWith($"Restored 'test' from {backup}.", await Run($"restore test {backup}"));
+        await Run("remove test");
+        Assert.Empty(instances.Instances);
+        await Run("quit");
+        Assert.True(lifetime.ApplicationStopping.IsCancellationRequested);
+    }
+
+    private static async Task Until(Func<Task<bool>> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException("Waited in vain for " + what + ".");
+            await Task.Delay(100);
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
