@@ -3,7 +3,6 @@ using Ignite.Bridge;
 using Ignite.Core.Installation;
 using Ignite.Core.Supervision;
 using Ignite.Game.SpaceEngineers;
-using Ignite.Game.Torch.Bridge;
 using Ignite.Game.Torch.Configuration;
 using Ignite.Game.Torch.Installation;
 using Ignite.Game.Torch.Plugins;
@@ -24,7 +23,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
 
     private readonly ILogger<TorchGameInstance> _logger;
     private readonly ProcessSupervisor _supervisor;
-    private readonly TorchBridgeClient _bridge;
+    private readonly SpaceEngineersBridgeClient _bridge;
     private readonly ConcurrentDictionary<string, PlayerInfo> _players = new(StringComparer.Ordinal);
     private GameServerState _state = GameServerState.Stopped;
     private BridgeStatus? _lastStatus;
@@ -49,16 +48,31 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
     private volatile bool _bridgeCanConfigure;
     private readonly TorchPluginFolder _pluginFolder;
 
+    // What the attached bridge says it can do, from its hello; nothing while none is attached.
+    private volatile IReadOnlyCollection<string> _features = [];
+
+    // The Steam accounts seen on this server, which the save keeps only as hashes.
+    private readonly KnownPlayerHistory _history;
+
     public TorchGameInstance(GameInstanceDefinition definition, ILoggerFactory loggerFactory)
     {
         Definition = definition;
         _logger = loggerFactory.CreateLogger<TorchGameInstance>();
         _supervisor = new ProcessSupervisor(loggerFactory.CreateLogger<ProcessSupervisor>());
-        _bridge = new TorchBridgeClient(definition.Id, _logger);
+        _bridge = new SpaceEngineersBridgeClient(definition.Id, "Torch plugin", TimeSpan.FromSeconds(2), _logger);
         _pluginFolder = new TorchPluginFolder(definition.InstallPath, definition.DataPath);
 
         GamePlugins = new TorchGamePlugins(_pluginFolder, _bridge, () => _state, () => _bridgeCanConfigure);
         ConfigSections = TorchConfigSections.For(definition.InstallPath, () => _state);
+        _history = KnownPlayerHistory.In(definition.DataPath);
+
+        // Factions and players: asked of the bridge while Torch runs and announces them, read from
+        // the save and the config when it is stopped.
+        var server = new SpaceEngineersServer(_bridge, () => _state, () => WorldDirectory,
+            () => TorchWorlds.For(definition.InstallPath).ConfigPath, feature => _features.Contains(feature),
+            _history, () => _players.Values);
+        Factions = new SpaceEngineersFactions(server);
+        KnownPlayers = new SpaceEngineersPlayers(server);
 
         _supervisor.OutputReceived += (_, line) => LogLineReceived?.Invoke(this,
             new GameLogLine(DateTimeOffset.UtcNow, LevelOf(line.Text), line.Text, "stdout"));
@@ -75,6 +89,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
 
         _bridge.Hello += hello =>
         {
+            _features = hello.Features ?? [];
             _bridgeCanUnload = hello.Features.Contains("serverLifecycle");
             _bridgeCanConfigure = hello.Features.Contains("pluginConfig");
             _logger.LogInformation("Torch {Version} attached, bridge {Bridge}, pid {Pid}.",
@@ -101,22 +116,29 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
         {
             var info = ToPlayer(p);
             _players[info.PlatformId] = info;
+            _history.Seen(info.PlatformId, info.Name);
             PlayerJoined?.Invoke(this, info);
         };
         _bridge.PlayerLeft += p =>
         {
             _players.TryRemove(p.PlatformId, out _);
+            _history.Seen(p.PlatformId, p.Name, leaving: true);
             PlayerLeft?.Invoke(this, ToPlayer(p));
         };
-        _bridge.PlayerPromoted += p => _players.AddOrUpdate(p.PlatformId, ToPlayer(p),
-            (_, existing) => existing with { Privilege = ToPrivilege(p.Privilege) });
+        // Only someone on the server is in the roster; a promotion of anyone else waits for their join.
+        _bridge.PlayerPromoted += p =>
+        {
+            if (_players.TryGetValue(p.PlatformId, out var existing))
+                _players[p.PlatformId] = existing with { Privilege = ToPrivilege(p.Privilege) };
+        };
         _bridge.Chat += chat => ChatReceived?.Invoke(this, new GameChatMessage(
-            DateTimeOffset.UtcNow, chat.AuthorPlatformId, chat.AuthorName, chat.Message, chat.Channel));
+            DateTimeOffset.UtcNow, chat.AuthorPlatformId, chat.AuthorName, chat.Message, chat.Channel, chat.ChannelId, chat.ChannelName));
         _bridge.ConnectionChanged += connected =>
         {
             if (connected)
                 return;
             _players.Clear();
+            _features = [];
             _bridgeCanUnload = false;
             _bridgeCanConfigure = false;
         };
@@ -125,6 +147,8 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
     public GameInstanceDefinition Definition { get; }
     public GameServerState State => _state;
     public IGamePluginManager GamePlugins { get; }
+    public IGameFactions Factions { get; }
+    public IGamePlayerDirectory KnownPlayers { get; }
 
     public IReadOnlyList<GameEndpoint> PublicEndpoints
     {
@@ -133,8 +157,8 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
             var (game, steam) = TorchWorlds.PortsOf(Definition.InstallPath);
             return
             [
-                new(game, true, "game", GameEndpointProbe.UdpQuery),
-                new(steam, true, "Steam", GameEndpointProbe.UdpQuery)
+                new(game, true, "game", GameEndpointProbe.SteamQuery),
+                new(steam, true, "Steam", GameEndpointProbe.SteamQuery)
             ];
         }
     }
@@ -145,7 +169,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
     /// Reinstalls the dedicated server under steamcmd, into Torch's install directory, which
     /// Torch reads the game assemblies from.
     /// </remarks>
-    public IGameUpdates Updates => SteamAppUpdates.For(
+    public IGameUpdates? Updates => SteamAppUpdates.For(
         new SteamCmdInstall(SpaceEngineersAppId, Definition.InstallPath, SteamCmdHome(),
             "Space Engineers dedicated server",
             () => TorchLayout.Inspect(Definition.InstallPath).HasGame),
@@ -516,7 +540,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
             }
         }
 
-        await _supervisor.StopAsync(graceTimeout, cancellationToken: ct);
+        await _supervisor.StopAsync(graceTimeout, ct: ct);
 
         // Exit is reported by the supervisor's watcher task, which can land after StopAsync has
         // returned; waiting here keeps the host from retiring itself ahead of its own stopped event.

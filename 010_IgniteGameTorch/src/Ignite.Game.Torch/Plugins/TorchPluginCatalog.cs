@@ -20,7 +20,9 @@ public static class TorchPluginCatalog
 
     private static readonly TimeSpan CacheFor = TimeSpan.FromMinutes( 15 );
 
-    private static readonly HttpClient Client = Http.Create( TimeSpan.FromSeconds( 30 ), acceptJson: true );
+    private static readonly HttpClient Client = Http.Create( TimeSpan.FromSeconds( 30 ) );
+
+    static TorchPluginCatalog() => Client.DefaultRequestHeaders.Accept.Add( new MediaTypeWithQualityHeaderValue( "application/json" ) );
 
     private static readonly SemaphoreSlim Gate = new( 1, 1 );
 

@@ -30,27 +30,27 @@ public static class TorchSettings
         },
         new()
         {
-            Key = World, Label = "World", Kind = SettingKind.Select,
+            Key = World, Label = "World", Kind = SettingKind.Choice,
             DynamicChoiceSource = "worlds", AllowCustomValue = true, Group = "Torch",
             Description = "The save to load. A new install has none, so the list also offers the scenarios the game ships - choosing one copies it into the instance before the next start. Empty leaves it to Torch, which loads whichever save it finds first."
         },
         new()
         {
-            Key = Autostart, Label = "Start the world automatically", Kind = SettingKind.Bool,
+            Key = Autostart, Label = "Start the world automatically", Kind = SettingKind.Boolean,
             Default = "true",
             Description = "Passes -autostart. Without it Torch loads but sits idle, which is rarely what you want from a supervised server.",
             Group = "Torch"
         },
         new()
         {
-            Key = NoUpdate, Label = "Skip Torch's update check", Kind = SettingKind.Bool,
+            Key = NoUpdate, Label = "Skip Torch's update check", Kind = SettingKind.Boolean,
             Default = "false",
             Description = "Passes -noupdate. Useful when you pin a Torch build, or when the machine has no outbound internet.",
             Group = "Torch", Advanced = true
         },
         new()
         {
-            Key = InstallTorch, Label = "Install Torch", Kind = SettingKind.Bool, Default = "false",
+            Key = InstallTorch, Label = "Install Torch", Kind = SettingKind.Boolean, Default = "false",
             Description =
                 "Downloads the latest Torch build into the folder on a start, when there is no Torch.Server.exe " +
                 "in it. Off unless this server was added as a fresh install: pointed at a folder that should " +
@@ -59,7 +59,7 @@ public static class TorchSettings
         },
         new()
         {
-            Key = InstallGame, Label = "Install the dedicated server", Kind = SettingKind.Bool,
+            Key = InstallGame, Label = "Install the dedicated server", Kind = SettingKind.Boolean,
             Default = "true",
             Description =
                 "Downloads the game into the Torch folder on the first start, when it is not there yet, using " +

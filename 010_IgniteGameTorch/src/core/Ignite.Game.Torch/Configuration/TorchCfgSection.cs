@@ -55,14 +55,14 @@ internal sealed class TorchCfgSection : IGameConfigSection
         string? refusal = XmlConfig.Unavailable(state());
         if (refusal != null) throw new InvalidOperationException(refusal);
 
-        XmlConfig.Write(ConfigPath, "TorchConfig", values);
+        XmlConfig.Write(ConfigPath, "TorchConfig", values, create: true);
         return Task.CompletedTask;
     }
 
     static SettingDefinition Bool(string key, string label, string description, string fallback, string group, bool advanced = false) =>
         new()
         {
-            Key = key, Label = label, Kind = SettingKind.Bool, Description = description,
+            Key = key, Label = label, Kind = SettingKind.Boolean, Description = description,
             Default = fallback, Group = group, Advanced = advanced
         };
 
@@ -103,7 +103,7 @@ internal sealed class TorchCfgSection : IGameConfigSection
         },
         new()
         {
-            Key = "ChatColor", Label = "Chat colour", Kind = SettingKind.Select, Default = "Red",
+            Key = "ChatColor", Label = "Chat colour", Kind = SettingKind.Choice, Default = "Red",
             Group = "In-game", Description = "The colour of messages from the server.",
             Choices =
             [

@@ -1,7 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Ignite.Bridge;
-using Ignite.Game.Torch.Bridge;
+using Ignite.Game.SpaceEngineers;
 
 namespace Ignite.Game.Torch.Plugins;
 
@@ -13,7 +13,7 @@ namespace Ignite.Game.Torch.Plugins;
 internal sealed class TorchGamePlugins : IGamePluginManager
 {
     private readonly TorchPluginFolder folder;
-    private readonly TorchBridgeClient bridge;
+    private readonly SpaceEngineersBridgeClient bridge;
     private readonly Func<GameServerState> state;
     private readonly Func<bool> bridgeCanConfigure;
 
@@ -21,7 +21,7 @@ internal sealed class TorchGamePlugins : IGamePluginManager
 
     public TorchGamePlugins(
         TorchPluginFolder folder,
-        TorchBridgeClient bridge,
+        SpaceEngineersBridgeClient bridge,
         Func<GameServerState> state,
         Func<bool> bridgeCanConfigure )
     {

@@ -30,9 +30,9 @@ public static class TorchWorlds
 
     public static bool Select( string root, string worldPath ) => For( root ).Select( worldPath );
 
-    public static string? CurrentWorldOf( string root, string selected ) => For( root ).CurrentWorld( selected );
+    public static string? CurrentWorldOf( string root, string? selected ) => For( root ).CurrentWorld( selected );
 
-    public static string DefaultWorld( string root ) => For( root ).DefaultWorld();
+    public static string? DefaultWorld( string root ) => For( root ).DefaultWorld();
 
     public static ( int Bind, int Public ) PortsOf( string root ) => For( root ).Ports();
 

@@ -46,7 +46,7 @@ public sealed class TorchPreparation
 
         return _steps.Length is 0 ? progress : progress with
         {
-            Steps = [.. _steps.Select((it, i) => new GameProgressStep(Label(it), i < _current ? GameProgressStepState.Done : i == _current ? GameProgressStepState.Active : GameProgressStepState.Pending))],
+            Steps = [.. _steps.Select((it, i) => new GameProgressStep(Label(it), i < _current ? GameProgressStepState.Done : i == _current ? GameProgressStepState.Current : GameProgressStepState.Pending))],
         };
     }
 }

@@ -14,7 +14,7 @@ namespace Ignite.Game.Torch.Installation;
 /// </summary>
 public sealed class TorchInstaller
 {
-    private static readonly HttpClient Download = Http.Create(TimeSpan.FromMinutes(10), redirects: true);
+    private static readonly HttpClient Download = Http.Create(TimeSpan.FromMinutes(10), followRedirects: true);
     private ILogger _logger;
 
     /// <summary>
@@ -184,10 +184,10 @@ public sealed class TorchInstaller
 
         var torchStep = step switch
         {
-            SteamCmdStep.Preparing => TorchStep.SetUpSteamCmd,
-            SteamCmdStep.Downloading => TorchStep.DownloadGame,
-            SteamCmdStep.Checking => TorchStep.CheckFiles,
-            SteamCmdStep.Updating => TorchStep.InstallFiles,
+            SteamCmdStep.SetUp => TorchStep.SetUpSteamCmd,
+            SteamCmdStep.Download => TorchStep.DownloadGame,
+            SteamCmdStep.CheckFiles => TorchStep.CheckFiles,
+            SteamCmdStep.InstallFiles => TorchStep.InstallFiles,
             _ => (TorchStep?)null,
         };
 
