@@ -654,7 +654,7 @@ namespace Ignite.SE1Host
         {
             if (steamId == Sandbox.Game.Multiplayer.Sync.MyId) return;
             Player previous = _players.FirstOrDefault(p => p.SteamId == steamId)
-                ?? new Player(steamId, NameOf(steamId), Privilege.Player);
+                ?? new Player(steamId, NameOf(steamId), Privilege.Everyone);
             RefreshPlayers(leaving: steamId);
             RaisePlayerLeft(previous);
         }
@@ -773,14 +773,15 @@ namespace Ignite.SE1Host
                 switch (MySession.Static?.GetUserPromoteLevel(steamId) ?? VRage.Game.ModAPI.MyPromoteLevel.None)
                 {
                     case VRage.Game.ModAPI.MyPromoteLevel.Owner: return Privilege.Host;
-                    case VRage.Game.ModAPI.MyPromoteLevel.Admin: return Privilege.Admin;
+                    case VRage.Game.ModAPI.MyPromoteLevel.Admin: return Privilege.Administrator;
+                    case VRage.Game.ModAPI.MyPromoteLevel.SpaceMaster:
                     case VRage.Game.ModAPI.MyPromoteLevel.Moderator: return Privilege.Moderator;
-                    default: return Privilege.Player;
+                    default: return Privilege.Everyone;
                 }
             }
             catch
             {
-                return Privilege.Player;
+                return Privilege.Everyone;
             }
         }
 

@@ -77,7 +77,7 @@ namespace Ignite.SE1Host.Commands
 
             commands.Register("stop", "Saves and stops the server.", Privilege.Administrator, c =>
             {
-                host.RequestStop(save: true, reason: "asked by " + c.CallerName);
+                host.RequestStop(save: true, why: "asked by " + c.CallerName);
                 return "Saving and stopping.";
             });
 
