@@ -13,7 +13,7 @@ using Ignite.Core.Updates;
 using Ignite.Events;
 using Ignite.Game;
 using Ignite.Game.Rust;
-// using Ignite.Game.SE2; (joined by issue 10)
+using Ignite.Game.SE2;
 using Ignite.Game.Sim;
 using Ignite.Node.Agent;
 using Ignite.Node.Commands;
@@ -129,7 +129,7 @@ try
     builder.Services.AddSingleton<PluginLoader>();
 
     // The game backends.
-    // TryAddGame<Se2GameAdapter>("se2"); (joined by issue 10)
+    TryAddGame<Se2GameAdapter>("se2");
     if (OperatingSystem.IsWindows())
     {
         TryAddGame<Ignite.Game.Torch.TorchGameAdapter>("torch");

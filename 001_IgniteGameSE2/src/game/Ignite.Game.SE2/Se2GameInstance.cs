@@ -1,7 +1,9 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 using Ignite.Bridge;
 using Ignite.Core.Supervision;
+using Ignite.Game.SpaceEngineers;
 using Microsoft.Extensions.Logging;
 
 namespace Ignite.Game.SE2;
@@ -22,6 +24,7 @@ public sealed class Se2GameInstance : IGameInstance
     private GameServerState _state = GameServerState.Stopped;
     private ProcessLaunchSpec? _spec;
     private Ignite.Bridge.BridgeStatus? _lastBridgeStatus;
+    private readonly ConcurrentDictionary<string, PlayerInfo> _players = new();
     private volatile bool _stopRequested;
 
     public Se2GameInstance(GameInstanceDefinition definition, GameCapabilities capabilities, ILoggerFactory loggerFactory)
@@ -77,23 +80,24 @@ public sealed class Se2GameInstance : IGameInstance
         var exe = Path.Combine(Definition.InstallPath, "SpaceEngineers2.exe");
         if (!File.Exists(exe))
         {
-            SetState(GameServerState.Failed);
+            SetState(GameServerState.Faulted);
             throw new FileNotFoundException($"SpaceEngineers2.exe was not found in {Definition.InstallPath}.", exe);
         }
 
         _spec = BuildLaunchSpec(exe);
+        // Taken before the launch: the game may have begun its log by the time the launch returns.
+        var launchedAt = DateTimeOffset.UtcNow;
         try
         {
             await _supervisor.StartAsync(_spec, ct).ConfigureAwait(false);
-            SetState(GameServerState.Loading);
         }
         catch
         {
-            SetState(GameServerState.Failed);
+            SetState(GameServerState.Faulted);
             throw;
         }
 
-        _logTail.Start(ResolveAppDataPath() ?? DefaultDedicatedAppDataPath(), () => _bridge?.Hello?.ProcessId, DateTimeOffset.UtcNow);
+        _logTail.Start(ResolveAppDataPath() ?? DefaultDedicatedAppDataPath(), () => _bridge?.Hello?.ProcessId, launchedAt);
         _bridge?.BeginConnect();
     }
 
@@ -208,7 +212,7 @@ public sealed class Se2GameInstance : IGameInstance
         {
             "instance" => Path.Combine(Definition.DataPath, "gamedata"),
             "dedicated" => null,
-            _ => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SpaceEngineers2"),
+            _ => Path.Combine(AppDataFolder, "SpaceEngineers2"),
         };
     }
 
@@ -223,7 +227,13 @@ public sealed class Se2GameInstance : IGameInstance
 
     public async Task StopAsync(TimeSpan graceTimeout, CancellationToken ct = default)
     {
-        if (!_state.IsLive() && _state != GameServerState.Crashed) return;
+        if (_state == GameServerState.Crashed)
+        {
+            // The process is gone and its exit already reported: only the state is left to settle.
+            SetState(GameServerState.Stopped);
+            return;
+        }
+        if (!_state.IsLive()) return;
 
         _stopRequested = true;
         SetState(GameServerState.Stopping);
@@ -281,7 +291,7 @@ public sealed class Se2GameInstance : IGameInstance
             MemoryBytes = stats?.WorkingSetBytes,
             CpuPercent = stats?.CpuPercent,
             Uptime = stats?.Uptime,
-            Players = [],
+            Players = [.. _players.Values],
             Extra = extra,
         });
     }
@@ -316,7 +326,7 @@ public sealed class Se2GameInstance : IGameInstance
     }
 
     public Task SendChatAsync(string message, CancellationToken ct = default) =>
-        throw new NotSupportedByBackendException("se2", GameCapabilities.Chat);
+        throw new NotSupportedByBackendException("se2", GameCapabilities.ChatWrite);
 
     public Task KickPlayerAsync(string platformId, string? reason, CancellationToken ct = default) =>
         throw new NotSupportedByBackendException("se2", GameCapabilities.Kick);
@@ -473,9 +483,13 @@ public sealed class Se2GameInstance : IGameInstance
 
     private static readonly JsonSerializerOptions WorldCacheJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
+    /// <summary>The user's application data folder, also before anything has made it.</summary>
+    private static string AppDataFolder =>
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+
     /// <summary>The dedicated server's default application data folder.</summary>
     private static string DefaultDedicatedAppDataPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SpaceEngineers2.DedicatedServer");
+        Path.Combine(AppDataFolder, "SpaceEngineers2.DedicatedServer");
 
     // --- events -------------------------------------------------------------------------------
 
@@ -483,7 +497,7 @@ public sealed class Se2GameInstance : IGameInstance
 
     private void OnWorldLoaded(object? sender, EventArgs e)
     {
-        if (_state is not (GameServerState.Starting or GameServerState.Loading)) return;
+        if (_state != GameServerState.Starting) return;
         _logger.LogInformation("World finished loading; the server is now hosting.");
         SetState(GameServerState.Running);
     }
@@ -511,6 +525,9 @@ public sealed class Se2GameInstance : IGameInstance
 
         _logTail.Stop();
         _sampler.Reset();
+        _players.Clear();
+        // The next start dials the next run's bridge afresh.
+        if (_bridge is not null) _ = _bridge.DisconnectAsync();
         SetState(wasRequested ? GameServerState.Stopped : GameServerState.Crashed);
         _lastBridgeStatus = null;
     }
@@ -520,18 +537,24 @@ public sealed class Se2GameInstance : IGameInstance
         _lastBridgeStatus = status;
 
         // The most reliable "the world is up" signal SE2 offers.
-        if (status.State == "running" && _state == GameServerState.Loading)
+        if (status.State == "running" && _state == GameServerState.Starting)
             SetState(GameServerState.Running);
     }
 
-    private static PlayerInfo ToPlayerInfo(Ignite.Bridge.BridgePlayer p) =>
-        new(p.PlatformId, p.Name, null, DateTimeOffset.UtcNow, p.PingMs, PlayerPrivilege.Player);
+    private static PlayerInfo ToPlayerInfo(Ignite.Bridge.BridgePlayer p) => SpaceEngineersBridgeClient.ToPlayer(p);
 
-    private void OnBridgePlayerJoined(object? sender, Ignite.Bridge.BridgePlayer player) =>
-        PlayerJoined?.Invoke(this, ToPlayerInfo(player));
+    private void OnBridgePlayerJoined(object? sender, Ignite.Bridge.BridgePlayer player)
+    {
+        var info = ToPlayerInfo(player);
+        _players[info.PlatformId] = info;
+        PlayerJoined?.Invoke(this, info);
+    }
 
-    private void OnBridgePlayerLeft(object? sender, Ignite.Bridge.BridgePlayer player) =>
+    private void OnBridgePlayerLeft(object? sender, Ignite.Bridge.BridgePlayer player)
+    {
+        _players.TryRemove(player.PlatformId, out _);
         PlayerLeft?.Invoke(this, ToPlayerInfo(player));
+    }
 
     private void OnBridgeChat(object? sender, Ignite.Bridge.BridgeChat chat) =>
         ChatReceived?.Invoke(this, new GameChatMessage(DateTimeOffset.UtcNow, chat.AuthorPlatformId, chat.AuthorName, chat.Message, chat.Channel, null, null));

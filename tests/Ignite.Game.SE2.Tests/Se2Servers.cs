@@ -1,0 +1,84 @@
+using Ignite.Core;
+using Ignite.Core.Commands;
+using Ignite.Core.Configuration;
+using Ignite.Core.Events;
+using Ignite.Core.Instances;
+using Ignite.Core.Plugins;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Ignite.Game.SE2.Tests;
+
+/// <summary>A node data folder in the temp directory, with SE2 servers defined on the stand-in SpaceEngineers2.exe.</summary>
+public sealed class Se2Servers : IDisposable
+{
+    public Se2Servers() => Paths.EnsureCreated();
+
+    public IgniteNodePaths Paths { get; } = new(Path.Combine(Path.GetTempPath(), "ignite-se2-" + Guid.NewGuid().ToString("N")));
+
+    /// <summary>Where the game's client keeps its data: the folder the XDG config home is moved to.</summary>
+    public string UserConfig => Path.Combine(Paths.Root, "home");
+
+    /// <summary>The stand-in's build, which is an SE2 install as the adapter sees one.</summary>
+    public static string StandIn
+    {
+        get
+        {
+            var output = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+            var configuration = Path.GetFileName(Path.GetDirectoryName(output))!;
+            var root = output;
+            while (!File.Exists(Path.Combine(root, "Ignite.slnx")))
+                root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("No Ignite.slnx above the tests.");
+            return Path.Combine(root, "stubs", "SpaceEngineers2", "bin", configuration, "net10.0");
+        }
+    }
+
+    public void Dispose() => Directory.Delete(Paths.Root, true);
+
+    public GameInstanceDefinition Define(string name, params (string Key, string Value)[] settings)
+    {
+        var id = Guid.NewGuid().ToString("N")[..12];
+        return new GameInstanceDefinition
+        {
+            Id = id,
+            Name = name,
+            AdapterId = "se2",
+            InstallPath = StandIn,
+            DataPath = Paths.DataPathFor(id),
+            AdapterSettings = settings.ToDictionary(s => s.Key, s => s.Value),
+            Environment = new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = UserConfig },
+        };
+    }
+
+    /// <summary>A file where the bridge is looked for; the stand-in is told of it but loads nothing.</summary>
+    public string Bridge()
+    {
+        var path = Path.Combine(Paths.Root, "Ignite.Se2Bridge.dll");
+        File.WriteAllBytes(path, []);
+        return path;
+    }
+
+    /// <summary>An instance manager as the node makes one, over this data folder.</summary>
+    public InstanceManager Manager()
+    {
+        var events = new EventBus(NullLogger<EventBus>.Instance);
+        var loader = new PluginLoader(Paths, events, new CommandRegistry(), new ServiceProvider(), NullLoggerFactory.Instance);
+        return new InstanceManager([new Se2GameAdapter()], new YamlConfigStore(Paths.ConfigDirectory), events, loader, Paths,
+            NullLoggerFactory.Instance);
+    }
+
+    public static async Task Until(Func<bool> condition, string what, int seconds = 15)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException("Waited in vain for " + what + ".");
+            await Task.Delay(50);
+        }
+    }
+
+    private sealed class ServiceProvider : IServiceProvider
+    {
+        public object? GetService(Type serviceType) => null;
+    }
+}
