@@ -214,8 +214,9 @@ while (await timer.WaitForNextTickAsync())
         if (now >= nextStat)
         {
             var seconds = now - statFrom;
+            // The simulation speed in percent of real time, as the game bridges report it.
             Console.WriteLine(string.Create(CultureInfo.InvariantCulture,
-                $"[STAT] sim={Math.Min(1, ticks / seconds / tickRate):0.00} tick={seconds * 1000 / ticks:0.00} players={online.Count}/{maxPlayers} mem={Environment.WorkingSet}"));
+                $"[STAT] sim={Math.Min(100, 100 * ticks / seconds / tickRate):0.0} tick={seconds * 1000 / ticks:0.00} players={online.Count}/{maxPlayers} mem={Environment.WorkingSet}"));
             nextStat += 1;
             statFrom = now;
             ticks = 0;
