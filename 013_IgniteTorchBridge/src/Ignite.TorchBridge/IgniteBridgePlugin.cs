@@ -147,7 +147,7 @@ namespace Ignite.TorchBridge
             switch (envelope.Type)
             {
                 case "ping":
-                    Send("status", Status(StateName()));
+                    OnGameThreadIfLoaded(() => SendStatus(StateName()));
                     break;
 
                 case "sendChat":
@@ -187,7 +187,7 @@ namespace Ignite.TorchBridge
                 }
 
                 case "listPlugins":
-                    Answer(envelope.CorrelationId, () => PluginSettings.List(Torch, this));
+                    Answer(envelope.CorrelationId, () => PluginSettings.List(Torch));
                     break;
 
                 case "getPluginConfig":
@@ -345,10 +345,14 @@ namespace Ignite.TorchBridge
             {
                 var successful = task.Status == TaskStatus.RanToCompletion
                                  && task.Result == GameSaveResult.Success;
+                // A faulted or cancelled save has no result to name, and reading it would throw here,
+                // leaving the node waiting out its timeout.
+                var failure = task.IsFaulted ? task.Exception.GetBaseException().Message
+                    : task.IsCanceled ? "cancelled" : task.Result.ToString();
                 Send("commandResult", new BridgeCommandResult
                 {
                     Success = successful,
-                    Output = successful ? "Saved." : $"Save failed: {task.Result}"
+                    Output = successful ? "Saved." : $"Save failed: {failure}"
                 }, correlationId);
             });
         }
@@ -515,6 +519,8 @@ namespace Ignite.TorchBridge
                 case ServerState.Starting: return "loading";
                 case ServerState.Running: return "running";
                 case ServerState.Stopped: return "idle";
+                // The world failed and Torch stays up without one, as after an unload.
+                case ServerState.Error: return "idle";
                 default: return "stopping";
             }
         }
@@ -554,8 +560,26 @@ namespace Ignite.TorchBridge
 
             // A node connecting after players are already on lost the arrival
             // events; re-announce them.
-            foreach (var player in Online()) Send("playerJoined", player);
-            SendStatus(StateName());
+            OnGameThreadIfLoaded(() =>
+            {
+                foreach (var player in Online()) Send("playerJoined", player);
+                SendStatus(StateName());
+            });
+        }
+
+        /// <summary>
+        /// Runs a read of the world on the game thread while one is loaded; with none loaded there is
+        /// nothing to race with, so it runs here.
+        /// </summary>
+        private void OnGameThreadIfLoaded(Action read)
+        {
+            if (!WorldLoaded)
+            {
+                read();
+                return;
+            }
+            Torch.InvokeAsync(() => { read(); return true; }, "OnGameThreadIfLoaded").ContinueWith(task =>
+                Log.Debug(task.Exception, "Ignite bridge could not read the world."), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private List<BridgePlayer> Online()
@@ -606,6 +630,7 @@ namespace Ignite.TorchBridge
             {
                 case VRage.Game.ModAPI.MyPromoteLevel.Owner: return "owner";
                 case VRage.Game.ModAPI.MyPromoteLevel.Admin: return "admin";
+                case VRage.Game.ModAPI.MyPromoteLevel.SpaceMaster:
                 case VRage.Game.ModAPI.MyPromoteLevel.Moderator: return "moderator";
                 default: return "none";
             }
