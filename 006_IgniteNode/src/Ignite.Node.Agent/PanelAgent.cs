@@ -125,6 +125,8 @@ public sealed class PanelAgent : BackgroundService
 
         _connection.Closed += async error =>
         {
+            // A rejected node stays off until it is restarted.
+            if (State == AgentState.Rejected) return;
             State = AgentState.Reconnecting;
             _logger.LogWarning(error, "Panel connection closed.");
             await Task.Delay(TimeSpan.FromSeconds(_config.Panel.ReconnectSeconds), stoppingToken);
@@ -143,7 +145,9 @@ public sealed class PanelAgent : BackgroundService
             {
                 State = AgentState.Connecting;
                 _logger.LogInformation("Connecting to the panel at {Url}.", _config.Panel.Url);
-                await _connection!.StartAsync(ct);
+                // Connected but not registered: only the registration is tried again.
+                if (_connection!.State == HubConnectionState.Disconnected)
+                    await _connection.StartAsync(ct);
                 await RegisterAsync(ct);
                 return;
             }
@@ -194,11 +198,13 @@ public sealed class PanelAgent : BackgroundService
             return;
         }
 
-        // Hold on to whatever credential the panel hands back.
-        if (!string.IsNullOrEmpty(registration.NodeSecret))
+        // Hold on to whatever new credential the panel hands back.
+        if (!string.IsNullOrEmpty(registration.NodeSecret) && registration.NodeSecret != _config.Panel.NodeSecret)
         {
             _config.Panel.NodeSecret = registration.NodeSecret;
-            _config.Panel.RedeemedClaim = PanelConfig.Fingerprint(_config.Panel.ClaimCode);
+            // Only a claim redeemed now has a new fingerprint; a secret handed over later keeps the old one.
+            if (_config.Panel.ClaimCode.Length > 0)
+                _config.Panel.RedeemedClaim = PanelConfig.Fingerprint(_config.Panel.ClaimCode);
 
             // The code itself is now spent and is better not kept on disk;
             // only its fingerprint is kept.
@@ -709,7 +715,7 @@ public sealed class PanelAgent : BackgroundService
 
         while (await timer.WaitForNextTickAsync(ct))
         {
-            if (_connection?.State == HubConnectionState.Connected)
+            if (State == AgentState.Connected && _connection?.State == HubConnectionState.Connected)
             {
                 try
                 {

@@ -6,6 +6,7 @@ using Ignite.Core.Commands;
 using Ignite.Core.Instances;
 using Ignite.Core.Updates;
 using Ignite.Game;
+using Ignite.Node.Agent;
 using Ignite.Node.Configuration;
 using Ignite.Protocol;
 using Ignite.Security;
@@ -13,7 +14,7 @@ using Ignite.Security;
 namespace Ignite.Node.Web;
 
 /// <summary>
-/// The node's web API under <c>/api</c>: signing in, running a node command, creating a server, and one
+/// The node's web API under <c>/api</c>: signing in, running a node command, pairing with a panel, creating a server, and one
 /// route for each of the executors the panel uses too, with the same permission the panel's command needs.
 /// Every route goes through <see cref="NodeAuthenticator"/>; answers are JSON, refusals <c>{error}</c>.
 /// </summary>
@@ -29,6 +30,14 @@ public static class ApiEndpoints
         api.MapPost("/auth/password", ChangePasswordAsync);
         api.MapPost("/commands", RunCommandAsync);
         api.MapPost("/adapters/{adapterId}/validate", ValidateAsync);
+
+        api.MapGet("/pairing", (HttpContext http, PanelPairing pairing) =>
+            Refuse(http, "node.settings") ?? Results.Json(pairing.Current));
+        api.MapGet("/pairing/local", (HttpContext http, PanelPairing pairing) =>
+            Refuse(http, "node.settings") ?? (pairing.FindLocalPanel() is { } local
+                ? Results.Json(local)
+                : Error("There is no panel on this machine.", StatusCodes.Status404NotFound)));
+        api.MapPost("/pairing", PairAsync);
 
         api.MapGet("/instances", ListInstances);
         api.MapPost("/instances", CreateInstanceAsync);
@@ -183,6 +192,15 @@ public static class ApiEndpoints
         var result = await dispatcher.ExecuteAsync(body.Command, CommandSource.WebUi, caller.Name, caller.Role.Permissions,
             body.InstanceId, (line, _) => { lock (output) output.Add(line); return Task.CompletedTask; }, http.RequestAborted);
         return Results.Json(new { success = result.Success, message = result.Message, output });
+    }
+
+    /// <summary>Starts pairing with a panel; the answer is where it stands, and polling GET /pairing follows it.</summary>
+    private static async Task<IResult> PairAsync(HttpContext http, PanelPairing pairing, PairRequest body)
+    {
+        if (Refuse(http, "node.settings") is { } refused)
+            return refused;
+        var view = await pairing.StartAsync(body, http.RequestAborted);
+        return Results.Json(view, statusCode: view.Error is null ? StatusCodes.Status200OK : StatusCodes.Status400BadRequest);
     }
 
     private static async Task<IResult> ValidateAsync(HttpContext http, InstanceManager instances, string adapterId, ValidateRequest body)

@@ -67,7 +67,6 @@ paths.EnsureCreated();
 
 var store = new YamlConfigStore(paths.ConfigDirectory);
 var nodeConfig = await store.LoadAsync<NodeConfig>("node");
-var firstRun = await NodeBootstrap.EnsureConfiguredAsync(nodeConfig, store, cli);
 
 Log.Logger = NodeLogging.Build(nodeConfig, paths);
 WebApplicationBuilder builder;
@@ -80,6 +79,10 @@ try
     {
         return updateExitCode;
     }
+
+    // After the update check: a node that updates starts again, and the new
+    // version's first start must be the one that shows the one-time token.
+    var firstRun = await NodeBootstrap.EnsureConfiguredAsync(nodeConfig, store, cli);
 
     // Check the web address can be bound before the host is built, so a port
     // that is taken or refused is reported by the handler below.

@@ -74,7 +74,8 @@ public sealed class TelemetryReporter(
     private static string Describe()
     {
         var os = OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsLinux() ? "Linux" : OperatingSystem.IsMacOS() ? "macOS" : "Other";
-        return $"{os} {Environment.OSVersion.Version.Major} ({System.Runtime.InteropServices.RuntimeInformation.OSArchitecture})";
+        // What the notice at --telemetry on promises: the family and major version, nothing more.
+        return $"{os} {Environment.OSVersion.Version.Major}";
     }
 
     private static async Task<bool> Wait(TimeSpan span, CancellationToken ct)

@@ -29,24 +29,14 @@ public static class NodeUpdater
             return null;
         }
 
-        NodeRelease? latest;
-        try
+        var latest = await FindUpdateAsync(config.Updates.Endpoint);
+        if (latest is null)
         {
-            latest = await Http.GetFromJsonAsync<NodeRelease>(config.Updates.Endpoint, Json);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or NotSupportedException)
-        {
-            Log.Information("Could not ask {Endpoint} for a newer node ({Reason}); starting this one.",
-                config.Updates.Endpoint, ex.Message);
             return null;
         }
 
-        if (latest is null || !IsNewer(latest.Version, NodeVersion.Current))
-        {
-            Log.Information("This node ({Version}) is the newest.", NodeVersion.Current);
-            return null;
-        }
-
+        // Taken before the update: once this program's file is moved aside, the path names the old one.
+        var program = Environment.ProcessPath!;
         Log.Information("Updating this node from {Current} to {Latest}.", NodeVersion.Current, latest.Version);
         try
         {
@@ -59,7 +49,32 @@ public static class NodeUpdater
             return null;
         }
 
-        return Relaunch(cli, args);
+        return Relaunch(program, cli, args);
+    }
+
+    /// <summary>
+    /// The newer node <paramref name="endpoint"/> offers, or null, logged in one line, when this one is the
+    /// newest or the hub cannot be asked.
+    /// </summary>
+    internal static async Task<NodeRelease?> FindUpdateAsync(string endpoint)
+    {
+        NodeRelease? latest;
+        try
+        {
+            latest = await Http.GetFromJsonAsync<NodeRelease>(endpoint, Json);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or NotSupportedException)
+        {
+            Log.Information("Could not ask {Endpoint} for a newer node ({Reason}); starting this one.", endpoint, ex.Message);
+            return null;
+        }
+
+        if (latest is null || !IsNewer(latest.Version, NodeVersion.Current))
+        {
+            Log.Information("This node ({Version}) is the newest.", NodeVersion.Current);
+            return null;
+        }
+        return latest;
     }
 
     /// <summary>Whether <paramref name="latest"/> is a later version than <paramref name="current"/>.</summary>
@@ -93,7 +108,7 @@ public static class NodeUpdater
     }
 
     /// <summary>Starts the updated node: the service again, or the same command line in this console.</summary>
-    private static int Relaunch(NodeCommandLine cli, string[] args)
+    private static int Relaunch(string program, NodeCommandLine cli, string[] args)
     {
         if (OperatingSystem.IsWindows() && NodeService.IsService)
         {
@@ -101,9 +116,9 @@ public static class NodeUpdater
             return 0;
         }
 
-        var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+        var start = new ProcessStartInfo(program) { UseShellExecute = false };
         // Run through the dotnet host, the program is its first argument.
-        if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet")
+        if (Path.GetFileNameWithoutExtension(program) == "dotnet")
             start.ArgumentList.Add(typeof(NodeUpdater).Assembly.Location);
         foreach (var arg in args)
             start.ArgumentList.Add(arg);
@@ -113,11 +128,13 @@ public static class NodeUpdater
         // The new node writes the same log files.
         Log.Information("Starting the updated node.");
         Log.CloseAndFlush();
+        // Ctrl+C reaches the new node as well; this one waits for it to shut down and hands on its exit code.
+        Console.CancelKeyPress += (_, e) => e.Cancel = true;
         using var node = Process.Start(start)!;
         node.WaitForExit();
         return node.ExitCode;
     }
 
     /// <summary>What the hub's <c>node/latest</c> answers.</summary>
-    private sealed record NodeRelease(string Version, string Download, string Sha256);
+    internal sealed record NodeRelease(string Version, string Download, string Sha256);
 }
