@@ -49,7 +49,7 @@ public sealed class Se2Servers : IDisposable
         };
     }
 
-    /// <summary>A file where the bridge is looked for; the stand-in is told of it but loads nothing.</summary>
+    /// <summary>An empty file where the bridge is looked for: the stand-in is told of it and cannot load it.</summary>
     public string Bridge()
     {
         var path = Path.Combine(Paths.Root, "Ignite.Se2Bridge.dll");
