@@ -46,6 +46,7 @@ public static class ApiEndpoints
         one.MapGet("", DetailAsync);
         one.MapGet("/settings", Settings);
         one.MapPut("/settings", UpdateSettingsAsync);
+        one.MapGet("/worlds", WorldsAsync);
         one.MapPost("/chat", (HttpContext http, string id, ChatRequest body) =>
             ActAsync(http, id, "instance.console", (i, ct) => i.SendChatAsync(body.Message, ct)));
         one.MapPost("/players/{playerId}/kick", (HttpContext http, string id, string playerId, ReasonRequest? body) =>
@@ -287,6 +288,13 @@ public static class ApiEndpoints
         Refuse(http, "instance.config.view")
         ?? (instances.Get(id) is { } instance
             ? Results.Json(InstanceViews.Settings(instance, instances.GetAdapter(instance.Definition.AdapterId)))
+            : NoInstance(id));
+
+    /// <summary>The worlds a setting whose choices come from "worlds" offers.</summary>
+    private static async Task<IResult> WorldsAsync(HttpContext http, InstanceManager instances, string id) =>
+        Refuse(http, "instance.config.view")
+        ?? (instances.Get(id) is { } instance
+            ? Results.Json(await instance.ListWorldsAsync(http.RequestAborted))
             : NoInstance(id));
 
     private static async Task<IResult> UpdateSettingsAsync(HttpContext http, InstanceManager instances, string id,
