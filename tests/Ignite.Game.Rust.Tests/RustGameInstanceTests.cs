@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.Rust.Tests;
@@ -27,17 +28,17 @@ public sealed class RustGameInstanceTests : IDisposable
         game.ChatReceived += (_, message) => chat.Enqueue(message);
 
         await game.StartAsync();
-        await RustServers.Until(async () => (await game.GetSnapshotAsync()).Extra.ContainsKey("hostname"), "RCON");
+        await TestNode.Until(async () => (await game.GetSnapshotAsync()).Extra.ContainsKey("hostname"), "RCON");
         Assert.Equal(GameServerState.Running, game.State);
 
         await game.ExecuteConsoleCommandAsync($"standin.join {Alice} Alice");
         await game.ExecuteConsoleCommandAsync($"standin.chat {Alice} hello there");
-        await RustServers.Until(() => players.Contains("+Alice") && !chat.IsEmpty, "the join and the chat");
+        await TestNode.Until(() => players.Contains("+Alice") && !chat.IsEmpty, "the join and the chat");
         Assert.Equal("Alice", Assert.Single((await game.GetSnapshotAsync()).Players).Name);
         Assert.Equal((Alice, "hello there"), (chat.Single().AuthorPlatformId, chat.Single().Message));
 
         await game.BanPlayerAsync(Alice, "griefing");
-        await RustServers.Until(() => players.Contains("-Alice"), "the leave");
+        await TestNode.Until(() => players.Contains("-Alice"), "the leave");
         Assert.Equal("Alice is banned", await game.ExecuteConsoleCommandAsync($"standin.join {Alice} Alice"));
 
         await game.StopAsync(TimeSpan.FromSeconds(10));
@@ -59,7 +60,7 @@ public sealed class RustGameInstanceTests : IDisposable
         Assert.Null(game.Updates);
 
         await game.StartAsync();
-        await RustServers.Until(() => game.State == GameServerState.Running, "the installed server");
+        await TestNode.Until(() => game.State == GameServerState.Running, "the installed server");
         await game.StopAsync(TimeSpan.FromSeconds(1));
         Assert.Equal(GameServerState.Preparing, states.First());
 

@@ -1,6 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using Ignite.Core;
+using Ignite.Tests;
 
 namespace Ignite.Game.Rust.Tests;
 
@@ -19,7 +18,7 @@ public sealed class RustServers : IDisposable
     public GameInstanceDefinition Define(string name, params (string Key, string Value)[] settings)
     {
         var id = Guid.NewGuid().ToString("N")[..12];
-        var values = new Dictionary<string, string> { [RustSettings.RconPort] = FreePort().ToString() };
+        var values = new Dictionary<string, string> { [RustSettings.RconPort] = TestNode.FreePort().ToString() };
         foreach (var (key, value) in settings)
             values[key] = value;
 
@@ -53,27 +52,5 @@ public sealed class RustServers : IDisposable
 
         foreach (var folder in Directory.GetDirectories(build, "*", SearchOption.AllDirectories))
             Directory.CreateDirectory(Path.Combine(into, Path.GetRelativePath(build, folder)));
-    }
-
-    public static async Task Until(Func<Task<bool>> condition, string what, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!await condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("Waited in vain for " + what + ".");
-            await Task.Delay(50);
-        }
-    }
-
-    public static Task Until(Func<bool> condition, string what) => Until(() => Task.FromResult(condition()), what);
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using Ignite.Bridge;
 using Ignite.Game.SpaceEngineers;
+using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.SE2.Tests;
@@ -22,7 +23,7 @@ public sealed class Se2BridgeClientTests
             await pipe.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(15));
             await using var game = new BridgeChannel(pipe, leaveOpen: true);
             await game.SendAsync("hello", new BridgeHello { ProcessId = pid }, null);
-            await Se2Servers.Until(() => client.Hello?.ProcessId == pid, "the hello of run " + pid);
+            await TestNode.Until(() => client.Hello?.ProcessId == pid, "the hello of run " + pid);
 
             var asking = client.ExecuteCommandAsync("status", CancellationToken.None);
             var request = await game.ReceiveAsync();

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using HarmonyLib;
+using Ignite.Tests;
 using Keen.Game2.Game.Networking;
 using Microsoft.Extensions.Logging.Abstractions;
 using SpaceEngineers2StandIn;
@@ -28,7 +29,7 @@ public sealed class Se2BridgeTests : IDisposable
 
         await instance.StartAsync();
         // "game": the bridge's hello named the game's process.
-        await Se2Servers.Until(() => instance.State == GameServerState.Running
+        await TestNode.Until(() => instance.State == GameServerState.Running
             && instance.GetSnapshotAsync().Result.Extra.GetValueOrDefault("metricsSource") == "game", "the world and the bridge's hello");
 
         Assert.Equal("No players online.", await instance.ExecuteConsoleCommandAsync("players"));
@@ -47,7 +48,7 @@ public sealed class Se2BridgeTests : IDisposable
         await instance.StopAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(GameServerState.Stopped, instance.State);
         // The log's last lines are read after the exit.
-        await Se2Servers.Until(() => lines.Contains($"Saved '{world.Name}'. Exiting."), "the game's last line");
+        await TestNode.Until(() => lines.Contains($"Saved '{world.Name}'. Exiting."), "the game's last line");
         Assert.Contains("Ignite bridge: the node asked the game to quit.", lines);
     }
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Ignite.Core.Instances;
+using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.SE2.Tests;
@@ -40,16 +41,16 @@ public sealed class Se2GameInstanceTests : IDisposable
         Assert.True((await adapter.ValidateInstallationAsync(Se2Servers.StandIn)).IsValid);
         Assert.False((await adapter.ValidateInstallationAsync(_servers.Paths.Root)).IsValid);
 
-        var manager = _servers.Manager();
+        var manager = TestNode.Manager(_servers.Paths, new Se2GameAdapter());
         var instance = await manager.AddAsync(_servers.Define("alpha", ("bridgePath", _servers.Bridge())), autoStart: false, CancellationToken.None);
 
         await instance.StartServerAsync(CancellationToken.None);
-        await Se2Servers.Until(() => instance.State == GameServerState.Running, "the world to load");
+        await TestNode.Until(() => instance.State == GameServerState.Running, "the world to load");
         Assert.Contains(instance.LogTail(50), l => l.Message.StartsWith("World loaded: 'Default "));
 
         // Nothing asks the game to quit before the bridge is in it: it is killed after the grace.
         await instance.RestartServerAsync(TimeSpan.FromSeconds(1), CancellationToken.None);
-        await Se2Servers.Until(() => instance.State == GameServerState.Running, "the world to load again");
+        await TestNode.Until(() => instance.State == GameServerState.Running, "the world to load again");
         var loads = instance.LogTail(100).Where(l => l.Message.StartsWith("Loading world")).Select(l => l.Message).ToList();
         Assert.Equal(2, loads.Count);
         Assert.Equal(loads[0], loads[1]); // -startLast took the save the first run made
@@ -58,7 +59,7 @@ public sealed class Se2GameInstanceTests : IDisposable
         using (var process = Process.GetProcessById(client.ProcessId))
         {
             var clientLogs = Path.Combine(_servers.UserConfig, "SpaceEngineers2", "Temp", "Logs");
-            await Se2Servers.Until(() => Directory.Exists(clientLogs) && Directory.GetFiles(clientLogs)
+            await TestNode.Until(() => Directory.Exists(clientLogs) && Directory.GetFiles(clientLogs)
                 .Any(f => File.ReadAllText(f).Contains("Joining the local dedicated server at 127.0.0.1:27015")), "the client to join");
             process.Kill();
         }
@@ -79,7 +80,7 @@ public sealed class Se2GameInstanceTests : IDisposable
             _servers.Define("missing", ("world", "Nowhere")), GameCapabilities.None, NullLoggerFactory.Instance);
 
         await instance.StartAsync();
-        await Se2Servers.Until(() => instance.State == GameServerState.Crashed, "the game to give up on the missing save");
+        await TestNode.Until(() => instance.State == GameServerState.Crashed, "the game to give up on the missing save");
 
         await instance.StopAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(GameServerState.Stopped, instance.State);

@@ -1,3 +1,4 @@
+using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.SE2.Tests;
@@ -38,11 +39,11 @@ public sealed class Se2LogTailTests : IDisposable
         var log = Path.Combine(Logs, "SpaceEngineers2_new.log");
         await File.AppendAllTextAsync(log,
             "2025-01-20 10:00:01.000 [Error] Something broke\n   at Keen.Game.Load()\n2025-01-20 10:00:02.000 [Info] Loading");
-        await Se2Servers.Until(() => Messages().Length == 2, "the whole lines");
+        await TestNode.Until(() => Messages().Length == 2, "the whole lines");
         Assert.Equal(0, _loaded);
 
         await File.AppendAllTextAsync(log, " world 'Alpha'.\n2025-01-20 10:00:03.500 [Info] World loaded: 'Alpha'.\n");
-        await Se2Servers.Until(() => _loaded == 1, "the world-loaded line");
+        await TestNode.Until(() => _loaded == 1, "the world-loaded line");
 
         Assert.Equal(["Something broke", "   at Keen.Game.Load()", "Loading world 'Alpha'.", "World loaded: 'Alpha'."], Messages());
         Assert.Equal([GameLogLevel.Error, GameLogLevel.Error, GameLogLevel.Info, GameLogLevel.Info], _lines.Select(l => l.Level));
@@ -55,15 +56,15 @@ public sealed class Se2LogTailTests : IDisposable
         int? pid = null;
         await using var tail = Tail(() => pid, DateTimeOffset.UtcNow.AddSeconds(-1));
         await File.WriteAllTextAsync(Path.Combine(Logs, "SpaceEngineers2_20250120_100000_4242.log"), "2025-01-20 10:00:00.000 [Info] game\n");
-        await Se2Servers.Until(() => Messages().Contains("game"), "the only file");
+        await TestNode.Until(() => Messages().Contains("game"), "the only file");
 
         await Task.Delay(20);
         await File.WriteAllTextAsync(Path.Combine(Logs, "Launcher_20250120_100001_77.log"), "2025-01-20 10:00:01.000 [Info] launcher\n");
-        await Se2Servers.Until(() => Messages().Contains("launcher"), "the newest file");
+        await TestNode.Until(() => Messages().Contains("launcher"), "the newest file");
 
         pid = 4242;
         await File.AppendAllTextAsync(Path.Combine(Logs, "SpaceEngineers2_20250120_100000_4242.log"), "2025-01-20 10:00:02.000 [Info] game again\n");
-        await Se2Servers.Until(() => Messages().Contains("game again"), "the game's own file");
+        await TestNode.Until(() => Messages().Contains("game again"), "the game's own file");
         Assert.Equal(["game", "launcher", "game again"], Messages());
     }
 }

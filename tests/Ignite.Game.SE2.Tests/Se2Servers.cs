@@ -1,10 +1,4 @@
 using Ignite.Core;
-using Ignite.Core.Commands;
-using Ignite.Core.Configuration;
-using Ignite.Core.Events;
-using Ignite.Core.Instances;
-using Ignite.Core.Plugins;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.SE2.Tests;
 
@@ -55,30 +49,5 @@ public sealed class Se2Servers : IDisposable
         var path = Path.Combine(Paths.Root, "Ignite.Se2Bridge.dll");
         File.WriteAllBytes(path, []);
         return path;
-    }
-
-    /// <summary>An instance manager as the node makes one, over this data folder.</summary>
-    public InstanceManager Manager()
-    {
-        var events = new EventBus(NullLogger<EventBus>.Instance);
-        var loader = new PluginLoader(Paths, events, new CommandRegistry(), new ServiceProvider(), NullLoggerFactory.Instance);
-        return new InstanceManager([new Se2GameAdapter()], new YamlConfigStore(Paths.ConfigDirectory), events, loader, Paths,
-            NullLoggerFactory.Instance);
-    }
-
-    public static async Task Until(Func<bool> condition, string what, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("Waited in vain for " + what + ".");
-            await Task.Delay(50);
-        }
-    }
-
-    private sealed class ServiceProvider : IServiceProvider
-    {
-        public object? GetService(Type serviceType) => null;
     }
 }

@@ -2,6 +2,7 @@ using Ignite.Core.Backups;
 using Ignite.Core.Events;
 using Ignite.Core.Instances;
 using Ignite.Core.Updates;
+using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.Sim.Tests;
@@ -12,7 +13,7 @@ public sealed class BackupAndUpdateTests : IDisposable
     private readonly SimServers _servers = new();
     private readonly InstanceManager _manager;
 
-    public BackupAndUpdateTests() => _manager = _servers.Manager();
+    public BackupAndUpdateTests() => _manager = TestNode.Manager(_servers.Paths, new SimGameAdapter());
 
     public void Dispose() => _servers.Dispose();
 
@@ -22,7 +23,7 @@ public sealed class BackupAndUpdateTests : IDisposable
         var backups = Backups();
         var instance = await _manager.AddAsync(_servers.Define("keeper"), autoStart: false, CancellationToken.None);
         await instance.StartServerAsync(CancellationToken.None);
-        await SimServers.Until(() => instance.State == GameServerState.Running, "ready");
+        await TestNode.Until(() => instance.State == GameServerState.Running, "ready");
 
         var taken = await Finished(backups.StartBackup(instance, BackupReasons.Manual));
         var before = Files(instance.WorldDirectory!);

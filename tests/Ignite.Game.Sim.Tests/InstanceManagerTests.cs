@@ -1,4 +1,5 @@
 using Ignite.Core.Instances;
+using Ignite.Tests;
 
 namespace Ignite.Game.Sim.Tests;
 
@@ -16,17 +17,17 @@ public sealed class InstanceManagerTests : IDisposable
         {
             RestartPolicy = new RestartPolicy(MaxAttempts: 1, InitialDelay: TimeSpan.FromMilliseconds(100)),
         };
-        await _servers.Manager().AddAsync(definition, autoStart: false, CancellationToken.None);
+        await TestNode.Manager(_servers.Paths, new SimGameAdapter()).AddAsync(definition, autoStart: false, CancellationToken.None);
 
-        var manager = _servers.Manager();
+        var manager = TestNode.Manager(_servers.Paths, new SimGameAdapter());
         await manager.LoadAllAsync(CancellationToken.None);
         var instance = Assert.Single(manager.Instances);
         Assert.Equal(definition.AdapterSettings, instance.Definition.AdapterSettings);
         Assert.Same(instance, manager.Resolve("SURVIVOR"));
 
         await instance.StartServerAsync(CancellationToken.None);
-        await SimServers.Until(() => instance.RestartAttempts == 1 && instance.State == GameServerState.Running, "the restart");
-        await SimServers.Until(() => instance.ChatTail(10).Any(), "chat");
+        await TestNode.Until(() => instance.RestartAttempts == 1 && instance.State == GameServerState.Running, "the restart");
+        await TestNode.Until(() => instance.ChatTail(10).Any(), "chat");
 
         var (lines, cursor) = instance.LogsSince(0);
         Assert.Contains(lines, l => l.Message == "Server ready");
@@ -38,7 +39,7 @@ public sealed class InstanceManagerTests : IDisposable
     [Fact]
     public async Task ASettingsChangeIsCheckedAgainstTheSchema()
     {
-        var manager = _servers.Manager();
+        var manager = TestNode.Manager(_servers.Paths, new SimGameAdapter());
         var instance = await manager.AddAsync(_servers.Define("strict"), autoStart: false, CancellationToken.None);
 
         var refused = await Assert.ThrowsAsync<SettingsValidationException>(() => manager.UpdateSettingsAsync(

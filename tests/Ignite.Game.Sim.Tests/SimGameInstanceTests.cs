@@ -1,4 +1,5 @@
 using Ignite.Core.Instances;
+using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ignite.Game.Sim.Tests;
@@ -18,7 +19,7 @@ public sealed class SimGameInstanceTests : IDisposable
         game.PlayerJoined += (_, player) => joined.TrySetResult(player);
 
         await game.StartAsync();
-        await SimServers.Until(() => game.State == GameServerState.Running, "ready");
+        await TestNode.Until(() => game.State == GameServerState.Running, "ready");
         var player = await joined.Task.WaitAsync(TimeSpan.FromSeconds(15));
         Assert.Contains((await game.GetSnapshotAsync()).Players, p => p.PlatformId == player.PlatformId);
 
@@ -42,6 +43,6 @@ public sealed class SimGameInstanceTests : IDisposable
 
         await game.StartAsync();
 
-        await SimServers.Until(() => game.State == GameServerState.Crashed, "the crash");
+        await TestNode.Until(() => game.State == GameServerState.Crashed, "the crash");
     }
 }

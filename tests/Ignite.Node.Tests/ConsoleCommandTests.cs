@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Ignite.Commands;
 using Ignite.Core;
@@ -15,6 +13,7 @@ using Ignite.Node.Agent;
 using Ignite.Node.Commands;
 using Ignite.Node.Configuration;
 using Ignite.Security;
+using Ignite.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -59,11 +58,11 @@ public sealed class ConsoleCommandTests : IDisposable
         // Quick to load and to be joined, on a port of its own.
         await instances.UpdateSettingsAsync(server.Id, new Dictionary<string, string>
         {
-            [SimSettings.Port] = FreePort().ToString(), [SimSettings.LoadSeconds] = "0", [SimSettings.JoinInterval] = "1",
+            [SimSettings.Port] = TestNode.FreePort().ToString(), [SimSettings.LoadSeconds] = "0", [SimSettings.JoinInterval] = "1",
         }, CancellationToken.None);
 
         await Run("start test");
-        await Until(async () => (await server.PollAsync(CancellationToken.None))?.PlayerCount > 0, "a player");
+        await TestNode.Until(async () => (await server.PollAsync(CancellationToken.None))?.PlayerCount > 0, "a player", 20);
         Assert.Contains("1 running", await Run("status"));
         Assert.Contains("Server ready", await Run("logs test"));
         Assert.Contains("Saved world", await Run("exec test save"));
@@ -79,25 +78,5 @@ public sealed class ConsoleCommandTests : IDisposable
         Assert.Empty(instances.Instances);
         await Run("quit");
         Assert.True(lifetime.ApplicationStopping.IsCancellationRequested);
-    }
-
-    private static async Task Until(Func<Task<bool>> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!await condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("Waited in vain for " + what + ".");
-            await Task.Delay(100);
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

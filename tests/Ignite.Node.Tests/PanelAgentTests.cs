@@ -1,12 +1,12 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Ignite.Core.Configuration;
 using Ignite.Node.Agent;
 using Ignite.Node.Configuration;
 using Ignite.Protocol;
+using Ignite.Tests;
 using IgnitePanelStandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -118,7 +118,7 @@ public sealed class PanelAgentTests : IAsyncLifetime
     /// <summary>Starts the node program on a free loopback port; answers its web address.</summary>
     private string StartNode(string data, params string[] arguments)
     {
-        var port = FreePort();
+        var port = TestNode.FreePort();
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ignite.exe" : "ignite"))
         {
             RedirectStandardInput = true,
@@ -158,14 +158,5 @@ public sealed class PanelAgentTests : IAsyncLifetime
                 throw new TimeoutException("Nothing came within 30 seconds.");
             await Task.Delay(100);
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -1,11 +1,11 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Ignite.Core.Configuration;
 using Ignite.Node.Configuration;
 using Ignite.Node.Web;
+using Ignite.Tests;
 
 namespace Ignite.Node.Tests;
 
@@ -23,7 +23,7 @@ public sealed class RunningNode : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var port = FreePort();
+        var port = TestNode.FreePort();
         var config = new NodeConfig();
         config.Web.AllowAnonymousLoopback = false;
         var ann = NodeUsers.Create("ann", "first-password", "viewer");
@@ -71,15 +71,6 @@ public sealed class RunningNode : IAsyncLifetime
         }
         Http.Dispose();
         Directory.Delete(_data, true);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
 
