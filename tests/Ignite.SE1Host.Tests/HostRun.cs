@@ -66,13 +66,7 @@ public sealed class HostRun : IAsyncLifetime
     {
         if (Mono is null) return;
         Copy(Build("HostBuild"), Root);
-        Directory.CreateDirectory(Path.Combine(Root, "Content"));
-        File.Copy(Path.Combine(Build("GameBuild"), "Sandbox.Game.dll"),
-            Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "DedicatedServer64")).FullName, "Sandbox.Game.dll"));
-        File.Copy(Path.Combine(Build("PluginBuild"), "HelloPlugin.dll"),
-            Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "Plugins", "Hello")).FullName, "HelloPlugin.dll"));
-        Directory.CreateDirectory(Path.GetDirectoryName(SavePath)!);
-        File.WriteAllText(SavePath, World);
+        LayOut(Root);
 
         var start = new ProcessStartInfo(Mono, ["Ignite.SE1Host.exe", "-instance", "Instance", "-watchdog", "0"])
         {
@@ -82,8 +76,7 @@ public sealed class HostRun : IAsyncLifetime
             Environment =
             {
                 ["IGNITE_INSTANCE_ID"] = _id,
-                // The stand-in kernel32 for the host's SetDllDirectory call (stubs/SpaceEngineers/kernel32).
-                ["LD_PRELOAD"] = Path.Combine(Build("GameBuild"), "libkernel32.so")
+                ["LD_PRELOAD"] = Kernel32
             }
         };
         Process = Process.Start(start)!;
@@ -98,6 +91,24 @@ public sealed class HostRun : IAsyncLifetime
         _ = Task.Run(ReadAsync);
         await Next("status", s => s.PayloadAs<BridgeStatus>()!.State == "running");
     }
+
+    /// <summary>
+    /// Lays out a server folder around the host: the stand-in game in DedicatedServer64 beside Content, the
+    /// test plugin in Plugins, the world in Instance/Saves/Alpha.
+    /// </summary>
+    public static void LayOut(string root)
+    {
+        Directory.CreateDirectory(Path.Combine(root, "Content"));
+        File.Copy(Path.Combine(Build("GameBuild"), "Sandbox.Game.dll"),
+            Path.Combine(Directory.CreateDirectory(Path.Combine(root, "DedicatedServer64")).FullName, "Sandbox.Game.dll"));
+        File.Copy(Path.Combine(Build("PluginBuild"), "HelloPlugin.dll"),
+            Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Plugins", "Hello")).FullName, "HelloPlugin.dll"));
+        var world = Directory.CreateDirectory(Path.Combine(root, "Instance", "Saves", "Alpha")).FullName;
+        File.WriteAllText(Path.Combine(world, "Sandbox.sbc"), World);
+    }
+
+    /// <summary>The stand-in kernel32 for the host's SetDllDirectory call (stubs/SpaceEngineers/kernel32), for LD_PRELOAD.</summary>
+    public static string Kernel32 => Path.Combine(Build("GameBuild"), "libkernel32.so");
 
     private async Task ReadAsync()
     {
@@ -172,7 +183,7 @@ public sealed class HostRun : IAsyncLifetime
         lock (_output) return string.Join("\n", _output);
     }
 
-    private static string Build(string name) => typeof(HostRun).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+    public static string Build(string name) => typeof(HostRun).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
         .Single(a => a.Key == name).Value!;
 
     private static void Copy(string from, string to)
