@@ -49,4 +49,23 @@ public sealed class InstanceManagerTests : IDisposable
         await manager.UpdateSettingsAsync(instance.Id, new Dictionary<string, string> { [SimSettings.MaxPlayers] = "4" }, CancellationToken.None);
         Assert.Equal("4", manager.Get(instance.Id)!.Definition.AdapterSettings[SimSettings.MaxPlayers]);
     }
+
+    [Fact]
+    public async Task TwoServersMayShareAPortButNotBeUpOnItAtOnce()
+    {
+        var manager = TestNode.Manager(_servers.Paths, new SimGameAdapter());
+        var alpha = await manager.AddAsync(_servers.Define("alpha"), autoStart: false, CancellationToken.None);
+        var beta = await manager.AddAsync(_servers.Define("beta", (SimSettings.Port, alpha.Definition.AdapterSettings[SimSettings.Port])),
+            autoStart: false, CancellationToken.None);
+
+        await alpha.StartServerAsync(CancellationToken.None);
+        var clash = await Assert.ThrowsAsync<PortConflictException>(() => beta.StartServerAsync(CancellationToken.None));
+        Assert.Equal("alpha", clash.HeldBy);
+
+        await manager.UpdateSettingsAsync(beta.Id, new Dictionary<string, string> { [SimSettings.Port] = TestNode.FreePort().ToString() },
+            CancellationToken.None);
+        await beta.StartServerAsync(CancellationToken.None);
+        await TestNode.Until(() => beta.State == GameServerState.Running, "beta to run");
+        await manager.StopAllAsync(TimeSpan.FromSeconds(10));
+    }
 }

@@ -8,10 +8,12 @@ using Ignite.Core.Events;
 using Ignite.Core.Instances;
 using Ignite.Core.Plugins;
 using Ignite.Core.Updates;
+using Ignite.Game;
 using Ignite.Game.Sim;
 using Ignite.Node.Agent;
 using Ignite.Node.Commands;
 using Ignite.Node.Configuration;
+using Ignite.Plugins;
 using Ignite.Security;
 using Ignite.Tests;
 using Microsoft.Extensions.DependencyInjection;
@@ -73,10 +75,48 @@ public sealed class ConsoleCommandTests : IDisposable
         var backup = Regex.Match(await Run("backup test"), "as (\\S+):").Groups[1].Value;
         Assert.Contains(backup, await Run("backups test"));
         Assert.Equal("'test' is Stopped.", await Run("stop test"));
+        Assert.Contains("Stopped    -        0 players", await Run("status"));
         Assert.StartsWith($"Restored 'test' from {backup}.", await Run($"restore test {backup}"));
         await Run("remove test");
         Assert.Empty(instances.Instances);
         await Run("quit");
         Assert.True(lifetime.ApplicationStopping.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task TheNodesShutdownUnloadsThePluginsOfItsServers()
+    {
+        _paths.EnsureCreated();
+        var entry = typeof(HelloPlugin).Assembly.Location;
+        var folder = Directory.CreateDirectory(Path.Combine(_paths.PluginsDirectory, "hello")).FullName;
+        File.Copy(entry, Path.Combine(folder, Path.GetFileName(entry)));
+        File.WriteAllText(Path.Combine(folder, "ignite.plugin.json"),
+            $$"""{ "id": "hello", "name": "hello", "version": "1.0.0", "entryAssembly": "{{Path.GetFileName(entry)}}" }""");
+        var events = new EventBus(NullLogger<EventBus>.Instance);
+        var registry = new CommandRegistry();
+        var loader = new PluginLoader(_paths, events, registry, new ServiceCollection().BuildServiceProvider(), NullLoggerFactory.Instance);
+        // A singleton as the node's start registers it: the host disposes it when the node shuts down.
+        var host = new ServiceCollection().AddSingleton(_ => new InstanceManager(
+            [new SimGameAdapter()], new YamlConfigStore(_paths.ConfigDirectory), events, loader, _paths, NullLoggerFactory.Instance)).BuildServiceProvider();
+        await host.GetRequiredService<InstanceManager>().AddAsync(new GameInstanceDefinition
+        {
+            Id = "hello1", Name = "hello", AdapterId = "sim", InstallPath = _paths.Root, DataPath = _paths.DataPathFor("hello1"),
+            EnabledPlugins = ["hello"],
+        }, autoStart: false, CancellationToken.None);
+        Assert.Single(registry.All);
+
+        await host.DisposeAsync();
+
+        Assert.Empty(registry.All);
+    }
+}
+
+/// <summary>The node plugin the shutdown test installs from this assembly: it registers one command.</summary>
+public sealed class HelloPlugin : IgnitePlugin
+{
+    public override Task InitializeAsync(IIgnitePluginContext context)
+    {
+        context.Commands.Register(new CommandDescriptor { Name = "hello", Owner = "anyone", Handler = _ => Task.FromResult(CommandResult.Ok("hello")) });
+        return Task.CompletedTask;
     }
 }

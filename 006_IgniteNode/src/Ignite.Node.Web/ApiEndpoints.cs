@@ -48,7 +48,9 @@ public static class ApiEndpoints
         one.MapPut("/settings", UpdateSettingsAsync);
         one.MapGet("/worlds", WorldsAsync);
         one.MapPost("/chat", (HttpContext http, string id, ChatRequest body) =>
-            ActAsync(http, id, "instance.console", (i, ct) => i.SendChatAsync(body.Message, ct)));
+            ActAsync(http, id, "instance.console", (i, ct) => string.IsNullOrWhiteSpace(body.Message)
+                ? throw new ArgumentException("Say what?")
+                : i.SendChatAsync(body.Message, ct)));
         one.MapPost("/players/{playerId}/kick", (HttpContext http, string id, string playerId, ReasonRequest? body) =>
             ActAsync(http, id, "players.kick", (i, ct) => i.KickPlayerAsync(playerId, body?.Reason, ct)));
         one.MapPost("/players/{playerId}/ban", (HttpContext http, string id, string playerId, ReasonRequest? body) =>
@@ -332,7 +334,7 @@ public static class ApiEndpoints
             await act(instance, http.RequestAborted);
             return Results.Json(new { });
         }
-        catch (Exception ex) when (ex is NotSupportedException or InvalidOperationException or TimeoutException)
+        catch (Exception ex) when (ex is NotSupportedException or InvalidOperationException or TimeoutException or ArgumentException)
         {
             return Error(ex.Message);
         }

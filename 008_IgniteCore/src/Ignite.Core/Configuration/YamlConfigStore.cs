@@ -28,6 +28,8 @@ public sealed class YamlConfigStore(string directory) : IConfigStore
     private static readonly ISerializer Serializer = new SerializerBuilder()
         .WithNamingConvention(CamelCaseNamingConvention.Instance)
         .WithTypeConverter(new DateTimeOffsetConverter())
+        // Plain lists, so a file stays easy to edit by hand (no &anchors for equal values).
+        .DisableAliases()
         .Build();
 
     private static readonly IDeserializer Deserializer = new DeserializerBuilder()

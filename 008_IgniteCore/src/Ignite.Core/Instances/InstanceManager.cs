@@ -10,7 +10,7 @@ namespace Ignite.Core.Instances;
 /// The servers this node runs. Each one's definition is kept as <c>config/instances/&lt;id&gt;.yaml</c>; they are
 /// loaded at start, and the ones marked to start with the node are started.
 /// </summary>
-public sealed class InstanceManager
+public sealed class InstanceManager : IAsyncDisposable
 {
     private const string Folder = "instances";
 
@@ -100,7 +100,6 @@ public sealed class InstanceManager
         var instance = await CreateAsync(definition, ct);
         try
         {
-            RefusePortConflicts(instance.ReservedPorts, definition.Name, Instances);
             await _store.SaveAsync(new InstanceFile { Instance = definition }, Folder + "/" + definition.Id, ct);
         }
         catch
@@ -190,12 +189,25 @@ public sealed class InstanceManager
         }));
     }
 
+    /// <summary>Unloads every server's node plugins and lets go of its game, as the node shuts down.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var instance in Instances)
+            await instance.DisposeAsync();
+        lock (_gate) _instances.Clear();
+    }
+
     private async Task<ManagedInstance> CreateAsync(GameInstanceDefinition definition, CancellationToken ct)
     {
         var adapter = AdapterOf(definition);
         var game = adapter.CreateInstance(definition, _loggerFactory);
         var plugins = await _plugins.LoadAsync(game, adapter.Capabilities, definition.EnabledPlugins, ct);
-        return new ManagedInstance(game, adapter, plugins, _events, Retention, _loggerFactory.CreateLogger<ManagedInstance>());
+        return new ManagedInstance(game, adapter, plugins, _events, Retention, _loggerFactory.CreateLogger<ManagedInstance>())
+        {
+            // Two servers may share a port as long as they are not up at once.
+            RefuseLaunch = launching => RefusePortConflicts(launching.ReservedPorts, launching.Definition.Name,
+                Instances.Where(i => i != launching && !i.State.IsTerminal())),
+        };
     }
 
     private IGameAdapter AdapterOf(GameInstanceDefinition definition) =>

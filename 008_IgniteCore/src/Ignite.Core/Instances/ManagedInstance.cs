@@ -62,6 +62,9 @@ public sealed class ManagedInstance : IAsyncDisposable
 
     public GameServerSnapshot? LastSnapshot { get; private set; }
 
+    /// <summary>Refuses a launch that would clash with another server, such as on a port.</summary>
+    internal Action<ManagedInstance>? RefuseLaunch { get; init; }
+
     /// <summary>Restarts after a crash since an operator last started the server.</summary>
     public int RestartAttempts { get; private set; }
 
@@ -125,6 +128,7 @@ public sealed class ManagedInstance : IAsyncDisposable
     public async Task StartServerAsync(CancellationToken ct)
     {
         CancelPendingRestart();
+        RefuseLaunch?.Invoke(this);
         RestartAttempts = 0;
         await _game.StartServerAsync(ct);
     }
@@ -206,7 +210,11 @@ public sealed class ManagedInstance : IAsyncDisposable
     {
         if (state == GameServerState.Running)
             _startedAt = DateTimeOffset.UtcNow;
-        else if (state == GameServerState.Crashed)
+
+        // The process is gone, and with it its players, speed, memory and uptime.
+        if (state.IsTerminal())
+            LastSnapshot = new GameServerSnapshot { State = state, MaxPlayers = LastSnapshot?.MaxPlayers ?? 0 };
+        if (state == GameServerState.Crashed)
             _ = RecoverAsync();
     }
 
