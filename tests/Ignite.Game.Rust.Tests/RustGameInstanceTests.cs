@@ -22,6 +22,8 @@ public sealed class RustGameInstanceTests : IDisposable
         var states = new ConcurrentQueue<GameServerState>();
         var players = new ConcurrentQueue<string>();
         var chat = new ConcurrentQueue<GameChatMessage>();
+        var log = new ConcurrentQueue<string>();
+        game.LogLineReceived += (_, line) => log.Enqueue(line.Message);
         game.StateChanged += (_, state) => states.Enqueue(state);
         game.PlayerJoined += (_, player) => players.Enqueue("+" + player.Name);
         game.PlayerLeft += (_, player) => players.Enqueue("-" + player.Name);
@@ -40,9 +42,13 @@ public sealed class RustGameInstanceTests : IDisposable
         await game.BanPlayerAsync(Alice, "griefing");
         await TestNode.Until(() => players.Contains("-Alice"), "the leave");
         Assert.Equal("Alice is banned", await game.ExecuteConsoleCommandAsync($"standin.join {Alice} Alice"));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => game.Entities!.ApplyAsync("kill", ["abc"]));
+        Assert.Equal("'abc' is not an entity id.", refused.Message);
 
         await game.StopAsync(TimeSpan.FromSeconds(10));
         Assert.Equal([GameServerState.Starting, GameServerState.Running, GameServerState.Stopping, GameServerState.Stopped], states);
+        // The server's last line, written just before it exits.
+        await TestNode.Until(() => log.LastOrDefault() == "Quitting", "the last log line", 5);
     }
 
     [Fact]

@@ -84,11 +84,11 @@ internal sealed class RustEntities : IGameEntities
     public async Task<GameEntityActionResult> ApplyAsync(string actionId, IReadOnlyList<string> entityIds, CancellationToken ct = default)
     {
         if (!string.Equals(actionId, "kill", StringComparison.OrdinalIgnoreCase))
-            throw new ArgumentException($"Rust entities have no action '{actionId}'.", nameof(actionId));
+            throw new InvalidOperationException($"Rust entities have no action '{actionId}'.");
 
         // The ids go unquoted into the command.
         if (entityIds.FirstOrDefault(id => id.Length == 0 || !id.All(char.IsAsciiDigit)) is { } bad)
-            throw new ArgumentException($"'{bad}' is not an entity id.", nameof(entityIds));
+            throw new InvalidOperationException($"'{bad}' is not an entity id.");
 
         if (Unready() is { } why)
             throw new InvalidOperationException(why);

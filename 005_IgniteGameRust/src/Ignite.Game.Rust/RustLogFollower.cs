@@ -36,8 +36,10 @@ internal sealed class RustLogFollower : IAsyncDisposable
 
     private static async Task FollowAsync(SteamCmdConsoleLog file, string path, Action<string> onLine, ILogger log, CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        while (true)
         {
+            // Once stopped, the file is read to its end once more: a server's last lines come just before it exits.
+            var stopping = ct.IsCancellationRequested;
             foreach (var line in file.ReadNew())
             {
                 try
@@ -50,13 +52,14 @@ internal sealed class RustLogFollower : IAsyncDisposable
                 }
             }
 
+            if (stopping)
+                break;
             try
             {
                 await Task.Delay(PollInterval, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
-                break;
             }
         }
     }
