@@ -1,5 +1,5 @@
 // The node's web page: signs in through /api/auth (with the password change the API may ask for first),
-// lists the servers from /api/instances and starts, stops and restarts them with node commands
+// lists the servers from /api/instances, adds one (POST /api/instances, the games from GET /api/adapters), starts, stops and restarts them with node commands
 // (POST /api/commands), follows one server's players, chat and log (GET /api/instances/{id}?logCursor=…),
 // and runs typed commands. A refusal's {error} is shown where it was asked for.
 'use strict';
@@ -15,7 +15,7 @@ async function api(method, path, body) {
   });
   const answer = await response.json().catch(() => ({}));
   if (response.status === 401 && path !== 'auth/login') show('login');
-  if (!response.ok) throw new Error(answer.error || `${response.status} ${response.statusText}`);
+  if (!response.ok) throw new Error([answer.error, ...(answer.errors ?? [])].filter(Boolean).join(' ') || `${response.status} ${response.statusText}`);
   return answer;
 }
 
@@ -100,7 +100,7 @@ function drawServers(servers) {
     if (s.id === openId) { tr.className = 'open'; openName = s.name; }
     return tr;
   });
-  if (rows.length === 0) rows.push(row(['No servers yet. Add one with the command line: create <name> sim fresh']));
+  if (rows.length === 0) rows.push(row(['No servers yet. Add one with New.']));
   $('#servers tbody').replaceChildren(...rows);
 }
 
@@ -188,6 +188,35 @@ onSubmit($('#password'), async fields => {
   await api('POST', 'auth/password', fields);
   $('#password').reset();
   signedIn(await api('GET', 'auth/me'));
+});
+
+// The New form: a fresh install is offered only for a game that can install itself; otherwise its folder is asked for.
+let adapters = [];
+function fitNew() {
+  const form = $('#new'), fresh = adapters.find(a => a.id === form.adapterId.value)?.freshInstall;
+  form.freshInstall.disabled = !fresh;
+  if (!fresh) form.freshInstall.checked = false;
+  form.querySelector('small').textContent = fresh ?? '';
+  form.installPath.disabled = form.freshInstall.checked;
+}
+
+$('#add').addEventListener('click', async () => {
+  const form = $('#new');
+  form.hidden = !form.hidden;
+  if (form.hidden) return;
+  try {
+    adapters = await api('GET', 'adapters');
+    form.adapterId.replaceChildren(...adapters.map(a => Object.assign(element('option', a.displayName), { value: a.id })));
+    fitNew();
+  } catch (e) { form.querySelector('.error').textContent = e.message; }
+});
+$('#new').addEventListener('change', fitNew);
+
+onSubmit($('#new'), async fields => {
+  await api('POST', 'instances', { name: fields.name, adapterId: fields.adapterId, installPath: fields.installPath || null, freshInstall: 'freshInstall' in fields });
+  $('#new').reset();
+  $('#new').hidden = true;
+  refresh();
 });
 
 onSubmit($('#say'), async fields => {

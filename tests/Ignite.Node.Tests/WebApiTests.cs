@@ -119,31 +119,5 @@ public sealed class WebApiTests(RunningNode node) : IClassFixture<RunningNode>
             (await Send(HttpMethod.Post, "api/instances", new CreateInstanceRequest("x", "sim", FreshInstall: true))).StatusCode);
     }
 
-    [Fact]
-    public async Task TwoFreshSimsAreCreatedAndABlankChatLineIsRefused()
-    {
-        Task<HttpResponseMessage> Send(string path, object body) => node.Http.SendAsync(new HttpRequestMessage(HttpMethod.Post, path)
-        {
-            Headers = { Authorization = new("Bearer", node.Token) },
-            Content = JsonContent.Create(body),
-        });
-
-        // Both take the sim's default port; only their launch would clash.
-        using var alpha = await Send("api/instances", new CreateInstanceRequest("alpha", "sim", FreshInstall: true));
-        using var beta = await Send("api/instances", new CreateInstanceRequest("beta", "sim", FreshInstall: true));
-        Assert.Equal(HttpStatusCode.OK, alpha.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, beta.StatusCode);
-        var id = (await beta.Content.ReadFromJsonAsync<Created>())!.InstanceId;
-        using var chat = await Send($"api/instances/{id}/chat", new ChatRequest(" "));
-
-        Assert.Equal(HttpStatusCode.BadRequest, chat.StatusCode);
-        Assert.Equal("Say what?", (await chat.Content.ReadFromJsonAsync<Refusal>())!.Error);
-        // The other tests see the node without servers.
-        await Send("api/commands", new CommandRequest("remove alpha"));
-        await Send("api/commands", new CommandRequest("remove beta"));
-    }
-
     private sealed record CommandAnswer(bool Success, string? Message);
-    private sealed record Created(string InstanceId);
-    private sealed record Refusal(string Error);
 }

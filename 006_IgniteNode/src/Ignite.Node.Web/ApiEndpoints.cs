@@ -14,7 +14,7 @@ using Ignite.Security;
 namespace Ignite.Node.Web;
 
 /// <summary>
-/// The node's web API under <c>/api</c>: signing in, running a node command, pairing with a panel, creating a server, and one
+/// The node's web API under <c>/api</c>: signing in, running a node command, pairing with a panel, the games and creating a server, and one
 /// route for each of the executors the panel uses too, with the same permission the panel's command needs.
 /// Every route goes through <see cref="NodeAuthenticator"/>; answers are JSON, refusals <c>{error}</c>.
 /// </summary>
@@ -29,6 +29,8 @@ public static class ApiEndpoints
         api.MapGet("/auth/me", (HttpContext http) => Describe(Caller(http)));
         api.MapPost("/auth/password", ChangePasswordAsync);
         api.MapPost("/commands", RunCommandAsync);
+        api.MapGet("/adapters", (HttpContext http, InstanceManager instances) => Refuse(http, "instance.create")
+            ?? Results.Json(instances.Adapters.Select(a => new { id = a.Id, displayName = a.DisplayName, freshInstall = a.FreshInstall?.Description })));
         api.MapPost("/adapters/{adapterId}/validate", ValidateAsync);
 
         api.MapGet("/pairing", (HttpContext http, PanelPairing pairing) =>
