@@ -1,7 +1,7 @@
 // The node's web page: signs in through /api/auth (with the password change the API may ask for first),
-// lists the servers from /api/instances, adds one (POST /api/instances, the games from GET /api/adapters), starts, stops and restarts them with node commands
-// (POST /api/commands), follows one server's players, chat and log (GET /api/instances/{id}?logCursor=…),
-// and runs typed commands. A refusal's {error} is shown where it was asked for.
+// lists the servers from /api/instances, adds one (POST /api/instances, the games from GET /api/adapters),
+// starts, stops and restarts them with node commands (POST /api/commands), follows one server's players,
+// chat and log (GET /api/instances/{id}?logCursor=…), and runs typed commands. A refusal's {error} is shown where it was asked for.
 'use strict';
 
 const $ = selector => document.querySelector(selector);
