@@ -15,7 +15,8 @@ namespace SpaceEngineers2StandIn;
 /// With <c>-localDedicatedServer</c> it loads a world (<c>-start:</c>, <c>-startContent:</c> or
 /// <c>-startLast</c>) from the saves under <c>-appData:</c>, hosts it on 127.0.0.1:27015 and saves it again on
 /// its way out; with <c>-localDedicatedClient</c> it is the test client that joins such a server, gets the
-/// world's snapshot and, on leaving, reports its (empty) toolbar. Either way it first loads the
+/// world's snapshot, says in chat each line added to <c>&lt;appData&gt;/chat.txt</c> and, on leaving, reports
+/// its (empty) toolbar. Either way it first loads the
 /// <c>-plugins:</c> assembly into itself and starts its plugins (Keen/Engine.cs), writes its log to
 /// <c>&lt;appData&gt;/Temp/Logs</c> in the game's line format, the world-loaded line among them, and runs until
 /// it is stopped (Ctrl+C, SIGTERM, a plugin's quit, or killed).
@@ -56,7 +57,7 @@ internal static class Program
         if (server)
             return await HostAsync(options, Path.Combine(appData, "Saves"), log, GameEngine.Stopping);
         if (options.ContainsKey("localDedicatedClient"))
-            return await JoinAsync(log, GameEngine.Stopping);
+            return await JoinAsync(log, Path.Combine(appData, "chat.txt"), GameEngine.Stopping);
 
         log.Write("Error", "Neither -localDedicatedServer nor -localDedicatedClient was given; the stand-in runs only those.");
         return 2;
@@ -115,7 +116,7 @@ internal static class Program
             var session = new WorldSession(world);
             log.Write("Info", $"World loaded: '{world.Name}'. Hosting a local dedicated server on {MockNetworkComponent.ServerEndPoint}.");
             GameEngine.Loaded(session);
-            hosting = MockNetworkComponent.HostAsync(session, stop);
+            hosting = Task.WhenAll(MockNetworkComponent.HostAsync(session, stop), session.SimulateAsync(stop));
             var autosave = !options.ContainsKey("noAutosave");
             while (await Until(AutosaveInterval, stop))
             {
@@ -132,13 +133,13 @@ internal static class Program
         return 0;
     }
 
-    private static async Task<int> JoinAsync(GameLog log, CancellationToken stop)
+    private static async Task<int> JoinAsync(GameLog log, string chat, CancellationToken stop)
     {
         log.Write("Info", $"Joining the local dedicated server at {MockNetworkComponent.ServerEndPoint}.");
         var joined = false;
         try
         {
-            await MockNetworkComponent.JoinAsync(stop);
+            await MockNetworkComponent.JoinAsync(chat, stop);
             joined = true;
         }
         catch (OperationCanceledException)

@@ -4,8 +4,8 @@ namespace SpaceEngineers2StandIn;
 
 /// <summary>
 /// A save: a folder under <c>&lt;appData&gt;/Saves</c> named after the world, holding <c>world.json</c> with the
-/// scenario it was started from, the seed of its terrain and when it was created and last saved. Its terrain
-/// (a heightmap made from the seed, a megabyte) is not saved but sent whole in its snapshot.
+/// scenario it was started from, the seed of its terrain, its player limit and when it was created and last
+/// saved. Its terrain (a heightmap made from the seed, a megabyte) is not saved but sent whole in its snapshot.
 /// </summary>
 internal sealed class World
 {
@@ -24,6 +24,7 @@ internal sealed class World
     public string Folder { get; }
     public string Name => Path.GetFileName(Folder);
     public DateTimeOffset SavedAt => _saved.SavedAt;
+    public int MaxPlayers => _saved.MaxPlayers;
     public long DiskSize => Directory.EnumerateFiles(Folder, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
 
     public static World? Open(string saves, string name)
@@ -100,6 +101,7 @@ internal sealed class World
     {
         public string Content { get; set; } = "";
         public int Seed { get; set; }
+        public int MaxPlayers { get; set; } = 8;
         public DateTimeOffset CreatedAt { get; set; }
         public DateTimeOffset SavedAt { get; set; }
     }

@@ -12,6 +12,7 @@ using SnapshotTransferPatch = Se2Bridge::Ignite.Se2Bridge.Game.SnapshotTransferP
 namespace Ignite.Game.SE2.Tests;
 
 /// <summary>The SE2 bridge (002): started by the stand-in game and asked by the node's client; its snapshot patch.</summary>
+[Collection(Se2Servers.Port)]
 public sealed class Se2BridgeTests : IDisposable
 {
     private readonly Se2Servers _servers = new();

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Ignite.Core.Backups;
 using Ignite.Core.Instances;
 using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -6,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Ignite.Game.SE2.Tests;
 
 /// <summary>The SE2 adapter and instance against the stand-in SpaceEngineers2.exe of stubs/.</summary>
+[Collection(Se2Servers.Port)]
 public sealed class Se2GameInstanceTests : IDisposable
 {
     private readonly Se2Servers _servers = new();
@@ -42,25 +44,38 @@ public sealed class Se2GameInstanceTests : IDisposable
         Assert.False((await adapter.ValidateInstallationAsync(_servers.Paths.Root)).IsValid);
 
         var manager = TestNode.Manager(_servers.Paths, new Se2GameAdapter());
-        var instance = await manager.AddAsync(_servers.Define("alpha", ("bridgePath", _servers.Bridge())), autoStart: false, CancellationToken.None);
+        var bridge = Path.Combine(AppContext.BaseDirectory, "Ignite.Se2Bridge.dll");
+        var instance = await manager.AddAsync(_servers.Define("alpha", ("bridgePath", bridge)), autoStart: false, CancellationToken.None);
 
         await instance.StartServerAsync(CancellationToken.None);
         await TestNode.Until(() => instance.State == GameServerState.Running, "the world to load");
-        Assert.Contains(instance.LogTail(50), l => l.Message.StartsWith("World loaded: 'Default "));
+        // The bridge may say so before the log's line is read.
+        await TestNode.Until(() => instance.LogTail(50).Any(l => l.Message.StartsWith("World loaded: 'Default ")), "the world-loaded line");
 
-        // Nothing asks the game to quit before the bridge is in it: it is killed after the grace.
+        // Right after the load the game quits when its bridge asks it to, or is killed after the grace.
         await instance.RestartServerAsync(TimeSpan.FromSeconds(1), CancellationToken.None);
         await TestNode.Until(() => instance.State == GameServerState.Running, "the world to load again");
         var loads = instance.LogTail(100).Where(l => l.Message.StartsWith("Loading world")).Select(l => l.Message).ToList();
         Assert.Equal(2, loads.Count);
         Assert.Equal(loads[0], loads[1]); // -startLast took the save the first run made
 
+        await TestNode.Until(async () => await instance.PollAsync(CancellationToken.None) is { SimulationSpeed: > 0, TickTimeMs: > 0, MaxPlayers: > 0 },
+            "the game's speed, tick time and player limit");
+
+        // A backup of the running server saves through the bridge first: a failed save would leave a note.
+        var backups = new BackupService(_servers.Paths, new WorldHolds(), NullLogger<BackupService>.Instance);
+        await backups.StartBackup(instance, BackupReasons.Manual).Completion;
+        var backup = Assert.Single(backups.List(instance.Id));
+        Assert.Null(backup.Note);
+
         var client = await instance.LaunchTestClientAsync(CancellationToken.None);
         using (var process = Process.GetProcessById(client.ProcessId))
         {
             var clientLogs = Path.Combine(_servers.UserConfig, "SpaceEngineers2", "Temp", "Logs");
             await TestNode.Until(() => Directory.Exists(clientLogs) && Directory.GetFiles(clientLogs)
-                .Any(f => File.ReadAllText(f).Contains("Joining the local dedicated server at 127.0.0.1:27015")), "the client to join");
+                .Any(f => File.ReadAllText(f).Contains("its snapshot arrived whole")), "the client to join");
+            File.AppendAllText(Path.Combine(_servers.UserConfig, "SpaceEngineers2", "chat.txt"), "hello from the client\n");
+            await TestNode.Until(() => instance.ChatTail(10).Any(m => m.Message == "hello from the client"), "the client's chat line");
             process.Kill();
         }
 
@@ -71,6 +86,13 @@ public sealed class Se2GameInstanceTests : IDisposable
 
         await manager.StopAllAsync(TimeSpan.FromSeconds(1));
         Assert.Equal(GameServerState.Stopped, instance.State);
+
+        var world = instance.WorldDirectory!;
+        File.WriteAllText(Path.Combine(world, "stray.txt"), "not in the backup");
+        await backups.StartRestore(instance, backup.Id).Completion;
+        Assert.False(File.Exists(Path.Combine(world, "stray.txt")));
+        Assert.Equal(File.ReadAllText(Path.Combine(_servers.Paths.BackupsPathFor(instance.Id), backup.Id, "world", "world.json")),
+            File.ReadAllText(Path.Combine(world, "world.json")));
     }
 
     [Fact]

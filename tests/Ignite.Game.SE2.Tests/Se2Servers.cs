@@ -5,6 +5,9 @@ namespace Ignite.Game.SE2.Tests;
 /// <summary>A node data folder in the temp directory, with SE2 servers defined on the stand-in SpaceEngineers2.exe.</summary>
 public sealed class Se2Servers : IDisposable
 {
+    /// <summary>The collection of the tests whose servers host on 127.0.0.1:27015, which the game hard-codes: one at a time.</summary>
+    public const string Port = "127.0.0.1:27015";
+
     public Se2Servers() => Paths.EnsureCreated();
 
     public IgniteNodePaths Paths { get; } = new(Path.Combine(Path.GetTempPath(), "ignite-se2-" + Guid.NewGuid().ToString("N")));

@@ -1,4 +1,5 @@
 // Stands in for Space Engineers 2's engine types (Keen.VRage.*) that its plugins call: plugin start, session, saves, log.
+using System.Diagnostics;
 using Keen.VRage.Core.Worlds;
 using Keen.VRage.Library.Filesystem.StorageManagers;
 using SpaceEngineers2StandIn;
@@ -63,9 +64,12 @@ namespace Keen.VRage.Core.Engine
 
 namespace Keen.VRage.Core.Worlds
 {
-    /// <summary>The hosted world: its name, the players in it, and saving it.</summary>
+    /// <summary>The hosted world: its name, the players in it and their chat, its simulation, and saving it.</summary>
     public sealed class WorldSession
     {
+        private const int TicksPerSecond = 60;
+        private static readonly TimeSpan TickLength = TimeSpan.FromSeconds(1.0 / TicksPerSecond);
+
         private readonly Dictionary<ulong, Player> _players = [];
         private readonly Lock _gate = new();
 
@@ -83,10 +87,41 @@ namespace Keen.VRage.Core.Worlds
             }
         }
 
+        public int MaxPlayers => World.MaxPlayers;
+
+        /// <summary>How fast the simulation keeps up with real time, as a ratio of at most 1; measured each second.</summary>
+        public double SimulationSpeed { get; private set; }
+
+        /// <summary>The wall time a tick took, on average over the last second.</summary>
+        public double TickTimeMs { get; private set; }
+
         public event Action<Player>? PlayerJoined;
         public event Action<Player>? PlayerLeft;
+        public event Action<Player, string>? ChatMessageReceived;
 
         public void Save() => World.Save();
+
+        /// <summary>Runs the world's ticks, 60 a second, until <paramref name="stop"/>. The stand-in's world has nothing to move in them.</summary>
+        internal async Task SimulateAsync(CancellationToken stop)
+        {
+            using var timer = new PeriodicTimer(TickLength);
+            var second = Stopwatch.StartNew();
+            try
+            {
+                for (var ticks = 1; await timer.WaitForNextTickAsync(stop); ticks++)
+                {
+                    if (ticks < TicksPerSecond) continue;
+                    TickTimeMs = second.Elapsed.TotalMilliseconds / ticks;
+                    SimulationSpeed = Math.Min(1, TickLength.TotalMilliseconds / TickTimeMs);
+                    (ticks, second) = (0, Stopwatch.StartNew());
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        internal void Chat(Player player, string text) => ChatMessageReceived?.Invoke(player, text);
 
         internal void Join(Player player)
         {

@@ -12,12 +12,14 @@ namespace Keen.Game2.Game.Networking;
 /// The game's local network between a <c>-localDedicatedServer</c> and its <c>-localDedicatedClient</c> on the
 /// same machine, over TCP at 127.0.0.1:27015, which the game hard-codes. A joining client says who it is (platform id, name); the server
 /// makes it a player of the session and sends it the world's snapshot (<c>SerializeSnapshot</c>), which the
-/// client reads back (<c>DeserializeSnapshot</c>); the player is in the session until the connection closes.
+/// client reads back (<c>DeserializeSnapshot</c>); then the client sends its player's chat as lines of text, and the
+/// player is in the session until the connection closes.
 /// A snapshot travels as its length and its bytes.
 /// </summary>
 public sealed class MockNetworkComponent
 {
     internal static readonly IPEndPoint ServerEndPoint = new(IPAddress.Loopback, 27015);
+    private static readonly TimeSpan ChatPoll = TimeSpan.FromMilliseconds(250);
 
     private readonly World? _world;
 
@@ -89,8 +91,10 @@ public sealed class MockNetworkComponent
             try
             {
                 new MockNetworkComponent(session.World).SendSnapshot(stream);
-                // Nothing else comes from a client: a read ends when it leaves.
-                await stream.ReadAtLeastAsync(new byte[1], 1, throwOnEndOfStream: false, stop);
+                // What else comes from a client is its player's chat, a line at a time, until it leaves.
+                using var chat = new StreamReader(stream);
+                while (await chat.ReadLineAsync(stop) is { } line)
+                    session.Chat(player, line);
             }
             catch (Exception e) when (e is IOException or OperationCanceledException)
             {
@@ -104,10 +108,10 @@ public sealed class MockNetworkComponent
     }
 
     /// <summary>
-    /// Joins the server as this process's user and reads the world it sends; returns when the server closes the
-    /// session or at <paramref name="stop"/>.
+    /// Joins the server as this process's user, reads the world it sends and says in chat each line added to the
+    /// file <paramref name="chat"/> from then on; returns when the server closes the session or at <paramref name="stop"/>.
     /// </summary>
-    internal static async Task JoinAsync(CancellationToken stop)
+    internal static async Task JoinAsync(string chat, CancellationToken stop)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(ServerEndPoint, stop);
@@ -119,10 +123,20 @@ public sealed class MockNetworkComponent
         }
 
         var world = new MockNetworkComponent().ReceiveSnapshot(stream);
+        var said = File.Exists(chat) ? File.ReadAllLines(chat).Length : 0;
         Log.Info($"Joined '{world.Name}': its snapshot arrived whole.");
+        var closed = stream.ReadAtLeastAsync(new byte[1], 1, throwOnEndOfStream: false, stop).AsTask();
+        using var say = new StreamWriter(stream) { AutoFlush = true };
         try
         {
-            await stream.ReadAtLeastAsync(new byte[1], 1, throwOnEndOfStream: false, stop);
+            while (await Task.WhenAny(closed, Task.Delay(ChatPoll)) != closed)
+            {
+                var lines = File.Exists(chat) ? File.ReadAllLines(chat) : [];
+                foreach (var line in lines.Skip(said))
+                    await say.WriteLineAsync(line);
+                said = lines.Length;
+            }
+            await closed;
         }
         catch (Exception e) when (e is IOException or OperationCanceledException)
         {

@@ -60,6 +60,24 @@ public sealed class Se2GameInstance : IGameInstance
         Definition.DataPath,
     ];
 
+    /// <summary>
+    /// The folder of the world this server runs, among the saves of its game data: the save its settings name, else
+    /// the one the game says it loaded, else the one written last, which is the one <c>-startLast</c> loads.
+    /// </summary>
+    public string? WorldDirectory
+    {
+        get
+        {
+            var saves = Path.Combine(ResolveAppDataPath() ?? DefaultDedicatedAppDataPath(), "Saves");
+            if ((Se2Settings.GetString(Definition.AdapterSettings, "world") ?? _lastBridgeStatus?.WorldName) is { } world)
+                return Path.Combine(saves, world);
+            return Directory.Exists(saves)
+                ? new DirectoryInfo(saves).EnumerateDirectories()
+                    .MaxBy(d => d.EnumerateFiles("*", SearchOption.AllDirectories).Max(f => (DateTime?)f.LastWriteTimeUtc))?.FullName
+                : null;
+        }
+    }
+
     public GameServerState State => _state;
     public event EventHandler<GameServerState>? StateChanged;
     public event EventHandler<GameLogLine>? LogLineReceived;

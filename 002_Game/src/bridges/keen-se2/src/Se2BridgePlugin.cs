@@ -15,15 +15,19 @@ namespace Ignite.Se2Bridge;
 /// <remarks>
 /// It reads the instance id from <c>-igniteInstance:&lt;id&gt;</c>, applies the snapshot and toolbar
 /// patches, and serves the pipe <c>ignite-bridge-&lt;id&gt;</c> the node dials.  On each connection it says
-/// hello and sends the status; then status and players as they change.  It answers <c>command</c>
+/// hello and sends the status; then status, players and chat as they change, the game's speed and tick
+/// time looked at each second.  It answers <c>command</c>
 /// (its own few: players, save), <c>save</c> and <c>listWorlds</c> with a <c>commandResult</c>, and quits
 /// the game on <c>shutdown</c>.  Its own lines go to the game's log, which the node follows.
 /// </remarks>
 public sealed class Se2BridgePlugin : IPlugin
 {
 	private const string InstanceArgument = "-igniteInstance:";
+	private static readonly TimeSpan PaceCheck = TimeSpan.FromSeconds(1);
 
 	private BridgePipeServer _pipe = null!;
+	private Timer? _paceCheck;
+	private (double? Speed, double? TickTimeMs) _sentPace;
 
 	public void Init()
 	{
@@ -55,8 +59,12 @@ public sealed class Se2BridgePlugin : IPlugin
 		{
 			session.PlayerJoined += player => SendPlayer("playerJoined", player);
 			session.PlayerLeft += player => SendPlayer("playerLeft", player);
+			session.ChatMessageReceived += (player, text) => _pipe.Send("chat",
+				new BridgeChat { AuthorPlatformId = player.PlatformId.ToString(), AuthorName = player.Name, Message = text });
 			SendStatus();
 		};
+		// Speed and tick time change without an event: the status goes again when their rounded values have.
+		_paceCheck = new Timer(_ => { if (Pace(GameEngine.Session) != _sentPace) SendStatus(); }, null, PaceCheck, PaceCheck);
 		_pipe.Start();
 		Log.Info($"Ignite bridge listening on pipe '{pipeName}'.");
 	}
@@ -143,11 +151,19 @@ public sealed class Se2BridgePlugin : IPlugin
 	private void SendStatus()
 	{
 		var session = GameEngine.Session;
+		var pace = _sentPace = Pace(session);
 		_pipe.Send("status", new BridgeStatus
 		{
 			State = GameEngine.IsQuitting ? "stopping" : session is null ? "loading" : "running",
+			SimulationSpeed = pace.Speed,
+			TickTimeMs = pace.TickTimeMs,
 			PlayerCount = session?.Players.Count ?? 0,
+			MaxPlayers = session?.MaxPlayers ?? 0,
 			WorldName = session?.Name,
 		});
 	}
+
+	/// <summary>The game's speed (the node shows a percentage; the game measures a ratio) and tick time, rounded as sent.</summary>
+	private static (double? Speed, double? TickTimeMs) Pace(WorldSession? session) =>
+		session is null ? (null, null) : (Math.Round(session.SimulationSpeed * 100, 1), Math.Round(session.TickTimeMs, 1));
 }
