@@ -156,7 +156,7 @@ namespace Sandbox.Engine.Utils
 {
     /// <summary>
     /// The dedicated server's config, SpaceEngineers-Dedicated.cfg in the instance folder: the stand-in reads
-    /// the world to load and two switches from it.
+    /// the world to load, two switches and the banned Steam ids from it, and writes the world and the bans back.
     /// </summary>
     public sealed class MyConfigDedicated
     {
@@ -165,6 +165,9 @@ namespace Sandbox.Engine.Utils
         public string LoadWorld { get; set; }
         public bool ConsoleCompatibility { get; set; }
         public bool VerboseNetworkLogging { get; set; }
+
+        /// <summary>The Steam ids that may not join.</summary>
+        public List<ulong> Banned { get; set; } = new List<ulong>();
 
         /// <summary>Reads the config from <paramref name="path"/>, or from the instance folder.</summary>
         public void Load(string path = null)
@@ -177,6 +180,32 @@ namespace Sandbox.Engine.Utils
             LoadWorld = Xml.Text(root, "LoadWorld");
             ConsoleCompatibility = Xml.Text(root, "ConsoleCompatibility") == "true";
             VerboseNetworkLogging = Xml.Text(root, "VerboseNetworkLogging") == "true";
+            Banned.Clear();
+            foreach (XmlElement banned in root.SelectNodes("Banned/unsignedLong"))
+            {
+                ulong steamId;
+                if (ulong.TryParse(banned.InnerText, out steamId)) Banned.Add(steamId);
+            }
+        }
+
+        /// <summary>
+        /// Writes the world to load and the bans to <paramref name="path"/>, or to the instance folder, keeping the
+        /// rest of the file; a missing one is made.
+        /// </summary>
+        public void Save(string path = null)
+        {
+            path = path ?? Path.Combine(MyFileSystem.UserDataPath, FileName);
+            var document = new XmlDocument();
+            if (File.Exists(path)) document.Load(path);
+            else document.AppendChild(document.CreateElement("MyConfigDedicated"));
+            var root = document.DocumentElement;
+            if (LoadWorld != null)
+                (root.SelectSingleNode("LoadWorld") ?? Xml.Add(root, "LoadWorld")).InnerText = LoadWorld;
+            var banned = root.SelectSingleNode("Banned") ?? Xml.Add(root, "Banned");
+            banned.RemoveAll();
+            foreach (var steamId in Banned) Xml.Add(banned, "unsignedLong", steamId);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            document.Save(path);
         }
     }
 }

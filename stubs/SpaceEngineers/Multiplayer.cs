@@ -3,7 +3,8 @@
 //   join <steam id> <name>     a player connects (banned players and a full server turn them away)
 //   leave <steam id>           they disconnect
 //   chat <steam id> <text>     they say something in global chat
-// What the server sends its players (chat relayed and whispered, kicks, bans) is written to the game's log.
+// What the server sends its players (chat relayed and whispered, kicks, bans) is written to the game's log. Bans
+// are kept in the dedicated config, as the game keeps them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +41,7 @@ namespace Sandbox.Engine.Multiplayer
 
         public IEnumerable<ulong> Members => _members.Keys.ToList();
 
-        public IEnumerable<ulong> BannedClients => Session.Banned.ToList();
+        public IEnumerable<ulong> BannedClients => MySandboxGame.ConfigDedicated.Banned.ToList();
 
         protected int MemberCount => _members.Count;
 
@@ -57,14 +58,18 @@ namespace Sandbox.Engine.Multiplayer
             Disconnect(steamId, MyChatMemberStateChangeEnum.Kicked);
         }
 
+        /// <summary>Puts a player on, or off, the dedicated config's ban list and writes the config.</summary>
         public void BanClient(ulong steamId, bool banned)
         {
+            var config = MySandboxGame.ConfigDedicated;
             if (!banned)
             {
-                if (Session.Banned.Remove(steamId)) Log($"Unbanned {steamId}.");
+                if (config.Banned.Remove(steamId)) Log($"Unbanned {steamId}.");
+                config.Save();
                 return;
             }
-            Session.Banned.Add(steamId);
+            if (!config.Banned.Contains(steamId)) config.Banned.Add(steamId);
+            config.Save();
             Log($"Banned {steamId}.");
             if (_members.ContainsKey(steamId)) Disconnect(steamId, MyChatMemberStateChangeEnum.Banned);
         }
@@ -182,7 +187,7 @@ namespace Sandbox.Engine.Multiplayer
         {
             if (GetMemberName(steamId) != null) return;
             _joining[steamId] = name;
-            if (Session.Banned.Contains(steamId)) UserRejected(steamId, JoinResult.BannedByAdmins);
+            if (MySandboxGame.ConfigDedicated.Banned.Contains(steamId)) UserRejected(steamId, JoinResult.BannedByAdmins);
             else if (MemberCount >= Session.MaxPlayers) UserRejected(steamId, JoinResult.ServerFull);
             else UserAccepted(steamId);
         }

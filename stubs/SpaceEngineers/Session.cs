@@ -1,6 +1,6 @@
 // Stand-in for Space Engineers 1's session: the loaded world, its players, their ranks, and its save, kept in
 // memory and written to Sandbox.sbc in the world's folder in the game's own element names (identities,
-// players, factions; grids and bans, which the game keeps elsewhere, are kept there too).
+// players, factions; grids, which the game keeps elsewhere, are kept there too).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -44,9 +44,6 @@ namespace Sandbox.Game.World
         public MyPlayerCollection Players { get; } = new MyPlayerCollection();
         public MyFactionCollection Factions { get; }
         IMyFactionCollection IMySession.Factions => Factions;
-
-        /// <summary>The Steam ids that may not join.</summary>
-        internal HashSet<ulong> Banned { get; } = new HashSet<ulong>();
 
         public MyPromoteLevel GetUserPromoteLevel(ulong steamId)
         {
@@ -161,12 +158,6 @@ namespace Sandbox.Game.World
                     Xml.Long(grid, "Owner") ?? 0, Xml.Long(grid, "Group") ?? 0,
                     Xml.Vector(grid, "Position"), Xml.Vector(grid, "LinearVelocity")));
             }
-
-            foreach (XmlElement banned in root.SelectNodes("Banned/unsignedLong"))
-            {
-                ulong steamId;
-                if (ulong.TryParse(banned.InnerText, out steamId)) Banned.Add(steamId);
-            }
         }
 
         private XmlDocument Write()
@@ -239,9 +230,6 @@ namespace Sandbox.Game.World
                 Xml.Add(element, "Position", grid.PositionComp.GetPosition());
                 Xml.Add(element, "LinearVelocity", (Vector3D)grid.Physics.LinearVelocity);
             }
-
-            var banned = Xml.Add(root, "Banned");
-            foreach (var steamId in Banned) Xml.Add(banned, "unsignedLong", steamId);
             return document;
         }
     }

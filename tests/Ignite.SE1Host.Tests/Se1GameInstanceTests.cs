@@ -14,7 +14,7 @@ namespace Ignite.SE1Host.Tests;
 public sealed class Se1GameInstanceTests
 {
     [MonoFact]
-    public async Task Starts_the_host_asks_it_sees_a_player_join_and_chat_and_stops_it_with_exit_code_0()
+    public async Task Starts_the_host_asks_it_sees_a_player_join_and_chat_and_stops_it_with_exit_code_0_and_keeps_bans_across_starts()
     {
         var root = Directory.CreateTempSubdirectory("ignite-se1-").FullName;
         var build = Directory.CreateDirectory(Path.Combine(root, "host-build")).FullName;
@@ -53,10 +53,24 @@ public sealed class Se1GameInstanceTests
             Assert.Equal(("76561198000000003", "Carol"), (carol.PlatformId, carol.Name));
             var said = await chat.Task.WaitAsync(HostRun.Patience);
             Assert.Equal(("Carol", "hi all"), (said.AuthorName, said.Message));
+            await instance.KnownPlayers.ApplyAsync(new GamePlayerChange(GamePlayerActions.Ban, "steam:76561198000000003", null));
 
             await instance.StopAsync(HostRun.Patience);
             Assert.Equal(GameServerState.Stopped, instance.State);
             Assert.Contains("The SE1 host exited with code 0.", log.Text());
+
+            // Bans are kept in the dedicated config: one made live shows once stopped, one made stopped keeps Gus out.
+            Assert.Contains((await instance.KnownPlayers.ListAsync()).Players, p => p.PlatformId == "76561198000000003" && p.Banned);
+            Assert.Equal("Banned 76561198000000004.",
+                await instance.KnownPlayers.ApplyAsync(new GamePlayerChange(GamePlayerActions.Ban, "steam:76561198000000004", null)));
+            var names = new List<string>();
+            instance.PlayerJoined += (_, player) => { lock (names) names.Add(player.Name); };
+            await instance.StartAsync();
+            await log.Until(() => instance.State == GameServerState.Running);
+            File.AppendAllText(Path.Combine(server, "Instance", "clients.txt"), "join 76561198000000004 Gus\njoin 76561198000000005 Dave\n");
+            await log.Until(() => { lock (names) return names.Contains("Dave"); });
+            lock (names) Assert.DoesNotContain("Gus", names);
+            await instance.StopAsync(HostRun.Patience);
         }
         finally
         {

@@ -59,3 +59,34 @@ public sealed class TorchBridgeTests(TorchRun torch) : IClassFixture<TorchRun>
         Assert.Contains("<Message>Hi there</Message>", File.ReadAllText(after.Location!));
     }
 }
+
+/// <summary>A fresh Torch: it loads the world Ignite put in place, and a ban made while it is stopped holds at its next start.</summary>
+public sealed class FreshTorchTests
+{
+    [MonoFact]
+    public async Task Loads_the_scenario_put_in_place_and_keeps_a_player_banned_while_stopped_out()
+    {
+        var torch = new TorchRun { Fresh = true };
+        await torch.InitializeAsync();
+        try
+        {
+            Assert.Equal("Star System", (await torch.Instance.GetSnapshotAsync()).Extra["world"]);
+            await torch.Instance.StopAsync(TorchRun.Patience);
+
+            Assert.Equal("Banned Bob.",
+                await torch.Instance.KnownPlayers.ApplyAsync(new GamePlayerChange(GamePlayerActions.Ban, "steam:" + TorchRun.Bob, null)));
+            var joined = new List<string>();
+            torch.Instance.PlayerJoined += (_, player) => { lock (joined) joined.Add(player.PlatformId!); };
+            await torch.Instance.StartAsync();
+            await torch.Until(() => torch.Instance.State == GameServerState.Running);
+            torch.Client($"join {TorchRun.Bob} Bob");
+            torch.Client($"join {TorchRun.Alice} Alice");
+            await torch.Until(() => { lock (joined) return joined.Contains(TorchRun.Alice); });
+            lock (joined) Assert.DoesNotContain(TorchRun.Bob, joined);
+        }
+        finally
+        {
+            await torch.DisposeAsync();
+        }
+    }
+}

@@ -51,6 +51,9 @@ public sealed class TorchRun : IAsyncLifetime
 
     private readonly List<string> _lines = [];
 
+    /// <summary>A fresh install: no dedicated config and no save, only the world as a scenario in Content/CustomWorlds.</summary>
+    public bool Fresh { get; init; }
+
     public string Root { get; } = Directory.CreateTempSubdirectory("ignite-torch-").FullName;
     public TorchGameInstance Instance { get; private set; } = null!;
 
@@ -71,10 +74,12 @@ public sealed class TorchRun : IAsyncLifetime
         File.WriteAllText(Path.Combine(binaries, "steamclient64.dll"), "");
         Directory.CreateDirectory(Path.Combine(Root, "Content", "Data"));
 
-        var world = Directory.CreateDirectory(Path.Combine(Root, "Instance", "Saves", "Alpha")).FullName;
+        var world = Directory.CreateDirectory(Fresh ? Path.Combine(Root, "Content", "CustomWorlds", "Star System")
+            : Path.Combine(Root, "Instance", "Saves", "Alpha")).FullName;
         File.WriteAllText(Path.Combine(world, "Sandbox.sbc"), World);
-        File.WriteAllText(Path.Combine(Root, "Instance", "SpaceEngineers-Dedicated.cfg"),
-            $"<MyConfigDedicated><LoadWorld>{world}</LoadWorld></MyConfigDedicated>");
+        if (!Fresh)
+            File.WriteAllText(Path.Combine(Root, "Instance", "SpaceEngineers-Dedicated.cfg"),
+                $"<MyConfigDedicated><LoadWorld>{world}</LoadWorld></MyConfigDedicated>");
 
         Directory.CreateDirectory(Path.Combine(Root, "Plugins"));
         using (var zip = ZipFile.Open(Path.Combine(Root, "Plugins", "Motd.zip"), ZipArchiveMode.Create))

@@ -3,11 +3,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using NLog;
 using Sandbox;
+using Sandbox.Engine.Utils;
 using Sandbox.Game;
+using Sandbox.Game.World;
 using SpaceEngineers.Game;
 using Torch.API;
 using Torch.API.Session;
@@ -19,9 +22,9 @@ using VRage.Plugins;
 namespace Torch.Server
 {
     /// <summary>
-    /// Torch serving a world. <see cref="Start"/> loads the world the dedicated config names and runs it;
-    /// <see cref="Stop"/> unloads it and leaves Torch up, which cannot load a world again; <see cref="Destroy"/>
-    /// also disposes the managers and plugins, and lets the process end.
+    /// Torch serving a world. <see cref="Start"/> loads the world the dedicated config names (or the instance's
+    /// first save) and runs it; <see cref="Stop"/> unloads it and leaves Torch up, which cannot load a world
+    /// again; <see cref="Destroy"/> also disposes the managers and plugins, and lets the process end.
     /// </summary>
     public sealed class TorchServer : TorchBase, ITorchServer
     {
@@ -119,7 +122,11 @@ namespace Torch.Server
             }
         }
 
-        /// <summary>What the dedicated server does before it makes its game, as far as the stand-in game needs.</summary>
+        /// <summary>
+        /// What the dedicated server does before it makes its game, as far as the stand-in game needs, and what
+        /// Torch does for its instance: a config that names no world gets the instance's first save, and a
+        /// missing config is written.
+        /// </summary>
         private void Boot()
         {
             Sandbox.Engine.Platform.Game.IsDedicated = true;
@@ -130,7 +137,12 @@ namespace Torch.Server
             MyFileSystem.Reset();
             MyInitializer.InvokeBeforeRun(AppId, "SpaceEngineersDedicated", _root, _config.InstancePath);
             MyFileSystem.InitUserSpecific(null, "Saves");
-            MySandboxGame.ConfigDedicated.Load();
+            var config = MySandboxGame.ConfigDedicated;
+            config.Load();
+            if (string.IsNullOrEmpty(config.LoadWorld) && Directory.Exists(MyFileSystem.SavesPath))
+                config.LoadWorld = Directory.GetDirectories(MyFileSystem.SavesPath).OrderBy(world => world)
+                    .FirstOrDefault(world => File.Exists(Path.Combine(world, MySession.CheckpointFile)));
+            if (!File.Exists(Path.Combine(_config.InstancePath, MyConfigDedicated.FileName))) config.Save();
         }
 
         private static List<IPlugin> Plugins() =>
