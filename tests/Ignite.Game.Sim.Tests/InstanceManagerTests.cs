@@ -57,10 +57,12 @@ public sealed class InstanceManagerTests : IDisposable
         var alpha = await manager.AddAsync(_servers.Define("alpha"), autoStart: false, CancellationToken.None);
         var beta = await manager.AddAsync(_servers.Define("beta", (SimSettings.Port, alpha.Definition.AdapterSettings[SimSettings.Port])),
             autoStart: false, CancellationToken.None);
+        await manager.UpdateSettingsAsync(beta.Id, new Dictionary<string, string> { [SimSettings.MaxPlayers] = "8" }, CancellationToken.None);
 
         await alpha.StartServerAsync(CancellationToken.None);
         var clash = await Assert.ThrowsAsync<PortConflictException>(() => beta.StartServerAsync(CancellationToken.None));
         Assert.Equal("alpha", clash.HeldBy);
+        await Assert.ThrowsAsync<PortConflictException>(() => beta.RestartServerAsync(TimeSpan.FromSeconds(10), CancellationToken.None));
 
         await manager.UpdateSettingsAsync(beta.Id, new Dictionary<string, string> { [SimSettings.Port] = TestNode.FreePort().ToString() },
             CancellationToken.None);

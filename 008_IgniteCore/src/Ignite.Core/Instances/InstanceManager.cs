@@ -161,7 +161,7 @@ public sealed class InstanceManager : IAsyncDisposable
         var game = adapter.CreateInstance(definition, _loggerFactory);
         try
         {
-            RefusePortConflicts(game.ReservedPorts, definition.Name, Instances.Where(i => i != instance));
+            RefusePortConflicts(game.ReservedPorts, definition.Name, Instances.Where(i => i != instance && !i.State.IsTerminal()));
         }
         catch
         {

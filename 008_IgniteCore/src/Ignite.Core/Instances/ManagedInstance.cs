@@ -142,6 +142,7 @@ public sealed class ManagedInstance : IAsyncDisposable
     public async Task RestartServerAsync(TimeSpan graceTimeout, CancellationToken ct)
     {
         CancelPendingRestart();
+        RefuseLaunch?.Invoke(this);
         await _game.RestartAsync(graceTimeout, ct);
     }
 
@@ -292,6 +293,7 @@ public sealed class ManagedInstance : IAsyncDisposable
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(pending.Token, _disposed.Token);
             await Task.Delay(delay, linked.Token);
+            RefuseLaunch?.Invoke(this);
             await _game.StartServerAsync(linked.Token);
         }
         catch (OperationCanceledException)
