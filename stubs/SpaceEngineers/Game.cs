@@ -50,7 +50,7 @@ namespace Sandbox
 {
     /// <summary>
     /// The game: <see cref="Run"/> loads the world the dedicated config names (a new one when it names
-    /// none) and runs 60 frames a second until <see cref="ExitThreadSafe"/>. A frame runs what was
+    /// none), writes the config when it is missing, and runs 60 frames a second until <see cref="ExitThreadSafe"/>. A frame runs what was
     /// invoked onto the game thread, takes what the clients did, moves the grids and updates the plugins.
     /// </summary>
     public class MySandboxGame
@@ -99,6 +99,8 @@ namespace Sandbox
         public void Run(bool customRenderLoop = false, Action disposeSplashScreen = null)
         {
             MySession.Load(ConfigDedicated.LoadWorld);
+            // As the dedicated server does on its first start, a missing config is written.
+            if (!File.Exists(Path.Combine(MyFileSystem.UserDataPath, MyConfigDedicated.FileName))) ConfigDedicated.Save();
             IsGameReady = true;
 
             var clock = Stopwatch.StartNew();

@@ -42,11 +42,14 @@ public sealed class Se1GameInstanceTests
         instance.PlayerJoined += (_, player) => joined.TrySetResult(player);
         var chat = new TaskCompletionSource<GameChatMessage>();
         instance.ChatReceived += (_, message) => chat.TrySetResult(message);
+        var config = Path.Combine(server, "Instance", "SpaceEngineers-Dedicated.cfg");
         try
         {
             await instance.StartAsync();
             await log.Until(() => instance.State == GameServerState.Running);
             Assert.StartsWith("Running, world 'Alpha'", await instance.ExecuteConsoleCommandAsync("status"));
+            // The server had no dedicated config; like the game, it writes one on its first start.
+            Assert.Contains("Alpha", File.ReadAllText(config));
 
             File.AppendAllText(Path.Combine(server, "Instance", "clients.txt"), "join 76561198000000003 Carol\nchat 76561198000000003 hi all\n");
             var carol = await joined.Task.WaitAsync(HostRun.Patience);
