@@ -50,8 +50,9 @@ namespace Sandbox
 {
     /// <summary>
     /// The game: <see cref="Run"/> loads the world the dedicated config names (a new one when it names
-    /// none), writes the config when it is missing, and runs 60 frames a second until <see cref="ExitThreadSafe"/>. A frame runs what was
-    /// invoked onto the game thread, takes what the clients did, moves the grids and updates the plugins.
+    /// none), writes the config when it is missing, and runs 60 frames a second until <see cref="ExitThreadSafe"/>.
+    /// A frame runs what was invoked onto the game thread, takes what the clients did, moves the grids and
+    /// updates the plugins.
     /// </summary>
     public class MySandboxGame
     {

@@ -161,7 +161,7 @@ public sealed class InstanceManager : IAsyncDisposable
         var game = adapter.CreateInstance(definition, _loggerFactory);
         try
         {
-            RefusePortConflicts(game.ReservedPorts, definition.Name, Instances.Where(i => i != instance && !i.State.IsTerminal()));
+            RefusePortConflicts(game.ReservedPorts, instance);
         }
         catch
         {
@@ -204,9 +204,7 @@ public sealed class InstanceManager : IAsyncDisposable
         var plugins = await _plugins.LoadAsync(game, adapter.Capabilities, definition.EnabledPlugins, ct);
         return new ManagedInstance(game, adapter, plugins, _events, Retention, _loggerFactory.CreateLogger<ManagedInstance>())
         {
-            // Two servers may share a port as long as they are not up at once.
-            RefuseLaunch = launching => RefusePortConflicts(launching.ReservedPorts, launching.Definition.Name,
-                Instances.Where(i => i != launching && !i.State.IsTerminal())),
+            RefuseLaunch = launching => RefusePortConflicts(launching.ReservedPorts, launching),
         };
     }
 
@@ -226,14 +224,15 @@ public sealed class InstanceManager : IAsyncDisposable
         }
     }
 
-    private static void RefusePortConflicts(IReadOnlyList<int> ports, string name, IEnumerable<ManagedInstance> others)
+    /// <summary>Two servers may share a port as long as they are not up at once.</summary>
+    private void RefusePortConflicts(IReadOnlyList<int> ports, ManagedInstance instance)
     {
-        foreach (var other in others)
+        foreach (var other in Instances.Where(i => i != instance && !i.State.IsTerminal()))
         {
             var taken = ports.Intersect(other.ReservedPorts).ToList();
             if (taken.Count > 0)
                 throw new PortConflictException(
-                    $"'{name}' would use port {string.Join(", ", taken)}, which '{other.Definition.Name}' uses.",
+                    $"'{instance.Definition.Name}' would use port {string.Join(", ", taken)}, which '{other.Definition.Name}' uses.",
                     taken, other.Definition.Name);
         }
     }
