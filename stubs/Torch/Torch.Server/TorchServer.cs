@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using NLog;
 using Sandbox;
-using Sandbox.Engine.Utils;
 using Sandbox.Game;
 using Sandbox.Game.World;
 using SpaceEngineers.Game;
@@ -124,8 +123,8 @@ namespace Torch.Server
 
         /// <summary>
         /// What the dedicated server does before it makes its game, as far as the stand-in game needs, and what
-        /// Torch does for its instance: a config that names no world gets the instance's first save, and a
-        /// missing config is written.
+        /// Torch does for its instance: a config that names no world gets the instance's first save (the game
+        /// writes a missing config when it runs).
         /// </summary>
         private void Boot()
         {
@@ -142,7 +141,6 @@ namespace Torch.Server
             if (string.IsNullOrEmpty(config.LoadWorld) && Directory.Exists(MyFileSystem.SavesPath))
                 config.LoadWorld = Directory.GetDirectories(MyFileSystem.SavesPath).OrderBy(world => world)
                     .FirstOrDefault(world => File.Exists(Path.Combine(world, MySession.CheckpointFile)));
-            if (!File.Exists(Path.Combine(_config.InstancePath, MyConfigDedicated.FileName))) config.Save();
         }
 
         private static List<IPlugin> Plugins() =>
