@@ -78,9 +78,10 @@ public static class NodeService
         {
             return;
         }
+        // Written out whole: cmd.exe reads its command line as it stands, so an argument list's \" escapes would
+        // reach sc.exe as part of the name.
         var psi = new ProcessStartInfo("cmd.exe") { UseShellExecute = false, CreateNoWindow = true };
-        psi.ArgumentList.Add("/c");
-        psi.ArgumentList.Add($"ping -n 6 127.0.0.1 >nul & sc.exe start \"{serviceName}\"");
+        psi.Arguments = $"/c ping -n 6 127.0.0.1 >nul & sc.exe start \"{serviceName}\"";
         Process.Start(psi);
     }
 
@@ -204,11 +205,12 @@ public static class NodeService
 
     // ---- Help -------------------------------------------------------------------------------
 
-    /// <summary>Quotes an argument for the Windows command line, so a data folder with a space in it survives.</summary>
+    /// <summary>Quotes an argument for the Windows command line, so a data folder with a space in it survives;
+    /// backslashes it ends in are doubled, or the last would escape the closing quote.</summary>
     private static string Quote(string value)
         => value.Length > 0 && !value.Any(c => char.IsWhiteSpace(c) || c == '"')
             ? value
-            : "\"" + value.Replace("\"", "\\\"") + "\"";
+            : "\"" + value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"";
 
     /// <summary>Warns, rather than silently no-op'ing, when installing a service for a node that runs SE2.</summary>
     private static void WarnAboutDesktopGames(string dataDirectory)

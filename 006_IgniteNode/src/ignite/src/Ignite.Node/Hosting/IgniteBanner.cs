@@ -28,11 +28,11 @@ public static class IgniteBanner
             .AddColumn().AddColumn();
 
         grid.AddRow("[grey]Version[/]", version);
-        grid.AddRow("[grey]Node[/]", $"{config.NodeName} [grey]({config.NodeId})[/]");
-        grid.AddRow("[grey]Data[/]", paths.Root);
+        grid.AddRow("[grey]Node[/]", $"{config.NodeName.EscapeMarkup()} [grey]({config.NodeId.EscapeMarkup()})[/]");
+        grid.AddRow("[grey]Data[/]", paths.Root.EscapeMarkup());
         grid.AddRow("[grey]Web UI[/]",
-            config.Web.Enabled ? $"http://{config.Web.BindAddress}:{config.Web.Port}" : "[grey]disabled[/]");
-        grid.AddRow("[grey]Panel[/]", config.Panel.Enabled ? config.Panel.Url : "[grey]standalone[/]");
+            config.Web.Enabled ? $"http://{config.Web.BindAddress}:{config.Web.Port}".EscapeMarkup() : "[grey]disabled[/]");
+        grid.AddRow("[grey]Panel[/]", config.Panel.Enabled ? config.Panel.Url.EscapeMarkup() : "[grey]standalone[/]");
         AnsiConsole.Write(grid);
         AnsiConsole.WriteLine();
 
@@ -71,7 +71,7 @@ public static class IgniteBanner
             && config.Web.BindAddress is not ("127.0.0.1" or "::1" or "localhost"))
         {
             AnsiConsole.Write(new Panel(new Markup(
-                $"The web UI is bound to [yellow]{config.Web.BindAddress}[/], not loopback.\n" +
+                $"The web UI is bound to [yellow]{config.Web.BindAddress.EscapeMarkup()}[/], not loopback.\n" +
                 "Anonymous loopback access is ignored in this configuration, so every request needs a token.\n" +
                 "[grey]Put a TLS-terminating reverse proxy in front before exposing this publicly.[/]"))
             {
