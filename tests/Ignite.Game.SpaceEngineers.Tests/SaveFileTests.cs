@@ -59,6 +59,21 @@ public sealed class SaveFileTests
     }
 
     [Fact]
+    public void A_player_first_paired_from_the_save_gets_a_first_seen_time_when_seen()
+    {
+        using var folder = new SeFolder(withSave: false);
+        var history = new KnownPlayerHistory(Path.Combine(folder.Root, "known.json"));
+
+        history.Learn(SeFolder.Ann, "144", "Ann");
+        Assert.Null(history.Find(SeFolder.Ann)!.FirstSeen);
+        history.Seen(SeFolder.Ann, "Ann");
+
+        var ann = new KnownPlayerHistory(Path.Combine(folder.Root, "known.json")).Find(SeFolder.Ann)!;
+        Assert.NotNull(ann.FirstSeen);
+        Assert.Equal(ann.LastSeen, ann.FirstSeen);
+    }
+
+    [Fact]
     public async Task A_running_server_that_cannot_be_asked_is_read_from_its_save_and_not_changed()
     {
         using var folder = new SeFolder(withSave: true);

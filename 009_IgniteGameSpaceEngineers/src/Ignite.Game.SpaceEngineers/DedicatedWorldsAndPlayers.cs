@@ -334,6 +334,7 @@ public sealed class KnownPlayerHistory
                 {
                     Name = string.IsNullOrWhiteSpace(name) ? known.Name : name,
                     IdentityId = identityId ?? known.IdentityId,
+                    FirstSeen = known.FirstSeen ?? now,
                     LastSeen = now,
                 }
                 : new KnownPlayerRecord(steamId, name ?? steamId, identityId, now, now);
@@ -380,13 +381,16 @@ public sealed class KnownPlayerHistory
         }
         catch (Exception caught) when (caught is IOException or JsonException or UnauthorizedAccessException)
         {
-            _players = new Dictionary<string, KnownPlayerRecord>();
+            // not kept, so the file is read again next time and is not saved over meanwhile
+            return new Dictionary<string, KnownPlayerRecord>();
         }
         return _players;
     }
 
     private void Save(Dictionary<string, KnownPlayerRecord> players)
     {
+        if (_players is null) return;
+
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
