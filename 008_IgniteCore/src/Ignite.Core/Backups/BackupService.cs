@@ -118,6 +118,8 @@ public sealed class BackupService(IgniteNodePaths paths, WorldHolds holds, ILogg
     /// <summary>Runs the job in the background; its errors end up in <see cref="BackupJob.Error"/>.</summary>
     private BackupJob Start(ManagedInstance instance, BackupJob job, IDisposable? hold, Func<BackupJob, Task<BackupInfo?>> work)
     {
+        // Registered first, so a listing meanwhile knows the folder it is writing.
+        _jobs[instance.Id] = job;
         job.Completion = Task.Run(async () =>
         {
             try
@@ -136,7 +138,6 @@ public sealed class BackupService(IgniteNodePaths paths, WorldHolds holds, ILogg
                 job.FinishedAt = DateTimeOffset.UtcNow;
             }
         });
-        _jobs[instance.Id] = job;
         return job;
     }
 

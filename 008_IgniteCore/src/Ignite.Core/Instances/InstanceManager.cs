@@ -162,6 +162,7 @@ public sealed class InstanceManager : IAsyncDisposable
         try
         {
             RefusePortConflicts(game.ReservedPorts, instance);
+            await _store.SaveAsync(new InstanceFile { Instance = definition }, Folder + "/" + definition.Id, ct);
         }
         catch
         {
@@ -169,7 +170,6 @@ public sealed class InstanceManager : IAsyncDisposable
             throw;
         }
 
-        await _store.SaveAsync(new InstanceFile { Instance = definition }, Folder + "/" + definition.Id, ct);
         await instance.ReplaceAsync(game, replaced => _plugins.LoadAsync(replaced, adapter.Capabilities, definition.EnabledPlugins, ct));
     }
 
@@ -201,7 +201,17 @@ public sealed class InstanceManager : IAsyncDisposable
     {
         var adapter = AdapterOf(definition);
         var game = adapter.CreateInstance(definition, _loggerFactory);
-        var plugins = await _plugins.LoadAsync(game, adapter.Capabilities, definition.EnabledPlugins, ct);
+        InstancePlugins plugins;
+        try
+        {
+            plugins = await _plugins.LoadAsync(game, adapter.Capabilities, definition.EnabledPlugins, ct);
+        }
+        catch
+        {
+            await game.DisposeAsync();
+            throw;
+        }
+
         return new ManagedInstance(game, adapter, plugins, _events, Retention, _loggerFactory.CreateLogger<ManagedInstance>())
         {
             RefuseLaunch = launching => RefusePortConflicts(launching.ReservedPorts, launching),

@@ -274,6 +274,8 @@ public sealed class ManagedInstance : IAsyncDisposable
         if (_startedAt is { } started && policy.ResetAfter > TimeSpan.Zero
             && DateTimeOffset.UtcNow - started >= policy.ResetAfter)
             RestartAttempts = 0;
+        // Only a run that reaches the running state again counts towards the next reset.
+        _startedAt = null;
 
         if (!policy.Enabled || RestartAttempts >= policy.MaxAttempts)
         {

@@ -288,9 +288,10 @@ public sealed class ProcessSupervisor : IAsyncDisposable
             || !DateTime.TryParse(lines[1], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var startedAt))
             return null;
 
+        Process? process = null;
         try
         {
-            var process = Process.GetProcessById(pid);
+            process = Process.GetProcessById(pid);
             if (!process.HasExited && (process.StartTime.ToUniversalTime() - startedAt).Duration() < TimeSpan.FromSeconds(1))
                 return process;
 
@@ -299,6 +300,7 @@ public sealed class ProcessSupervisor : IAsyncDisposable
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)
         {
             // Gone, or not a process we may look at.
+            process?.Dispose();
         }
 
         return null;

@@ -160,7 +160,9 @@ public sealed class GameUpdateService(
         }
         finally
         {
-            hold.Dispose();
+            // A server that was up keeps the hold until it has been started again.
+            if (!wasUp)
+                hold.Dispose();
         }
 
         if (wasUp)
@@ -174,6 +176,10 @@ public sealed class GameUpdateService(
             {
                 logger.LogError(ex, "Starting {Instance} after its update failed.", name);
                 error ??= $"The update finished, but '{name}' did not start again: {ex.Message}";
+            }
+            finally
+            {
+                hold.Dispose();
             }
         }
 
