@@ -55,6 +55,23 @@ public sealed class Se1GameInstanceTests
     }
 
     [UnixFact]
+    public async Task A_stop_while_the_start_prepares_the_world_keeps_the_host_from_launching()
+    {
+        using var folder = new SeFolder(withSave: false);
+        await using var instance = new Se1GameInstance(Definition(folder), NullLoggerFactory.Instance);
+        var stop = Task.CompletedTask;
+        instance.LogLineReceived += (_, line) =>
+        {
+            if (line.Message.StartsWith("Loading ")) stop = instance.StopAsync(TimeSpan.FromSeconds(1));
+        };
+
+        await instance.StartAsync();
+        await stop;
+
+        Assert.Equal(GameServerState.Stopped, instance.State);
+    }
+
+    [UnixFact]
     public async Task A_running_server_is_driven_over_the_bridge()
     {
         using var folder = new SeFolder(withSave: true);

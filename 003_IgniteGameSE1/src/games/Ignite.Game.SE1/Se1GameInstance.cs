@@ -345,17 +345,27 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         _startedAt = DateTimeOffset.UtcNow;
         _bridge.Start();
 
-        await _supervisor.StartAsync(new ProcessLaunchSpec
+        try
         {
-            FileName = Path.Combine(Definition.InstallPath, "Ignite.SE1Host.exe"),
-            Arguments = Arguments(),
-            WorkingDirectory = Definition.InstallPath,
-            Environment = new Dictionary<string, string>(Definition.Environment, StringComparer.OrdinalIgnoreCase)
+            await _supervisor.StartAsync(new ProcessLaunchSpec
             {
-                ["IGNITE_INSTANCE_ID"] = Definition.Id
-            },
-            RedirectStandardInput = false
-        }, ct);
+                FileName = Path.Combine(Definition.InstallPath, "Ignite.SE1Host.exe"),
+                Arguments = Arguments(),
+                WorkingDirectory = Definition.InstallPath,
+                Environment = new Dictionary<string, string>(Definition.Environment, StringComparer.OrdinalIgnoreCase)
+                {
+                    ["IGNITE_INSTANCE_ID"] = Definition.Id
+                },
+                RedirectStandardInput = false
+            }, ct);
+        }
+        catch
+        {
+            // No process, so no exit will end this run.
+            SetState(GameServerState.Stopped);
+            _exited.TrySetResult();
+            throw;
+        }
     }
 
     /// <summary>
@@ -370,6 +380,10 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         }
 
         PrepareWorld();
+
+        // Copying the host and preparing the world do not watch for a stop, so one that came
+        // during them is noticed here, before the launch.
+        ct.ThrowIfCancellationRequested();
     }
 
     /// <summary>
