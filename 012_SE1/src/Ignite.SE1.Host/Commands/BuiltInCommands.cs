@@ -101,13 +101,14 @@ namespace Ignite.SE1Host.Commands
 
         /// <summary>
         /// The player a command refers to: a Steam id, or a (part of a) name.
-        /// Names may contain spaces, which is what the raw argument text is for.
+        /// Names may contain spaces, which is what the raw argument text is for, or come
+        /// in double quotes as one word.
         /// </summary>
         private static Player Find(Host host, CommandContext c)
         {
             if (c.Args.Count == 0) throw new CommandException(c.Name + " needs a player name or Steam id.");
 
-            var wanted = c.RawArgs;
+            var wanted = c.Args.Count == 1 ? c.Args[0] : c.RawArgs;
             var players = host.Players;
             ulong asId;
             if (ulong.TryParse(wanted, out asId))

@@ -326,6 +326,9 @@ namespace Ignite.Bridge
         private readonly object _queueGate = new object();
         private readonly LinkedList<Pending> _queue = new LinkedList<Pending>();
 
+        /// Held while a batch is written, so the reader does not dispose the writer under it.
+        private readonly object _writeGate = new object();
+
         public BridgePipeServer(string pipeName, Action<BridgeEnvelope> onMessage, Action<string, Exception> onError)
         {
             _pipeName = pipeName;
@@ -364,8 +367,9 @@ namespace Ignite.Bridge
             using (var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
-                pipe.WaitForConnection();
+                // Kept before the wait, so Dispose can close a pipe no node has connected to yet.
                 _pipe = pipe;
+                pipe.WaitForConnection();
                 try { Serve(pipe); }
                 catch (IOException) { /* the node went away mid-conversation */ }
             }
@@ -399,7 +403,7 @@ namespace Ignite.Bridge
                 finally
                 {
                     Connected = false;
-                    _writer = null;
+                    lock (_writeGate) _writer = null;
                     _pipe = null;
                     ClearQueue();
                 }
@@ -469,7 +473,7 @@ namespace Ignite.Bridge
                 }
                 if (lost > 0)
                     _onError("Ignite bridge: the node was not reading, so " + lost + " message(s) were dropped.", null);
-                Write(batch);
+                lock (_writeGate) Write(batch);
                 batch.Clear();
             }
         }

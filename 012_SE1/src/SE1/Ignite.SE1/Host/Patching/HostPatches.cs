@@ -222,11 +222,13 @@ namespace Ignite.SE1Host.Patching
         public string Report(bool conflictsOnly)
         {
             var lines = new List<string>();
+            var patched = 0;
             var conflicts = 0;
             foreach (var method in Harmony.GetAllPatchedMethods().OrderBy(Describe))
             {
                 var info = Harmony.GetPatchInfo(method);
                 if (info == null) continue;
+                patched++;
 
                 var owners = info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers)
                     .Concat(info.Finalizers).Select(p => p.owner).Distinct().ToList();
@@ -239,7 +241,7 @@ namespace Ignite.SE1Host.Patching
                     Kinds(info));
             }
 
-            lines.Insert(0, $"{lines.Count} patched method(s)" +
+            lines.Insert(0, $"{patched} patched method(s)" +
                 (conflicts > 0 ? $", {conflicts} patched by more than one owner (marked !)" : "") + ":");
             return string.Join(Environment.NewLine, lines);
         }
