@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using Ignite.Tests;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -49,6 +50,66 @@ public sealed class RustGameInstanceTests : IDisposable
         Assert.Equal([GameServerState.Starting, GameServerState.Running, GameServerState.Stopping, GameServerState.Stopped], states);
         // The server's last line, written just before it exits.
         await TestNode.Until(() => log.LastOrDefault() == "Quitting", "the last log line", 5);
+    }
+
+    [Fact]
+    public async Task FollowsTheLogOfAServerItAdoptsAfterARestart()
+    {
+        var definition = _servers.Define("adopted");
+        RustServers.StandIn("rust-server", definition.InstallPath);
+        await using (var before = new RustGameAdapter().CreateInstance(definition, NullLoggerFactory.Instance))
+        {
+            await before.StartAsync();
+            await TestNode.Until(() => before.State == GameServerState.Running, "the first run");
+        }
+
+        // Disposing left the server running, as a restart of Ignite does, so this start adopts it.
+        await using var game = new RustGameAdapter().CreateInstance(definition, NullLoggerFactory.Instance);
+        var log = new ConcurrentQueue<string>();
+        game.LogLineReceived += (_, line) => log.Enqueue(line.Message);
+        try
+        {
+            await game.StartAsync();
+            await TestNode.Until(() => game.State == GameServerState.Running, "the adopted server");
+            await game.ExecuteConsoleCommandAsync($"standin.join {Alice} Alice");
+            await TestNode.Until(() => log.Any(line => line.Contains("Alice joined")), "the join in the log");
+        }
+        finally
+        {
+            await game.StopAsync(TimeSpan.FromSeconds(10));
+        }
+    }
+
+    [Fact]
+    public async Task ReachesRconOnTheAddressItListensOn()
+    {
+        var definition = _servers.Define("elsewhere", (RustSettings.RconIp, "127.0.0.2"));
+        RustServers.StandIn("rust-server", definition.InstallPath);
+        await using var game = new RustGameAdapter().CreateInstance(definition, NullLoggerFactory.Instance);
+        try
+        {
+            await game.StartAsync();
+            await TestNode.Until(async () => (await game.GetSnapshotAsync()).Extra.ContainsKey("hostname"), "RCON on 127.0.0.2");
+        }
+        finally
+        {
+            await game.StopAsync(TimeSpan.FromSeconds(10));
+        }
+    }
+
+    [Fact]
+    public void PutsOxideOverAnInstallPathGivenWithATrailingSeparator()
+    {
+        var install = Directory.CreateDirectory(Path.Combine(_servers.Paths.Root, "games", "oxide")).FullName;
+        var zip = Path.Combine(_servers.Paths.Root, "Oxide.Rust.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            archive.CreateEntry("RustDedicated_Data/Managed/Oxide.Core.dll");
+            archive.CreateEntry("RustDedicated_Data/Managed/Assembly-CSharp.dll");
+        }
+
+        Oxide.OxideRelease.Unpack(zip, install + Path.DirectorySeparatorChar);
+        Assert.True(File.Exists(Path.Combine(install, "RustDedicated_Data", "Managed", "Oxide.Core.dll")));
     }
 
     [Fact]

@@ -222,13 +222,26 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
         _stopRequested = false;
         SetState(GameServerState.Starting);
 
-        var follower = await RustLogFollower.StartAsync(
-            LogPath,
-            OnLogLine,
-            log: _log,
-            cancellationToken: ct).ConfigureAwait(false);
+        RustLogFollower? follower = null;
+        bool adopted;
+        try
+        {
+            follower = await RustLogFollower.StartAsync(
+                LogPath,
+                OnLogLine,
+                log: _log,
+                cancellationToken: ct).ConfigureAwait(false);
 
-        var adopted = await _supervisor.AdoptOrStartAsync(spec, ct).ConfigureAwait(false);
+            adopted = await _supervisor.AdoptOrStartAsync(spec, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            if (follower is not null)
+                await follower.DisposeAsync().ConfigureAwait(false);
+            SetState(GameServerState.Stopped);
+            throw;
+        }
+
         if (!adopted)
         {
             await follower.DisposeAsync().ConfigureAwait(false);
@@ -700,11 +713,13 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
     }
 
     /// <summary>
-    /// Moves the previous run's log out of the way before the new one writes
-    /// its own.
+    /// Copies the previous run's log aside before the new one writes its own
+    /// over it.
     ///
     /// The previous file is kept rather than deleted so a crash that nobody
-    /// was watching is still findable, but there is only ever one of it.
+    /// was watching is still findable, but there is only ever one of it. It is
+    /// copied, not moved, because a server adopted from an earlier run of
+    /// Ignite goes on writing the file where it is.
     /// </summary>
     private void KeepPreviousLog()
     {
@@ -714,7 +729,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
 
         try
         {
-            File.Move(LogPath, Path.Combine(LogFolder, "RustDedicated.previous.log"), overwrite: true);
+            File.Copy(LogPath, Path.Combine(LogFolder, "RustDedicated.previous.log"), overwrite: true);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -732,7 +747,9 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
     /// </summary>
     private async Task ConnectLoopAsync(CancellationToken ct)
     {
-        var address = RustRcon.AddressOf("127.0.0.1", RustSettings.ResolveRconPort(Settings), Password());
+        // RCON answers where rcon.ip binds it; 0.0.0.0 binds every address, loopback among them.
+        var ip = RustSettings.GetString(Settings, "rconIp") ?? "127.0.0.1";
+        var address = RustRcon.AddressOf(ip == "0.0.0.0" ? "127.0.0.1" : ip, RustSettings.ResolveRconPort(Settings), Password());
         var warned = false;
 
         while (!ct.IsCancellationRequested && _supervisor.IsRunning)
@@ -773,13 +790,14 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
     }
 
     /// <summary>
-    /// Gives a starting server that has no log file a Running state once it
-    /// answers serverinfo over RCON, since no log line will ever announce
-    /// that it is up.
+    /// Gives a starting server that has no log file, or an adopted one whose
+    /// log said it was up before it was followed from its end, a Running
+    /// state once it answers serverinfo over RCON, since no log line will
+    /// ever announce that it is up.
     /// </summary>
     private async Task MarkRunningIfLogIsSilentAsync(CancellationToken ct)
     {
-        if (_state != GameServerState.Starting || File.Exists(LogPath))
+        if (_state != GameServerState.Starting || File.Exists(LogPath) && !LogSaysStartupComplete())
             return;
 
         try
@@ -792,6 +810,22 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
         {
             // The next reconnect will try again.
         }
+    }
+
+    /// <summary>
+    /// Whether the log as it stands has the line that says the server is up,
+    /// read alongside the server that still writes it.
+    /// </summary>
+    private bool LogSaysStartupComplete()
+    {
+        using var reader = new StreamReader(new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        while (reader.ReadLine() is { } line)
+        {
+            if (RustProtocol.IsStartupComplete(line))
+                return true;
+        }
+
+        return false;
     }
 
     /// <summary>

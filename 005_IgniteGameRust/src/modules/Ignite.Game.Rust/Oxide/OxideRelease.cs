@@ -140,7 +140,7 @@ internal static partial class OxideRelease
             throw new InvalidOperationException("The download unpacks to far more than Oxide does.");
         }
 
-        string root = Path.GetFullPath(installPath) + Path.DirectorySeparatorChar;
+        string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installPath)) + Path.DirectorySeparatorChar;
 
         foreach (ZipArchiveEntry entry in source.Entries)
         {
