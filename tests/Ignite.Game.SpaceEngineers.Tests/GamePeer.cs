@@ -16,8 +16,9 @@ internal sealed class GamePeer : IDisposable
     private readonly BridgePipeServer _server;
     private readonly Channel<BridgeEnvelope> _received = Channel.CreateUnbounded<BridgeEnvelope>();
 
+    /// <param name="hello">A <see cref="BridgeHello"/>, or the JSON of one as an older bridge wrote it.</param>
     /// <param name="answer">The answer to a request, or null to leave it unanswered.</param>
-    public GamePeer(string instanceId, BridgeHello hello, Func<BridgeEnvelope, BridgeCommandResult?> answer,
+    public GamePeer(string instanceId, object hello, Func<BridgeEnvelope, BridgeCommandResult?> answer,
         params (string Type, object Payload)[] onAttach)
     {
         _server = new BridgePipeServer(BridgeProtocol.PipeNameFor(instanceId), envelope =>

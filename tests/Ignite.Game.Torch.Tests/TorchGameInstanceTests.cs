@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Ignite.Bridge;
 using Ignite.Game.SpaceEngineers;
 using Ignite.Game.SpaceEngineers.Tests;
@@ -108,6 +109,26 @@ public sealed class TorchGameInstanceTests
         await instance.StopAsync(TimeSpan.FromSeconds(1));
         await game.NextAsync("shutdown");
         Assert.Equal(GameServerState.Stopped, instance.State);
+        Assert.Null((await instance.GetSnapshotAsync()).Uptime);
+    }
+
+    [UnixFact]
+    public async Task A_bridge_whose_hello_has_no_feature_list_is_taken_for_an_older_one()
+    {
+        using var torch = new TorchFolder(withSave: true);
+        var definition = torch.Definition();
+        using var game = new GamePeer(definition.Id,
+            JsonDocument.Parse("""{"bridgeVersion":"0.9","features":null}""").RootElement, _ => null);
+        await using var instance = new TorchGameInstance(definition, NullLoggerFactory.Instance);
+        var warned = Raised.First<GameLogLine>(h => instance.LogLineReceived += (_, line) =>
+        {
+            if (line.Message.Contains("older Ignite bridge")) h(line);
+        });
+
+        await instance.StartAsync();
+
+        Assert.Equal(GameLogLevel.Warning, (await warned).Level);
+        await instance.StopAsync(TimeSpan.FromSeconds(1));
     }
 
     private sealed class UnixFactAttribute : FactAttribute

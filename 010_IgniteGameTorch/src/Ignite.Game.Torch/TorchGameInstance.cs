@@ -81,6 +81,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
         {
             _logger.LogInformation("Torch exited with code {Code}.", info.ExitCode);
             _players.Clear();
+            _startedAt = null;
             SetState(info.WasRequested || _stopRequested ? GameServerState.Stopped : GameServerState.Crashed);
             if (info is { ExitCode: not 0, WasRequested: false })
                 Explain();
@@ -90,8 +91,8 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
         _bridge.Hello += hello =>
         {
             _features = hello.Features ?? [];
-            _bridgeCanUnload = hello.Features.Contains("serverLifecycle");
-            _bridgeCanConfigure = hello.Features.Contains("pluginConfig");
+            _bridgeCanUnload = _features.Contains("serverLifecycle");
+            _bridgeCanConfigure = _features.Contains("pluginConfig");
             _logger.LogInformation("Torch {Version} attached, bridge {Bridge}, pid {Pid}.",
                 hello.GameVersion ?? "?", hello.BridgeVersion, hello.ProcessId);
             if (!_bridgeCanUnload)
