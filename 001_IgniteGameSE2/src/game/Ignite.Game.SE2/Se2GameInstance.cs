@@ -22,6 +22,9 @@ public sealed class Se2GameInstance : IGameInstance
     private readonly GameCapabilities _capabilities;
 
     private GameServerState _state = GameServerState.Stopped;
+    // Held where a thread of the game (its exit, its log, its bridge) moves the state, so a check and the move it
+    // decides on are one step.
+    private readonly Lock _stateGate = new();
     private ProcessLaunchSpec? _spec;
     private Ignite.Bridge.BridgeStatus? _lastBridgeStatus;
     private readonly ConcurrentDictionary<string, PlayerInfo> _players = new();
@@ -425,6 +428,7 @@ public sealed class Se2GameInstance : IGameInstance
 
         _logger.LogInformation("Launching a test client: {File} {Args}", spec.FileName, string.Join(' ', spec.Arguments));
         var process = Process.Start(startInfo) ?? throw new InvalidOperationException("The test client process could not be started.");
+        _testClient?.Dispose();
         _testClient = process;
 
         var info = new TestClientInfo(
@@ -515,9 +519,12 @@ public sealed class Se2GameInstance : IGameInstance
 
     private void OnWorldLoaded(object? sender, EventArgs e)
     {
-        if (_state != GameServerState.Starting) return;
-        _logger.LogInformation("World finished loading; the server is now hosting.");
-        SetState(GameServerState.Running);
+        lock (_stateGate)
+        {
+            if (_state != GameServerState.Starting) return;
+            _logger.LogInformation("World finished loading; the server is now hosting.");
+            SetState(GameServerState.Running);
+        }
     }
 
     private void OnProcessOutput(object? sender, ProcessOutputLine line)
@@ -546,7 +553,8 @@ public sealed class Se2GameInstance : IGameInstance
         _players.Clear();
         // The next start dials the next run's bridge afresh.
         if (_bridge is not null) _ = _bridge.DisconnectAsync();
-        SetState(wasRequested ? GameServerState.Stopped : GameServerState.Crashed);
+        lock (_stateGate)
+            SetState(wasRequested ? GameServerState.Stopped : GameServerState.Crashed);
         _lastBridgeStatus = null;
     }
 
@@ -555,8 +563,9 @@ public sealed class Se2GameInstance : IGameInstance
         _lastBridgeStatus = status;
 
         // The most reliable "the world is up" signal SE2 offers.
-        if (status.State == "running" && _state == GameServerState.Starting)
-            SetState(GameServerState.Running);
+        lock (_stateGate)
+            if (status.State == "running" && _state == GameServerState.Starting)
+                SetState(GameServerState.Running);
     }
 
     private static PlayerInfo ToPlayerInfo(Ignite.Bridge.BridgePlayer p) => SpaceEngineersBridgeClient.ToPlayer(p);
@@ -617,5 +626,6 @@ public sealed class Se2GameInstance : IGameInstance
         }
 
         await _supervisor.DisposeAsync().ConfigureAwait(false);
+        _testClient?.Dispose();
     }
 }
