@@ -69,8 +69,9 @@ namespace Ignite.Bridge
                 _pipeName, PipeDirection.InOut, 1,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
-                pipe.WaitForConnection();
+                // Held before the wait, so Dispose can close a pipe no node has connected to yet.
                 _pipe = pipe;
+                pipe.WaitForConnection();
                 try { Serve(pipe); }
                 catch (IOException) { /* node disconnected */ }
             }
