@@ -245,14 +245,24 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
         _startedAt = DateTimeOffset.UtcNow;
         _bridge.Start();
 
-        await _supervisor.StartAsync(new ProcessLaunchSpec
+        try
         {
-            FileName = executable,
-            Arguments = Arguments(forceAutostart),
-            WorkingDirectory = Definition.InstallPath,
-            Environment = Environment(),
-            RedirectStandardInput = false
-        }, ct);
+            await _supervisor.StartAsync(new ProcessLaunchSpec
+            {
+                FileName = executable,
+                Arguments = Arguments(forceAutostart),
+                WorkingDirectory = Definition.InstallPath,
+                Environment = Environment(),
+                RedirectStandardInput = false
+            }, ct);
+        }
+        catch
+        {
+            // No process, so no exit will end this run.
+            SetState(GameServerState.Stopped);
+            _exited.TrySetResult();
+            throw;
+        }
     }
 
     // Covers everything that has to be true before a start, and offers to do it: the

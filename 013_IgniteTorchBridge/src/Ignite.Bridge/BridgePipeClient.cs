@@ -28,6 +28,9 @@ namespace Ignite.Bridge
         private readonly object _queueGate = new object();
         private readonly LinkedList<Pending> _queue = new LinkedList<Pending>();
 
+        /// Held while a batch is written, so the reader does not dispose the writer under it.
+        private readonly object _writeGate = new object();
+
         public BridgePipeServer(string pipeName, Action<BridgeEnvelope> onMessage, Action<string, Exception> onError)
         {
             _pipeName = pipeName;
@@ -105,7 +108,7 @@ namespace Ignite.Bridge
                 finally
                 {
                     Connected = false;
-                    _writer = null;
+                    lock (_writeGate) _writer = null;
                     _pipe = null;
                     ClearQueue();
                 }
@@ -178,7 +181,7 @@ namespace Ignite.Bridge
                 if (dropped > 0)
                     _onError("Ignite bridge: the node was not reading, so " + dropped + " message(s) were dropped.", null);
 
-                Write(batch);
+                lock (_writeGate) Write(batch);
                 batch.Clear();
             }
         }

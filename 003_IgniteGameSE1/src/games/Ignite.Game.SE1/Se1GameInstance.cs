@@ -83,6 +83,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         {
             _logger.LogInformation("The SE1 host exited with code {Code}.", info.ExitCode);
             _players.Clear();
+            _startedAt = null;
 
             SetState(info.WasRequested || _stopRequested
                 ? GameServerState.Stopped
