@@ -50,14 +50,20 @@ public static class Program
         await app.WaitForShutdownAsync();
     }
 
-    public static WebApplication Build(int port)
+    /// <param name="filter">Also sees each hub call, for a test that stands in for the panel failing.</param>
+    public static WebApplication Build(int port, IHubFilter? filter = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
         builder.Services.AddSingleton<PanelState>();
         // Node answers (a detail view with its log and chat lines) go well past the default 32 KB.
-        builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 16 * 1024 * 1024);
+        builder.Services.AddSignalR(o =>
+        {
+            o.MaximumReceiveMessageSize = 16 * 1024 * 1024;
+            if (filter is not null)
+                o.AddFilter(filter);
+        });
         // Whoever drives the stand-in may name the command kind; the hub still sends it as its number.
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 

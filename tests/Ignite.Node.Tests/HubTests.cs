@@ -1,8 +1,16 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
 using Ignite.Core;
+using Ignite.Core.Configuration;
 using Ignite.Node.Configuration;
+using Ignite.Node.Hosting;
 using Ignite.Node.Plugins;
+using Ignite.Node.Telemetry;
 using Ignite.Node.Updates;
+using Ignite.Tests;
 using IgniteHubStandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -11,8 +19,8 @@ namespace Ignite.Node.Tests;
 
 /// <summary>
 /// The node's hub jobs against the stand-in hub (stubs/hub) on loopback, serving a folder each test fills:
-/// hub plugins installed and removed, then put in place by <see cref="HubPluginInstaller.ApplyStaged"/>, and
-/// the node updater's decision.
+/// hub plugins installed and removed, then put in place by <see cref="HubPluginInstaller.ApplyStaged"/>, the
+/// node updater's decision and its undoing of a failed update, and telemetry.
 /// </summary>
 public sealed class HubTests : IAsyncLifetime
 {
@@ -96,6 +104,57 @@ public sealed class HubTests : IAsyncLifetime
 
         await _hub.StopAsync();
         Assert.Null(await NodeUpdater.FindUpdateAsync(latest));
+    }
+
+    [Fact]
+    public async Task AnUpdateThatFailsHalfwayPutsBackWhatItReplaced()
+    {
+        // In a folder of its own beside the test: a file the update replaces, and a folder where the newer node
+        // has a file, which cannot be moved over it.
+        var dir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "update-" + Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(Path.Combine(dir.FullName, "bridge"));
+        File.WriteAllText(Path.Combine(dir.FullName, "page.html"), "this node");
+        using (var zip = ZipFile.Open(Path.Combine(Directory.CreateDirectory(Path.Combine(_hubFolder, "node")).FullName, "99.0.0.zip"), ZipArchiveMode.Create))
+        {
+            using (var page = new StreamWriter(zip.CreateEntry(dir.Name + "/page.html").Open()))
+                page.Write("a newer node");
+            zip.CreateEntry(dir.Name + "/bridge");
+        }
+        try
+        {
+            var config = new NodeConfig { Updates = { Endpoint = _api + "/node/latest" } };
+            Assert.Null(await NodeUpdater.RunAsync(config, new NodeCommandLine(), []));
+            Assert.Equal("this node", File.ReadAllText(Path.Combine(dir.FullName, "page.html")));
+        }
+        finally
+        {
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
+    public async Task TelemetryReachesTheHubAndAnEndpointThatNeverAnswersIsOnlyLogged()
+    {
+        var config = new NodeConfig { Telemetry = { Enabled = true, InstallId = "abc", Endpoint = _api + "/telemetry" } };
+        var reporter = new TelemetryReporter(config, TestNode.Manager(_paths), new YamlConfigStore(_paths.ConfigDirectory),
+            NullLogger<TelemetryReporter>.Instance);
+        await reporter.ReportAsync(CancellationToken.None);
+        using var http = new HttpClient();
+        var received = await http.GetFromJsonAsync<JsonElement>(_api + "/telemetry");
+        Assert.Equal("abc", received[0].GetProperty("body").GetProperty("installId").GetString());
+
+        // Takes the connection and never answers, so the client's own 20-second timeout ends the post.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        config.Telemetry.Endpoint = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/telemetry";
+        try
+        {
+            await reporter.ReportAsync(CancellationToken.None);
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 
     private HubPluginInstaller Installer() =>

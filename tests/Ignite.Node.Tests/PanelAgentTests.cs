@@ -9,6 +9,7 @@ using Ignite.Protocol;
 using Ignite.Tests;
 using IgnitePanelStandIn;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Ignite.Node.Tests;
@@ -19,13 +20,16 @@ namespace Ignite.Node.Tests;
 /// </summary>
 public sealed class PanelAgentTests : IAsyncLifetime
 {
-    private readonly WebApplication _panel = IgnitePanelStandIn.Program.Build(0);
+    private readonly FailingRegister _register = new();
+    private readonly WebApplication _panel;
     private readonly HttpClient _http = new();
     private readonly List<Process> _nodes = [];
     private readonly List<string> _folders = [];
 
     private PanelState Panel => _panel.Services.GetRequiredService<PanelState>();
     private string PanelUrl => _panel.Urls.First();
+
+    public PanelAgentTests() => _panel = IgnitePanelStandIn.Program.Build(0, _register);
 
     public Task InitializeAsync() => _panel.StartAsync();
 
@@ -99,6 +103,19 @@ public sealed class PanelAgentTests : IAsyncLifetime
         Assert.Matches(@"Panel +: Rejected .* - gone", status.GetProperty("message").GetString());
     }
 
+    [Fact]
+    public async Task ARegistrationThatFailsAfterAReconnectIsTriedAgain()
+    {
+        StartNode(NewDataFolder(), "--panel", PanelUrl, "--claim", "ABCD-1234");
+        var node = await UntilAsync(() => Panel.Nodes.Values.SingleOrDefault(n => n.ConnectionId is not null));
+        var connection = node.ConnectionId;
+
+        // The link drops, and the panel fails the first Register once the node is back.
+        _register.Failures = 1;
+        _register.Caller!.GetHttpContext()!.Abort();
+        await UntilAsync(() => node.ConnectionId is { } again && again != connection ? again : null);
+    }
+
     private async Task<JsonElement> CommandAsync(PanelNode node, CommandOrder order)
     {
         using var answer = await _http.PostAsJsonAsync($"{PanelUrl}/nodes/{node.NodeId}/commands", order);
@@ -138,6 +155,21 @@ public sealed class PanelAgentTests : IAsyncLifetime
             return;
         node.Kill(entireProcessTree: true);
         await node.WaitForExitAsync();
+    }
+
+    /// <summary>Fails as many of the panel's next Register calls as <see cref="Failures"/> says; keeps the last caller.</summary>
+    private sealed class FailingRegister : IHubFilter
+    {
+        public int Failures;
+        public HubCallerContext? Caller { get; private set; }
+
+        public ValueTask<object?> InvokeMethodAsync(HubInvocationContext call, Func<HubInvocationContext, ValueTask<object?>> next)
+        {
+            if (call.HubMethodName != "Register")
+                return next(call);
+            Caller = call.Context;
+            return Interlocked.Decrement(ref Failures) >= 0 ? throw new HubException("The panel is not ready.") : next(call);
+        }
     }
 
     private static Task<T> UntilAsync<T>(Func<T?> probe) where T : class => UntilAsync(() => Task.FromResult(probe()));

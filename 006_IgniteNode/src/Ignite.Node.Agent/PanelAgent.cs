@@ -120,7 +120,7 @@ public sealed class PanelAgent : BackgroundService
         _connection.Reconnected += async _ =>
         {
             _logger.LogInformation("Panel connection re-established; re-registering.");
-            await RegisterAsync(stoppingToken);
+            await TryConnectAsync(stoppingToken);
         };
 
         _connection.Closed += async error =>

@@ -47,7 +47,7 @@ public sealed class TelemetryReporter(
             "counting; delete it from config/node.yaml to start a new one.");
     }
 
-    private async Task ReportAsync(CancellationToken ct)
+    internal async Task ReportAsync(CancellationToken ct)
     {
         try
         {
@@ -65,7 +65,8 @@ public sealed class TelemetryReporter(
             else
                 logger.LogDebug("Telemetry endpoint answered {Status}.", (int)response.StatusCode);
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        // The client's own timeout cancels too; only the node stopping ends the reporter.
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             logger.LogDebug(e, "Could not report telemetry.");
         }

@@ -93,17 +93,36 @@ public static class NodeUpdater
         // renamed where they cannot be overwritten.
         var root = Path.GetFullPath(AppContext.BaseDirectory);
         using var zip = new ZipArchive(new MemoryStream(package));
-        foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0))
+        // The files put in place so far, and whether each had an old self, to put back if a later one fails.
+        var replaced = new List<(string Target, bool HadOld)>();
+        try
         {
-            var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
-            if (!target.StartsWith(root, StringComparison.Ordinal))
-                throw new InvalidDataException($"'{entry.FullName}' would land outside the node's folder");
+            foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0))
+            {
+                var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                if (!target.StartsWith(root, StringComparison.Ordinal))
+                    throw new InvalidDataException($"'{entry.FullName}' would land outside the node's folder");
 
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            entry.ExtractToFile(target + ".new", overwrite: true);
-            if (File.Exists(target))
-                File.Move(target, target + ".old", overwrite: true);
-            File.Move(target + ".new", target);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                entry.ExtractToFile(target + ".new", overwrite: true);
+                var hadOld = File.Exists(target);
+                if (hadOld)
+                    File.Move(target, target + ".old", overwrite: true);
+                replaced.Add((target, hadOld));
+                File.Move(target + ".new", target);
+            }
+        }
+        catch
+        {
+            // Half an update is undone, so that this version starts as it was.
+            foreach (var (target, hadOld) in replaced)
+            {
+                if (hadOld)
+                    File.Move(target + ".old", target, overwrite: true);
+                else if (File.Exists(target))
+                    File.Delete(target);
+            }
+            throw;
         }
     }
 
