@@ -11,7 +11,7 @@ using SnapshotTransferPatch = Se2Bridge::Ignite.Se2Bridge.Game.SnapshotTransferP
 
 namespace Ignite.Game.SE2.Tests;
 
-/// <summary>The SE2 bridge (002): started by the stand-in game and asked by the node's client; its snapshot patch.</summary>
+/// <summary>The SE2 bridge: started by the stand-in game and asked by the node's client; its snapshot patch.</summary>
 [Collection(Se2Servers.Port)]
 public sealed class Se2BridgeTests : IDisposable
 {
