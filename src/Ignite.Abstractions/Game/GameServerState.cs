@@ -1,14 +1,24 @@
 namespace Ignite.Game;
 
-/// <summary>Convenience predicates over <see cref="GameServerState"/>.</summary>
-public static class GameServerStateExtensions
+/// <summary>
+///     Lifecycle state of a game server.
+/// </summary>
+public enum GameServerState
 {
-    /// <summary>True while the server process is up and running.</summary>
-    public static bool IsLive(this GameServerState state) =>
-        state is GameServerState.Starting or GameServerState.Running
-            or GameServerState.Stopping or GameServerState.Idle;
+    Stopped,
+    Preparing,
+    Starting,
+    Running,
+    Stopping,
+    Crashed,
 
-    /// <summary>True once the process is gone (down, failed start or crashed).</summary>
-    public static bool IsTerminal(this GameServerState state) =>
-        state is GameServerState.Stopped or GameServerState.Faulted or GameServerState.Crashed;
+    /// <summary>
+    ///     The server is in an error state that requires manual recovery.
+    /// </summary>
+    Faulted,
+
+    /// <summary>
+    ///     The server process is up, but nobody is online.
+    /// </summary>
+    Idle
 }
