@@ -257,8 +257,8 @@ public sealed partial class SteamCmd(ILogger logger)
 
         // steamcmd's console log, followed only when asked and only when
         // somebody is listening. Reading starts from where the log ends now.
-        string workshopLog = Path.Combine(Path.GetDirectoryName(exe)!, "logs", "console_log.txt");
-        SteamCmdConsoleLog? log = followLog && say is not null ? SteamCmdConsoleLog.FromEnd(workshopLog) : null;
+        string consoleLog = Path.Combine(Path.GetDirectoryName(exe)!, "logs", "console_log.txt");
+        SteamCmdConsoleLog? log = followLog && say is not null ? SteamCmdConsoleLog.FromEnd(consoleLog) : null;
 
         ProcessStartInfo startInfo = new(exe)
         {
