@@ -253,8 +253,6 @@ public sealed partial class SteamCmd(ILogger logger)
     private static async Task<(int Code, List<string> Lines)> RunAsync(string exe, string[] arguments,
         Action<string>? say, CancellationToken ct, bool followLog = false)
     {
-        const int keep = KeptLines;
-
         // steamcmd's console log, followed only when asked and only when
         // somebody is listening. Reading starts from where the log ends now.
         string consoleLog = Path.Combine(Path.GetDirectoryName(exe)!, "logs", "console_log.txt");
@@ -290,7 +288,7 @@ public sealed partial class SteamCmd(ILogger logger)
         {
             using (Lock.Scope _ = gate.EnterScope())
             {
-                if (kept.Count >= keep) kept.RemoveAt(0);
+                if (kept.Count >= KeptLines) kept.RemoveAt(0);
                 kept.Add(text);
             }
 
