@@ -25,19 +25,17 @@ using Ignite.Node.Updates;
 using Ignite.Node.Web;
 using Serilog;
 
-var arguments = args;
-
 // "ignite service ..." manages the Windows service itself; it has to be
 // handled before anything else.
-if (arguments.Length > 0 && arguments[0].Equals("service", StringComparison.OrdinalIgnoreCase))
+if (args.Length > 0 && args[0].Equals("service", StringComparison.OrdinalIgnoreCase))
 {
-    var service = NodeCommandLine.Parse(arguments[1..]);
+    var service = NodeCommandLine.Parse(args[1..]);
     var serviceDir = Path.GetFullPath(service.DataDirectory ?? Directory.GetCurrentDirectory());
 
     // Installing the service goes through the same first-start configuration a
     // foreground node would, so the configuration exists before the service
     // runs. It only happens on install.
-    if (arguments.Length > 1 && arguments[1].Equals("install", StringComparison.OrdinalIgnoreCase))
+    if (args.Length > 1 && args[1].Equals("install", StringComparison.OrdinalIgnoreCase))
     {
         var serviceNode = new IgniteNodePaths(serviceDir);
         serviceNode.EnsureCreated();
@@ -50,7 +48,7 @@ if (arguments.Length > 0 && arguments[0].Equals("service", StringComparison.Ordi
         }
     }
 
-    return NodeService.Run(arguments[1..], serviceDir);
+    return NodeService.Run(args[1..], serviceDir);
 }
 
 var cli = NodeCommandLine.Parse(args);
