@@ -103,7 +103,7 @@ try
     // On Windows the node can run under the service control manager.
     if (OperatingSystem.IsWindows())
     {
-        builder.Host.UseWindowsService(o => o.ServiceName = cli.ServiceName ?? "IgniteNode");
+        builder.Host.UseWindowsService(o => o.ServiceName = cli.ServiceName ?? NodeService.DefaultName);
     }
 
     // Give instances time to save and stop before the host gives up on shutdown.

@@ -634,8 +634,8 @@ public sealed class CoreCommands
         {
             var reason = backup.Reason switch
             {
-                "before-restore" => "  (before a restore)",
-                "before-update" => "  (before an update)",
+                BackupReasons.BeforeRestore => "  (before a restore)",
+                BackupReasons.BeforeUpdate => "  (before an update)",
                 _ => ""
             };
 
@@ -664,7 +664,7 @@ public sealed class CoreCommands
         BackupJob job;
         try
         {
-            job = _backups.StartBackup(target, "manual");
+            job = _backups.StartBackup(target, BackupReasons.Manual);
         }
         catch (InvalidOperationException ex)
         {

@@ -18,7 +18,7 @@ public static class BackupExecutor
     {
         switch (request.Operation)
         {
-            case BackupOperation.Backup: backups.StartBackup(instance, "manual"); break;
+            case BackupOperation.Backup: backups.StartBackup(instance, BackupReasons.Manual); break;
             case BackupOperation.Restore: backups.StartRestore(instance, Require(request)); break;
             case BackupOperation.Delete: backups.Delete(instance, Require(request)); break;
         }

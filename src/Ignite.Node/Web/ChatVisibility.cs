@@ -11,5 +11,5 @@ public static class ChatVisibility
 {
     public static bool MayRead(IReadOnlySet<string> held, GameChatMessage message) =>
         Permissions.Satisfies(held, "players.view") &&
-        (message.IsPublic || (message.Channel == "faction" && Permissions.Satisfies(held, "factions.view")));
+        (message.IsPublic || (message.Channel == GameChatChannels.Faction && Permissions.Satisfies(held, "factions.view")));
 }
