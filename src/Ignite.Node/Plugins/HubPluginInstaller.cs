@@ -163,29 +163,29 @@ public sealed partial class HubPluginInstaller
 
     public IReadOnlyList<InstalledPlugin> Installed()
     {
-        var by = new Dictionary<string, InstalledPlugin>(StringComparer.OrdinalIgnoreCase);
+        var byId = new Dictionary<string, InstalledPlugin>(StringComparer.OrdinalIgnoreCase);
         foreach (var (dir, manifest) in Manifests(_paths.PluginsDirectory))
         {
             var origin = ReadOrigin(dir);
-            by[manifest.Id] = new InstalledPlugin(manifest.Id, manifest.Name, manifest.Version, origin?.Slug, origin?.Version, null, null);
+            byId[manifest.Id] = new InstalledPlugin(manifest.Id, manifest.Name, manifest.Version, origin?.Slug, origin?.Version, null, null);
         }
         foreach (var (dir, manifest) in Manifests(_paths.StagedPluginsDirectory))
         {
             var origin = ReadOrigin(dir);
-            by[manifest.Id] = by.TryGetValue(manifest.Id, out var current)
+            byId[manifest.Id] = byId.TryGetValue(manifest.Id, out var current)
                 ? current with { Pending = "update", PendingVersion = manifest.Version, HubSlug = origin?.Slug ?? current.HubSlug }
                 : new InstalledPlugin(manifest.Id, manifest.Name, null, origin?.Slug, origin?.Version, "install", manifest.Version);
         }
         // A .remove marker is a removal waiting on the next start.
-        foreach (var (id, plugin) in by.ToList())
+        foreach (var (id, plugin) in byId.ToList())
         {
             if (File.Exists(RemovalMarker(id)))
             {
-                by[id] = plugin with { Pending = "remove", PendingVersion = null };
+                byId[id] = plugin with { Pending = "remove", PendingVersion = null };
             }
         }
         var listed = new List<InstalledPlugin>();
-        listed.AddRange(by.Values.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase));
+        listed.AddRange(byId.Values.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase));
         return listed;
     }
 
