@@ -184,9 +184,7 @@ public sealed partial class HubPluginInstaller
                 byId[id] = plugin with { Pending = "remove", PendingVersion = null };
             }
         }
-        var listed = new List<InstalledPlugin>();
-        listed.AddRange(byId.Values.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase));
-        return listed;
+        return byId.Values.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     // Puts staged removals, installs and updates in place. Called before the plugin loader runs;
