@@ -216,9 +216,9 @@ public sealed class DedicatedServerWorlds
     /// </summary>
     private static void MakeHostable(string world, string name)
     {
-        foreach (var name2 in new[] { Checkpoint, WorldConfig })
+        foreach (var file in new[] { Checkpoint, WorldConfig })
         {
-            var path = Path.Combine(world, name2);
+            var path = Path.Combine(world, file);
             if (!File.Exists(path)) continue;
             try
             {
