@@ -46,9 +46,9 @@ public sealed class SpaceEngineersFactions : IGameFactions
 
     GameFactionSnapshot FromSave(string? readOnly)
     {
-        var (save, saveState) = _server.LoadSave();
+        var (save, reason) = _server.LoadSave();
         if (save == null)
-            return GameFactionSnapshot.None(saveState);
+            return GameFactionSnapshot.None(reason);
 
         var names = save.IdentityNames();
         var steamIds = _server.SteamIdsByIdentity(save);
@@ -92,9 +92,9 @@ public sealed class SpaceEngineersFactions : IGameFactions
         if (_server.WhyReadOnly("factions", "factions") is { } readOnly)
             throw new InvalidOperationException(readOnly);
 
-        var (save, saveState) = _server.LoadSave();
+        var (save, reason) = _server.LoadSave();
         if (save == null)
-            throw new InvalidOperationException(saveState);
+            throw new InvalidOperationException(reason);
 
         var outcome = save.Apply(change);
         save.Save();

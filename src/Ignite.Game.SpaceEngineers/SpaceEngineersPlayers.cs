@@ -149,8 +149,8 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
             return result.Output + AdminListNote(change, steam);
         }
 
-        var editable = server.WhyReadOnly("playerDirectory", "players");
-        if (editable != null) throw new InvalidOperationException(editable);
+        var readOnly = server.WhyReadOnly("playerDirectory", "players");
+        if (readOnly != null) throw new InvalidOperationException(readOnly);
 
         switch (change.Action)
         {
