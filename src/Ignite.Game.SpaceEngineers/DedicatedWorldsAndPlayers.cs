@@ -46,7 +46,7 @@ public sealed class DedicatedServerWorlds
     /// <summary>The scenarios the game ships with, which live under <c>Content</c> — not here.</summary>
     public string PremadesPath => Path.Combine(Root, "Content", "CustomWorlds");
 
-    public string ConfigPath => Path.Combine(InstancePath, "SpaceEngineers-Dedicated.cfg");
+    public string ConfigPath => Path.Combine(InstancePath, DedicatedServer.ConfigFileName);
 
     /// <summary>Most recently played first.</summary>
     public IReadOnlyList<GameWorld> List()

@@ -78,7 +78,7 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
             return GamePlayerDirectorySnapshot.None(why);
 
         var byHash    = server.SteamIdsByHash();
-        var banned    = server.Lists.Read("Banned").Select(Text).ToHashSet();
+        var banned    = server.Lists.Read(DedicatedPlayerLists.Banned).Select(Text).ToHashSet();
         var admins    = Admins();
         var online    = server.Online().Select(p => p.PlatformId).ToHashSet();
         var factions  = save.Factions().ToDictionary(f => f.Id, f => f.Tag);
@@ -158,7 +158,7 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
                 var id = ulong.Parse(player.PlatformId ?? throw NoSteamId(player),
                     System.Globalization.CultureInfo.InvariantCulture);
                 var barred = change.Action == "ban";
-                return server.Lists.Set("Banned", id, barred)
+                return server.Lists.Set(DedicatedPlayerLists.Banned, id, barred)
                     ? $"{(barred ? "Banned" : "Unbanned")} {player.Name}."
                     : $"{player.Name} {(barred ? "was already banned" : "was not banned")}.";
         }
@@ -217,7 +217,7 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
 
         try
         {
-            server.Lists.Set("Administrators", id, false);
+            server.Lists.Set(DedicatedPlayerLists.Administrators, id, false);
             return " Also taken off the config's admin list, which would have made them admin again.";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
@@ -234,7 +234,7 @@ public sealed class SpaceEngineersPlayers : IGamePlayerDirectory
     /// admin the next time the server starts.
     /// </summary>
     HashSet<string> Admins() =>
-        server.Lists.Read("Administrators").Select(Text).ToHashSet();
+        server.Lists.Read(DedicatedPlayerLists.Administrators).Select(Text).ToHashSet();
 
     static string? RankFromFiles(string? saved, string? steam, HashSet<string> admins) =>
         steam is not null && admins.Contains(steam) ? "Admin" : saved;

@@ -67,8 +67,8 @@ public sealed record SpaceEngineersServer(
         var known = new HashSet<ulong>();
         foreach (var k in History.All())
             if (ulong.TryParse(k.SteamId, out var id)) known.Add(id);
-        foreach (var id in Lists.Read("Banned"))         known.Add(id);
-        foreach (var id in Lists.Read("Administrators")) known.Add(id);
+        foreach (var id in Lists.Read(DedicatedPlayerLists.Banned))         known.Add(id);
+        foreach (var id in Lists.Read(DedicatedPlayerLists.Administrators)) known.Add(id);
         foreach (var p in Online())
             if (ulong.TryParse(p.PlatformId, out var id)) known.Add(id);
 

@@ -33,7 +33,7 @@ public sealed class WorldMods
     {
         var path = System.IO.Path.Combine(worldPath, ConfigFile);
         if (!File.Exists(path))
-            path = System.IO.Path.Combine(worldPath, "Sandbox.sbc");
+            path = System.IO.Path.Combine(worldPath, WorldSave.CheckpointFile);
         if (!File.Exists(path))
             throw new InvalidOperationException(
                 $"There is no {ConfigFile} or Sandbox.sbc in {worldPath}.");
@@ -155,7 +155,7 @@ public sealed class WorldMods
         {
             _document.Save(writer);
         }
-        File.Replace(temp, Path, Path + ".before-ignite");
+        File.Replace(temp, Path, Path + WorldSave.BackupSuffix);
     }
 
     static string? IdOf(XElement item) =>
