@@ -109,5 +109,5 @@ public sealed partial class Se1GameAdapter : IGameAdapter
         "steamcmd as soon as the server is added (several gigabytes; the progress shows " +
         "on the server), and runs it in its own host - no Torch. Pressing Start before " +
         "it finishes starts the server when it does.",
-        new Dictionary<string, string> { ["se1.installGame"] = "true" });
+        new Dictionary<string, string> { [Se1Settings.InstallGame] = "true" });
 }

@@ -190,7 +190,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         [Path.Combine(Definition.InstallPath, "Logs"), Folder.InstancePath, Definition.DataPath];
 
     /// <summary>The directory of the world this server loads.</summary>
-    public string? WorldDirectory => Folder.CurrentWorld(Setting("se1.world"));
+    public string? WorldDirectory => Folder.CurrentWorld(Setting(Se1Settings.World));
 
     public Task InstallAsync(CancellationToken ct = default)
     {
@@ -267,7 +267,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     {
         var layout = Se1Layout.Inspect(Definition.InstallPath);
         return layout.GameBinaries is null
-            && Setting("se1.installGame", "true") == "true";
+            && Setting(Se1Settings.InstallGame, "true") == "true";
     }
 
     public async Task StartAsync(CancellationToken ct = default)
@@ -408,7 +408,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         Directory.CreateDirectory(Definition.InstallPath);
 
         var layout = Se1Layout.Inspect(Definition.InstallPath);
-        if (layout.GameBinaries is null && Setting("se1.installGame", "true") == "true")
+        if (layout.GameBinaries is null && Setting(Se1Settings.InstallGame, "true") == "true")
         {
             Say(GameLogLevel.Info, "No dedicated server here yet, so Ignite is fetching it. " +
                 "The first time this is a download of several gigabytes.");
@@ -443,7 +443,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     /// </summary>
     private void InstallHost()
     {
-        var setting = Setting("se1.hostPath");
+        var setting = Setting(Se1Settings.HostPath);
         var source =
             setting is { Length: > 0 } ? setting
                 : Se1HostFiles.Shipped();
@@ -486,7 +486,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         var folder = Folder;
         _world = null;
 
-        var name = Setting("se1.world");
+        var name = Setting(Se1Settings.World);
         if (string.IsNullOrEmpty(name))
         {
             var premade = folder.DefaultWorld();
@@ -527,7 +527,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 
     private IReadOnlyList<string> Arguments()
     {
-        var args = new List<string> { "-instance", Folder.InstancePath, "-watchdog", Setting("se1.watchdogSeconds", "30") };
+        var args = new List<string> { "-instance", Folder.InstancePath, "-watchdog", Setting(Se1Settings.WatchdogSeconds, "30") };
 
         // The resolved world, when there is one.
         if (_world is not null)
@@ -542,7 +542,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 
     private SteamCmdInstall GameInstall()
     {
-        var configuredSteamCmd = Setting("se1.steamcmdPath");
+        var configuredSteamCmd = Setting(Se1Settings.SteamCmdPath);
         return new SteamCmdInstall(
             AppId: DedicatedServer.AppId,
             InstallDirectory: Definition.InstallPath,
