@@ -350,7 +350,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
         {
             await _supervisor.StartAsync(new ProcessLaunchSpec
             {
-                FileName = Path.Combine(Definition.InstallPath, "Ignite.SE1Host.exe"),
+                FileName = Path.Combine(Definition.InstallPath, Se1Layout.HostExe),
                 Arguments = Arguments(),
                 WorkingDirectory = Definition.InstallPath,
                 Environment = new Dictionary<string, string>(Definition.Environment, StringComparer.OrdinalIgnoreCase)
@@ -450,7 +450,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 
         if (source is null)
         {
-            if (!File.Exists(Path.Combine(Definition.InstallPath, "Ignite.SE1Host.exe")))
+            if (!File.Exists(Path.Combine(Definition.InstallPath, Se1Layout.HostExe)))
             {
                 throw new InvalidOperationException(
                     "This node was built without the SE1 host (no se1-host folder beside ignite.exe), and the server's folder has none either. Set 'Host build' to a folder holding Ignite.SE1Host.exe.");

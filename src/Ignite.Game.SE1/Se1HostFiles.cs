@@ -12,7 +12,7 @@ public static class Se1HostFiles
     public static string? Shipped()
     {
         var folder = Path.Combine(AppContext.BaseDirectory, "se1-host");
-        return File.Exists(Path.Combine(folder, "Ignite.SE1Host.exe")) ? folder : null;
+        return File.Exists(Path.Combine(folder, Se1Layout.HostExe)) ? folder : null;
     }
 
     /// <summary>
