@@ -26,7 +26,7 @@ public sealed class Se2GameInstance : IGameInstance
     // decides on are one step.
     private readonly Lock _stateGate = new();
     private ProcessLaunchSpec? _spec;
-    private Ignite.Bridge.BridgeStatus? _lastBridgeStatus;
+    private BridgeStatus? _lastBridgeStatus;
     private readonly ConcurrentDictionary<string, PlayerInfo> _players = new();
     private volatile bool _stopRequested;
 
@@ -558,7 +558,7 @@ public sealed class Se2GameInstance : IGameInstance
         _lastBridgeStatus = null;
     }
 
-    private void OnBridgeStatus(object? sender, Ignite.Bridge.BridgeStatus status)
+    private void OnBridgeStatus(object? sender, BridgeStatus status)
     {
         _lastBridgeStatus = status;
 
@@ -568,25 +568,25 @@ public sealed class Se2GameInstance : IGameInstance
                 SetState(GameServerState.Running);
     }
 
-    private static PlayerInfo ToPlayerInfo(Ignite.Bridge.BridgePlayer p) => SpaceEngineersBridgeClient.ToPlayer(p);
+    private static PlayerInfo ToPlayerInfo(BridgePlayer p) => SpaceEngineersBridgeClient.ToPlayer(p);
 
-    private void OnBridgePlayerJoined(object? sender, Ignite.Bridge.BridgePlayer player)
+    private void OnBridgePlayerJoined(object? sender, BridgePlayer player)
     {
         var info = ToPlayerInfo(player);
         _players[info.PlatformId] = info;
         PlayerJoined?.Invoke(this, info);
     }
 
-    private void OnBridgePlayerLeft(object? sender, Ignite.Bridge.BridgePlayer player)
+    private void OnBridgePlayerLeft(object? sender, BridgePlayer player)
     {
         _players.TryRemove(player.PlatformId, out _);
         PlayerLeft?.Invoke(this, ToPlayerInfo(player));
     }
 
-    private void OnBridgeChat(object? sender, Ignite.Bridge.BridgeChat chat) =>
+    private void OnBridgeChat(object? sender, BridgeChat chat) =>
         ChatReceived?.Invoke(this, new GameChatMessage(DateTimeOffset.UtcNow, chat.AuthorPlatformId, chat.AuthorName, chat.Message, chat.Channel, null, null));
 
-    private void OnBridgeLog(object? sender, Ignite.Bridge.BridgeLog log)
+    private void OnBridgeLog(object? sender, BridgeLog log)
     {
         var level = log.Level.ToLowerInvariant() switch
         {
