@@ -360,11 +360,10 @@ public sealed class Se2GameInstance : IGameInstance
 
     public async Task SaveWorldAsync(CancellationToken ct = default)
     {
-        var bridge = _bridge;
-        if (bridge is null || !bridge.IsConnected)
+        if (_bridge is null || !_bridge.IsConnected)
             throw new InvalidOperationException("A world save needs the in-game bridge, which is not connected.");
 
-        await bridge.RequestSaveAsync(ct).ConfigureAwait(false);
+        await _bridge.RequestSaveAsync(ct).ConfigureAwait(false);
     }
 
     /// <summary>
