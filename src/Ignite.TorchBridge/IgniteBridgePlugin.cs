@@ -527,7 +527,6 @@ namespace Ignite.TorchBridge
 
         private BridgeStatus Status(string state)
         {
-            var session = Torch.CurrentSession;
             var online = Online();
 
             return new BridgeStatus
@@ -599,7 +598,7 @@ namespace Ignite.TorchBridge
                     {
                         PlatformId = steamId.ToString(),
                         Name = player.DisplayName ?? "",
-                        Privilege = _multiplayer == null ? (string)null : PrivilegeOf(_multiplayer.GetUserPromoteLevel(steamId))
+                        Privilege = _multiplayer == null ? null : PrivilegeOf(_multiplayer.GetUserPromoteLevel(steamId))
                     });
                 }
             }
@@ -614,7 +613,7 @@ namespace Ignite.TorchBridge
         {
             PlatformId = player.SteamId.ToString(),
             Name = player.Name ?? "",
-            Privilege = _multiplayer == null ? (string)null : PrivilegeOf(_multiplayer.GetUserPromoteLevel(player.SteamId))
+            Privilege = _multiplayer == null ? null : PrivilegeOf(_multiplayer.GetUserPromoteLevel(player.SteamId))
         };
 
         private string NameOf(ulong steamId)
