@@ -33,16 +33,16 @@ namespace Ignite.TorchBridge
         {
             var plugin = Find(torch, request.Id);
             var method = Method(plugin, "HandleUiAction");
-            var argument = method.GetParameters().Single().ParameterType;
+            var requestType = method.GetParameters().Single().ParameterType;
 
             // Round-trip through JSON so it works however the entry point's
             // request type is declared; only its shape on the wire is shared.
-            var block = JsonSerializer.Deserialize(
-                JsonSerializer.Serialize(request, BridgeProtocol.Json), argument,
+            var pluginRequest = JsonSerializer.Deserialize(
+                JsonSerializer.Serialize(request, BridgeProtocol.Json), requestType,
                 BridgeProtocol.Json);
 
             return JsonSerializer.SerializeToElement(
-                Invoke(plugin, method, new[] { block }), BridgeProtocol.PluginUiJson);
+                Invoke(plugin, method, new[] { pluginRequest }), BridgeProtocol.PluginUiJson);
         }
 
         private static ITorchPlugin Find(ITorchBase torch, string id)
