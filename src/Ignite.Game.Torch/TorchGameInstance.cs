@@ -469,11 +469,10 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
 
     private IReadOnlyDictionary<string, string> Environment()
     {
-        var merged = new Dictionary<string, string>(Definition.Environment, StringComparer.OrdinalIgnoreCase)
+        return new Dictionary<string, string>(Definition.Environment, StringComparer.OrdinalIgnoreCase)
         {
             ["IGNITE_INSTANCE_ID"] = Definition.Id
         };
-        return merged;
     }
 
     private static TaskCompletionSource Completed()

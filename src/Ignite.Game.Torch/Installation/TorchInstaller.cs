@@ -249,14 +249,12 @@ public sealed class TorchInstaller
     /// </summary>
     public Task InstallBridgeAsync(string root, string source, Action<string>? say = null, CancellationToken ct = default)
     {
-        var parts = BridgeParts;
-
         if (!Directory.Exists(source))
         {
             throw new DirectoryNotFoundException($"No bridge plugin build at {source}.");
         }
 
-        var missing = parts.Where(part => !File.Exists(Path.Combine(source, part))).ToList();
+        var missing = BridgeParts.Where(part => !File.Exists(Path.Combine(source, part))).ToList();
         if (missing.Count > 0)
         {
             throw new FileNotFoundException($"{source} is not a bridge plugin build; it has no {string.Join(" or ", missing)}.");
@@ -265,7 +263,7 @@ public sealed class TorchInstaller
         var directory = Path.Combine(root, "Plugins", "IgniteBridge");
         Directory.CreateDirectory(directory);
 
-        foreach (var part in parts)
+        foreach (var part in BridgeParts)
         {
             ct.ThrowIfCancellationRequested();
             File.Copy(Path.Combine(source, part), Path.Combine(directory, part), overwrite: true);
