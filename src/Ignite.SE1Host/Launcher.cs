@@ -39,8 +39,8 @@ namespace Ignite.SE1Host
             var root = AppDomain.CurrentDomain.BaseDirectory;
 
             // Without the game's binaries there is nothing to host.
-            var launcher = Path.Combine(options.GameBinaries, "Sandbox.Game.dll");
-            if (!File.Exists(launcher))
+            var gameAssembly = Path.Combine(options.GameBinaries, "Sandbox.Game.dll");
+            if (!File.Exists(gameAssembly))
             {
                 Console.Error.WriteLine(
                     $"No Space Engineers dedicated server at {options.GameBinaries}. " +
