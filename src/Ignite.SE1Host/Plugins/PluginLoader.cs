@@ -149,8 +149,8 @@ namespace Ignite.SE1Host.Plugins
                 // Referenced assemblies that are not installed fail the rest of the module, but
                 // the types that do load are still the plugin's own. Only the first five
                 // distinct failures are logged.
-                var names = incomplete.LoaderExceptions.Where(e => e != null).Select(e => e.Message).Distinct().Take(5);
-                _log.Warn($"{assembly.GetName().Name} has types that do not load against this game version: {string.Join("; ", names)}");
+                var messages = incomplete.LoaderExceptions.Where(e => e != null).Select(e => e.Message).Distinct().Take(5);
+                _log.Warn($"{assembly.GetName().Name} has types that do not load against this game version: {string.Join("; ", messages)}");
                 types = incomplete.Types.Where(t => t != null).ToArray();
             }
 
