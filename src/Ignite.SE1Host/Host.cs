@@ -688,8 +688,7 @@ namespace Ignite.SE1Host
 
         private string NameOf(ulong steamId)
         {
-            string name = _multiplayer?.GetMemberName(steamId);
-            return name ?? MyMultiplayer.Static?.GetMemberName(steamId) ?? steamId.ToString();
+            return _multiplayer?.GetMemberName(steamId) ?? MyMultiplayer.Static?.GetMemberName(steamId) ?? steamId.ToString();
         }
 
         internal string WorldName => MySession.Static?.Name;
