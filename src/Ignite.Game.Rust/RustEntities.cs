@@ -29,16 +29,16 @@ internal sealed class RustEntities : IGameEntities
     private readonly Func<bool> _available;
     private readonly Func<string, TimeSpan, CancellationToken, Task<string>> _rcon;
 
-    /// <param name="Manages">Whether the server runs with Oxide, so the plugin is to be there.</param>
-    /// <param name="Available">Whether the server is up and RCON connected.</param>
-    /// <param name="RconAsync">Runs a console command over RCON and returns its answer.</param>
-    public RustEntities(GameInstanceDefinition definition, Func<bool> Manages, Func<bool> Available,
-        Func<string, TimeSpan, CancellationToken, Task<string>> RconAsync)
+    /// <param name="manages">Whether the server runs with Oxide, so the plugin is to be there.</param>
+    /// <param name="available">Whether the server is up and RCON connected.</param>
+    /// <param name="rconAsync">Runs a console command over RCON and returns its answer.</param>
+    public RustEntities(GameInstanceDefinition definition, Func<bool> manages, Func<bool> available,
+        Func<string, TimeSpan, CancellationToken, Task<string>> rconAsync)
     {
         _definition = definition;
-        _manages = Manages;
-        _available = Available;
-        _rcon = RconAsync;
+        _manages = manages;
+        _available = available;
+        _rcon = rconAsync;
     }
 
     public string DisplayName => "Player-owned entities";

@@ -90,9 +90,9 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             console: async (command, ct) => _rcon.IsConnected ? await _rcon.RunAsync(command, CommandTimeout, ct).ConfigureAwait(false) : null);
         _entities = new RustEntities(
             definition,
-            Manages: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
-            Available: () => _state == GameServerState.Running && _rcon.IsConnected,
-            RconAsync: (command, timeout, ct) => _rcon.RunAsync(command, timeout, ct));
+            manages: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
+            available: () => _state == GameServerState.Running && _rcon.IsConnected,
+            rconAsync: (command, timeout, ct) => _rcon.RunAsync(command, timeout, ct));
     }
 
     /// <inheritdoc />
