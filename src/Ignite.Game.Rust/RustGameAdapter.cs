@@ -290,7 +290,7 @@ public sealed partial class RustGameAdapter : IGameAdapter
             + "steamcmd on the first start - around ten gigabytes. Nothing is fetched until the server is started.",
             new Dictionary<string, string>
             {
-                ["installServer"] = "true"
+                [RustSettings.InstallServer] = "true"
             })
         : null;
 }

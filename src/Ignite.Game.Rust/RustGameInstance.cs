@@ -85,12 +85,12 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
 
         GamePlugins = new Oxide.OxidePlugins(
             definition,
-            oxideOn: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
+            oxideOn: () => RustSettings.GetBool(Definition.AdapterSettings, RustSettings.Oxide),
             serverUp: () => _state == GameServerState.Running,
             console: async (command, ct) => _rcon.IsConnected ? await _rcon.RunAsync(command, CommandTimeout, ct).ConfigureAwait(false) : null);
         _entities = new RustEntities(
             definition,
-            manages: () => RustSettings.GetBool(Definition.AdapterSettings, "oxide"),
+            manages: () => RustSettings.GetBool(Definition.AdapterSettings, RustSettings.Oxide),
             available: () => _state == GameServerState.Running && _rcon.IsConnected,
             rconAsync: (command, timeout, ct) => _rcon.RunAsync(command, timeout, ct));
     }
@@ -206,7 +206,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             && !await InstallServerAsync(ct).ConfigureAwait(false))
             return;
 
-        if (RustSettings.GetBool(Settings, "oxide")
+        if (RustSettings.GetBool(Settings, RustSettings.Oxide)
             && !await PrepareOxideAsync(ct).ConfigureAwait(false))
             return;
 
@@ -332,7 +332,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             TickTimeMs = info?.TickTimeMs,
 
             PlayerCount = players.Length,
-            MaxPlayers = info?.MaxPlayers ?? RustSettings.GetInt(Settings, "maxPlayers") ?? 50,
+            MaxPlayers = info?.MaxPlayers ?? RustSettings.GetInt(Settings, RustSettings.MaxPlayers) ?? 50,
 
             MemoryBytes = stats?.WorkingSetBytes,
             CpuPercent = stats?.CpuPercent,
@@ -634,22 +634,22 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
             "+server.port", Int(RustSettings.ResolvePort(settings)),
             "+server.queryport", Int(RustSettings.ResolveQueryPort(settings)),
             "+rcon.port", Int(RustSettings.ResolveRconPort(settings)),
-            "+rcon.ip", RustSettings.GetString(settings, "rconIp") ?? "127.0.0.1",
+            "+rcon.ip", RustSettings.GetString(settings, RustSettings.RconIp) ?? "127.0.0.1",
             "+rcon.password", password,
             "+rcon.web", "1",
             "+app.port", Int(RustSettings.ResolveAppPort(settings)),
-            "+server.hostname", RustSettings.GetString(settings, "hostname") ?? "Ignite Rust server",
-            "+server.maxplayers", Int(RustSettings.GetInt(settings, "maxPlayers") ?? 50),
-            "+server.level", RustSettings.GetString(settings, "level") ?? "Procedural Map",
-            "+server.worldsize", Int(RustSettings.GetInt(settings, "worldSize") ?? 3500),
-            "+server.saveinterval", Int(RustSettings.GetInt(settings, "saveInterval") ?? 600)
+            "+server.hostname", RustSettings.GetString(settings, RustSettings.Hostname) ?? "Ignite Rust server",
+            "+server.maxplayers", Int(RustSettings.GetInt(settings, RustSettings.MaxPlayers) ?? 50),
+            "+server.level", RustSettings.GetString(settings, RustSettings.Level) ?? "Procedural Map",
+            "+server.worldsize", Int(RustSettings.GetInt(settings, RustSettings.WorldSize) ?? 3500),
+            "+server.saveinterval", Int(RustSettings.GetInt(settings, RustSettings.SaveInterval) ?? 600)
         };
 
-        var seed = RustSettings.GetInt(settings, "seed");
+        var seed = RustSettings.GetInt(settings, RustSettings.Seed);
         if (seed is { } seedValue)
             arguments.AddRange(["+server.seed", Int(seedValue)]);
 
-        var description = RustSettings.GetString(settings, "description");
+        var description = RustSettings.GetString(settings, RustSettings.Description);
         if (description is not null)
             arguments.AddRange(["+server.description", description]);
 
@@ -686,7 +686,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
     /// </summary>
     internal string Password()
     {
-        var configured = RustSettings.GetString(Settings, "rconPassword");
+        var configured = RustSettings.GetString(Settings, RustSettings.RconPassword);
         if (configured is not null)
             return configured;
 
@@ -748,7 +748,7 @@ public sealed partial class RustGameInstance : IGameInstance, IAsyncDisposable
     private async Task ConnectLoopAsync(CancellationToken ct)
     {
         // RCON answers where rcon.ip binds it; 0.0.0.0 binds every address, loopback among them.
-        var ip = RustSettings.GetString(Settings, "rconIp") ?? "127.0.0.1";
+        var ip = RustSettings.GetString(Settings, RustSettings.RconIp) ?? "127.0.0.1";
         var address = RustRcon.AddressOf(ip == "0.0.0.0" ? "127.0.0.1" : ip, RustSettings.ResolveRconPort(Settings), Password());
         var warned = false;
 
