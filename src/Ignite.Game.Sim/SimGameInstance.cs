@@ -48,7 +48,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
         _executable = executable;
         _log = loggerFactory.CreateLogger<SimGameInstance>();
         _supervisor = new ProcessSupervisor(loggerFactory.CreateLogger<ProcessSupervisor>());
-        _maxPlayers = SimSettings.GetInt(definition.AdapterSettings, "maxPlayers") ?? 16;
+        _maxPlayers = SimSettings.GetInt(definition.AdapterSettings, SimSettings.MaxPlayers) ?? 16;
 
         _supervisor.OutputReceived += OnOutput;
         _supervisor.Exited += OnExited;
@@ -73,7 +73,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
 
     public string WorldDirectory =>
         Path.Combine(Definition.DataPath, "worlds",
-            SimSettings.GetString(Definition.AdapterSettings, "world") ?? "default");
+            SimSettings.GetString(Definition.AdapterSettings, SimSettings.World) ?? "default");
 
     public async Task StartAsync(CancellationToken ct = default)
     {
@@ -148,7 +148,7 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
             Extra = new Dictionary<string, string>
             {
                 ["port"] = Port.ToString(CultureInfo.InvariantCulture),
-                ["world"] = SimSettings.GetString(Definition.AdapterSettings, "world") ?? "default",
+                ["world"] = SimSettings.GetString(Definition.AdapterSettings, SimSettings.World) ?? "default",
                 ["pid"] = _supervisor.ProcessId?.ToString(CultureInfo.InvariantCulture) ?? "-",
             },
         };
@@ -296,31 +296,31 @@ public sealed class SimGameInstance : IGameInstance, IAsyncDisposable
         {
             "--port", Port.ToString(CultureInfo.InvariantCulture),
             "--data", Definition.DataPath,
-            "--world", SimSettings.GetString(settings, "world") ?? "default",
-            "--max-players", (SimSettings.GetInt(settings, "maxPlayers") ?? 16).ToString(CultureInfo.InvariantCulture),
-            "--tick-rate", (SimSettings.GetInt(settings, "tickRate") ?? 60).ToString(CultureInfo.InvariantCulture),
-            "--load-seconds", (SimSettings.GetInt(settings, "loadSeconds") ?? 3).ToString(CultureInfo.InvariantCulture),
-            "--autosave-seconds", (SimSettings.GetInt(settings, "autosaveSeconds") ?? 300).ToString(CultureInfo.InvariantCulture),
+            "--world", SimSettings.GetString(settings, SimSettings.World) ?? "default",
+            "--max-players", (SimSettings.GetInt(settings, SimSettings.MaxPlayers) ?? 16).ToString(CultureInfo.InvariantCulture),
+            "--tick-rate", (SimSettings.GetInt(settings, SimSettings.TickRate) ?? 60).ToString(CultureInfo.InvariantCulture),
+            "--load-seconds", (SimSettings.GetInt(settings, SimSettings.LoadSeconds) ?? 3).ToString(CultureInfo.InvariantCulture),
+            "--autosave-seconds", (SimSettings.GetInt(settings, SimSettings.AutosaveSeconds) ?? 300).ToString(CultureInfo.InvariantCulture),
 
             // The population script stays scriptable rather than fixed, so a
             // test can open the server empty, flood it, or leave it to drift.
-            "--join-interval", (SimSettings.GetInt(settings, "joinInterval") ?? 20).ToString(CultureInfo.InvariantCulture),
-            "--chat-interval", (SimSettings.GetInt(settings, "chatInterval") ?? 45).ToString(CultureInfo.InvariantCulture),
+            "--join-interval", (SimSettings.GetInt(settings, SimSettings.JoinInterval) ?? 20).ToString(CultureInfo.InvariantCulture),
+            "--chat-interval", (SimSettings.GetInt(settings, SimSettings.ChatInterval) ?? 45).ToString(CultureInfo.InvariantCulture),
         };
 
-        if (SimSettings.GetInt(settings, "seed") is { } seed)
+        if (SimSettings.GetInt(settings, SimSettings.Seed) is { } seed)
         {
             arguments.AddRange(["--seed", seed.ToString(CultureInfo.InvariantCulture)]);
         }
 
-        if (SimSettings.GetInt(settings, "crashAfter") is { } crash && crash > 0)
+        if (SimSettings.GetInt(settings, SimSettings.CrashAfter) is { } crash && crash > 0)
         {
             // A crash chosen at launch, which a test can drive at will without
             // reaching for the shell the way it would to kill a real process.
             arguments.AddRange(["--crash-after", crash.ToString(CultureInfo.InvariantCulture)]);
         }
 
-        if (SimSettings.GetBool(settings, "ignoreStop"))
+        if (SimSettings.GetBool(settings, SimSettings.IgnoreStop))
         {
             arguments.Add("--ignore-stop");
         }
