@@ -185,7 +185,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
         Definition.DataPath
     ];
 
-    public string? WorldDirectory => TorchWorlds.CurrentWorldOf(Definition.InstallPath, Setting("torch.world"));
+    public string? WorldDirectory => TorchWorlds.CurrentWorldOf(Definition.InstallPath, Setting(TorchSettings.World));
 
     public event EventHandler<GameServerState>? StateChanged;
     public event EventHandler<GameLogLine>? LogLineReceived;
@@ -279,8 +279,8 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
         }
 
         var installTorch = !File.Exists(Path.Combine(Definition.InstallPath, "Torch.Server.exe"))
-                           && Setting("torch.installTorch", "false") == "true";
-        var installGame = Setting("torch.installGame", "true") == "true";
+                           && Setting(TorchSettings.InstallTorch, "false") == "true";
+        var installGame = Setting(TorchSettings.InstallGame, "true") == "true";
         var layout = TorchLayout.Inspect(Definition.InstallPath);
         var steps = new TorchPreparation(installTorch, installGame && (installTorch || layout.CanInstallGame));
 
@@ -323,7 +323,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
 
         // The bridge plugin ships beside the console host, and a folder that already has Torch
         // will never be offered another install, so a newer bridge has to be copied in here.
-        var shipped = Setting("torch.bridgePath");
+        var shipped = Setting(TorchSettings.BridgePath);
         var bridge = shipped is { Length: > 0 } ? shipped : ShippedBridge();
         if (bridge is not null && layout.HasTorchExe
             && !TorchInstaller.BridgeIsCurrent(Definition.InstallPath, bridge))
@@ -379,7 +379,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
     // Puts the world Torch will load in place, when one is chosen.
     private void PrepareWorld()
     {
-        var chosen = Setting("torch.world");
+        var chosen = Setting(TorchSettings.World);
         if (string.IsNullOrEmpty(chosen))
         {
             if (TorchWorlds.DefaultWorld(Definition.InstallPath) is not { } @default)
@@ -430,7 +430,7 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
 
     private string SteamCmdHome()
     {
-        var custom = Setting("torch.steamcmdPath");
+        var custom = Setting(TorchSettings.SteamCmdPath);
         return custom is { Length: > 0 } ? custom : Path.Combine(Definition.DataPath, "tools", "steamcmd");
     }
 
@@ -448,15 +448,15 @@ public sealed class TorchGameInstance : IGameInstance, IAsyncDisposable
     private IReadOnlyList<string> Arguments(bool forceAutostart)
     {
         var args = new List<string> { "-nogui" };
-        if (forceAutostart || Setting("torch.autostart", "true") == "true")
+        if (forceAutostart || Setting(TorchSettings.Autostart, "true") == "true")
             args.Add("-autostart");
 
-        if (Setting("torch.noupdate", "false") == "true")
+        if (Setting(TorchSettings.NoUpdate, "false") == "true")
             args.Add("-noupdate");
 
         // Torch appends this to its data directory, which is what lets two world-serving
         // hosts share one install without overwriting each other's configuration.
-        var instance = Setting("torch.instance");
+        var instance = Setting(TorchSettings.Instance);
         if (instance is { Length: > 0 })
         {
             args.Add("-instancename");

@@ -25,7 +25,7 @@ namespace Ignite.TorchBridge
         {
             // Native hosting is the only supported mode. A standalone TorchServer keeps Torch's
             // own dialog so it is never unattended by accident.
-            if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("IGNITE_INSTANCE_ID"))) return;
+            if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(IgniteBridgePlugin.InstanceVariable))) return;
 
             var handler = TorchBase.Instance?.GetType().Assembly
                 .GetType("Torch.Server.Initializer")?.GetMethod("HandleException", Instance,
