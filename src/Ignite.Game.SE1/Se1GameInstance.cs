@@ -687,7 +687,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
 
     public async Task<string> ExecuteConsoleCommandAsync(string command, CancellationToken ct = default)
     {
-        var result = await _bridge.AskAsync<Ignite.Bridge.BridgeCommand>("command", new() { Command = command },
+        var result = await _bridge.AskAsync<BridgeCommand>("command", new() { Command = command },
             timeout: TimeSpan.FromSeconds(20), ct: ct);
         return !result.Success
             ? throw new InvalidOperationException(result.Output ?? "The command failed.")
@@ -695,7 +695,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     }
 
     public Task SendChatAsync(string message, CancellationToken ct = default) =>
-        _bridge.SendAsync("sendChat", new Ignite.Bridge.BridgeChat { AuthorName = "Server", Message = message }, ct);
+        _bridge.SendAsync("sendChat", new BridgeChat { AuthorName = "Server", Message = message }, ct);
 
     public Task KickPlayerAsync(string platformId, string? reason, CancellationToken ct = default) =>
         _bridge.SendAsync("kick", new BridgeKick { PlatformId = platformId, Reason = reason }, ct);
@@ -752,7 +752,7 @@ public sealed class Se1GameInstance : IGameInstance, IAsyncDisposable
     private void Say(GameLogLevel level, string text) =>
         LogLineReceived?.Invoke(this, new GameLogLine(DateTimeOffset.UtcNow, level, text, "stdout"));
 
-    private static PlayerInfo ToPlayer(Ignite.Bridge.BridgePlayer player) => new(
+    private static PlayerInfo ToPlayer(BridgePlayer player) => new(
         player.PlatformId,
         player.Name,
         null,
